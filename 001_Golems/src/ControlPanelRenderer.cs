@@ -1,0 +1,222 @@
+namespace Golems;
+
+using System;
+using System.Collections.Immutable;
+using Golems.Data;
+
+internal sealed class ControlPanelRenderer
+{
+	private readonly ReplayableGameState _gameState;
+	private readonly ImmutableArray<byte> _controlPanelImage;
+	private readonly ImmutableArray<ImmutableArray<byte>> _controlDigitImages;
+	private readonly ImmutableArray<ImmutableArray<byte>> _statusCharImages;
+	private readonly byte[] _controlDigitsImage = new byte[8 * 8];
+	private readonly byte[] _minimapImage = new byte[104 * 20];
+
+	public ControlPanelRenderer(ReplayableGameState gameState, VgaMain2 vgaMain2)
+	{
+		_gameState = gameState;
+		_controlPanelImage = vgaMain2.ControlPanelImage;
+		_controlDigitImages = vgaMain2.ControlDigitImages;
+		_statusCharImages = vgaMain2.StatusCharImages;
+	}
+
+	/// <summary>
+	/// Draws the whole 320x40 panel into image, starting from a fresh copy of the panel background
+	/// each call.
+	/// </summary>
+	public void Render(byte[] image, StepAction selectedSkill, bool paused, byte marchingAntsProgress, int viewX, int viewWidth)
+	{
+		_controlPanelImage.CopyTo(image);
+		RenderDigits(image, 0, _gameState.MinReleaseRate);
+		RenderDigits(image, 1, _gameState.ReleaseRate);
+		RenderDigits(image, 2, _gameState.ClimbSkillCount);
+		RenderDigits(image, 3, _gameState.FloatSkillCount);
+		RenderDigits(image, 4, _gameState.BombSkillCount);
+		RenderDigits(image, 5, _gameState.BlockSkillCount);
+		RenderDigits(image, 6, _gameState.BuildSkillCount);
+		RenderDigits(image, 7, _gameState.BashSkillCount);
+		RenderDigits(image, 8, _gameState.MineSkillCount);
+		RenderDigits(image, 9, _gameState.DigSkillCount);
+		// Skill buttons are 16 pixels wide, so the selected skill's value picks its column.
+		Vga.DrawRectangle(image, 320, 40, 16 * (byte)selectedSkill, 16, 16, 24, 3);
+		if (paused)
+		{
+			Vga.DrawDashedRectangle(image, 320, 40, 160, 16, 16, 24, 0, 3, marchingAntsProgress);
+		}
+		if (_gameState.Nuking)
+		{
+			Vga.DrawRectangle(image, 320, 40, 176, 16, 16, 24, 3);
+		}
+		RenderMinimap(image);
+		int x = viewX + 16, x2 = viewX + viewWidth + 16;
+		// Scales x by 104/1664, i.e. 1/16, rounded to nearest: x = 40 gives (4160 + 832) / 1664 =
+		// 3.
+		int x3 = ((x << 6) + (x << 5) + (x << 3) + 832) / 1664;
+		int x4 = ((x2 << 6) + (x2 << 5) + (x2 << 3) + 832) / 1664;
+		// The frame starts one pixel left of the scaled view and is two pixels wider, so it
+		// encloses the visible span.
+		int left = 208 + x3 - 1, top = 17;
+		int width = x4 - x3 + 2, height = 22;
+		Vga.DrawRectangle(image, 320, 40, left, top, width, height, 3);
+	}
+
+	/// <summary>
+	/// Redraws only the pause button outline, letting the ants animate without a full panel redraw.
+	/// </summary>
+	public void RenderMarchingAnts(byte[] image, bool paused, byte marchingAntsProgress)
+	{
+		if (paused)
+		{
+			Vga.DrawDashedRectangle(image, 320, 40, 160, 16, 16, 24, 0, 3, marchingAntsProgress);
+		}
+	}
+
+	public void RenderStatusText(byte[] image, ReadOnlySpan<char> text)
+	{
+		for (int i = 0; i < text.Length; i++)
+		{
+			char c = text[i];
+			int j;
+			// Glyph order is '%', digits, ':', then A to Z; any other character blanks its 8x16
+			// cell.
+			if (c == '%')
+			{
+				j = 0;
+			}
+			else if ((uint)(c - '0') <= '9' - '0')
+			{
+				j = (c - '0') + 1;
+			}
+			else if (c == ':')
+			{
+				j = 11;
+			}
+			else if ((uint)(c - 'A') <= 'Z' - 'A')
+			{
+				j = (c - 'A') + 12;
+			}
+			else
+			{
+				Vga.Clear(image, 320, 40, (i << 3) + 0, 0, 8, 16);
+				continue;
+			}
+			Vga.Blit(_statusCharImages[j].AsSpan(), 8, 16, image, 320, 40, (i << 3) + 0, 0);
+		}
+	}
+
+	private void RenderDigits(byte[] image, int index, byte value)
+	{
+		if (value != 0)
+		{
+			// Each glyph holds left and right halves; even indices give the tens digit, odd ones
+			// the units. Values of 100 or more show only the last two digits.
+			int i = (((value / 10) % 10) << 1) + 0;
+			int j = (((value % 10) << 1) + 1);
+			ImmutableArray<byte> left = _controlDigitImages[i];
+			ImmutableArray<byte> right = _controlDigitImages[j];
+			for (int k = 0; k < _controlDigitsImage.Length; k += 8)
+			{
+				for (int l = 0; l < 4; l++)
+				{
+					int x = k + 0 + l;
+					// Only the low two bits are kept, so the digits use palette entries 0 to 3.
+					_controlDigitsImage[x] = (byte)(left[x + 4] & 3);
+					_controlDigitsImage[x + 4] = (byte)(right[x] & 3);
+				}
+			}
+		}
+		else
+		{
+			// A zero count leaves the slot filled with colour 3 instead of showing "00".
+			for (int i = 0; i < _controlDigitsImage.Length; i++)
+			{
+				_controlDigitsImage[i] = 3;
+			}
+		}
+		Vga.Blit((ReadOnlySpan<byte>)_controlDigitsImage, 8, 8, image, 320, 40, 4 + (index << 4), 17);
+	}
+
+	private void RenderMinimap(byte[] image)
+	{
+		ReadOnlySpan<byte> halfImage = _gameState.TerrainImage;
+		byte[] fullImage = _minimapImage;
+		int fullImageIndex = 0;
+		int halfImageIndex = 0;
+		for (int h = 20; h > 0; h--)
+		{
+			for (int w = 104; w > 0; w--)
+			{
+				int b = 0;
+				// Each minimap pixel sums bit 3 over a 16x8 block of terrain, so b counts solid
+				// pixels out of 128.
+				for (int y = 8; y > 0; y--)
+				{
+					for (int x = 16; x > 0; x--)
+					{
+						b += (int)(halfImage[halfImageIndex] & 8);
+						halfImageIndex++;
+					}
+					halfImageIndex += 16 * 104 - 16;
+				}
+				b >>= 3;
+				// Half or more solid gives colour 6, a quarter or more gives colour 10, otherwise
+				// 0.
+				fullImage[fullImageIndex] = b >= 64 ? (byte)6 : b >= 32 ? (byte)10 : (byte)0;
+				// Rewinds the eight rows and advances 16 pixels to the next block in the same
+				// band.
+				halfImageIndex -= 8 * 16 * 104 - 16;
+				fullImageIndex++;
+			}
+			halfImageIndex += 8 * 16 * 104 - 16 * 104;
+		}
+		ReadOnlySpan<GameState.ReadOnlyGolem> golems = _gameState.Golems;
+		for (int i = 0; i < golems.Length; i++)
+		{
+			GameState.ReadOnlyGolem golem = golems[i];
+			if (!golem.Nonexistent && golem.Activity != GolemActivity.Exploding)
+			{
+				// Creatures outside the 104x20 grid, including those above y = 8, are skipped by
+				// the unsigned range checks.
+				int v = (golem.Y - 8) / 8;
+				if ((uint)v < 20)
+				{
+					int u = golem.X / 16;
+					if ((uint)u < 104)
+					{
+						fullImage[v * 104 + u] = 2;
+					}
+				}
+			}
+		}
+		Vga.Blit((ReadOnlySpan<byte>)_minimapImage, 104, 20, image, 320, 40, 208, 18);
+	}
+
+	internal static void Format(Span<char> statusText, int value)
+	{
+		// <<http://www.cplusplus.com/reference/cstdio/sprintf>>
+		int index = 0, charsWritten = 0;
+		if (value >= 100)
+		{
+			statusText[index] = (char)('0' + (value / 100) % 100);
+			index++;
+			charsWritten++;
+		}
+		if (value >= 10)
+		{
+			statusText[index] = (char)('0' + (value / 10) % 10);
+			index++;
+			charsWritten++;
+		}
+		statusText[index] = (char)('0' + value % 10);
+		index++;
+		charsWritten++;
+		// Pads with spaces so the field always occupies three characters; statusText needs room
+		// for at least three.
+		for (; charsWritten < 3; charsWritten++)
+		{
+			statusText[index] = ' ';
+			index++;
+		}
+	}
+}

@@ -1,0 +1,173 @@
+using System;
+using System.Collections.Immutable;
+using System.Diagnostics;
+using System.IO;
+
+namespace Golems.Data;
+
+internal readonly struct VgaPieceInfo
+{
+    public readonly ImmutableArray<MaskedPixel> Image;
+    public readonly PieceInfo Info;
+
+    public VgaPieceInfo(PieceInfo info, ImmutableArray<MaskedPixel> image)
+    {
+        Info = info;
+        Image = image;
+    }
+}
+
+internal sealed class VgaSpecial
+{
+    public const int ImageWidth = 960;
+    public const int ImageHeight = 40;
+    public static readonly VgaColor VgaColor8 = new(31, 31, 0);
+    public static readonly EgaColor EgaColor8 = new(0b0110);
+
+    public readonly ImmutableArray<VgaColor> VgaViewCustomColors;
+    public readonly ImmutableArray<EgaColor> EgaPreviewCustomColors;
+    public readonly ImmutableArray<EgaColor> EgaViewCustomColors;
+    public readonly ImmutableArray<ImmutableArray<byte>> Images;
+
+    public VgaSpecial(
+        ImmutableArray<VgaColor> vgaCustomColors,
+        ImmutableArray<EgaColor> egaPreviewColors,
+        ImmutableArray<EgaColor> egaCustomColors,
+        ImmutableArray<ImmutableArray<byte>> images)
+    {
+        foreach (var image in images)
+        {
+            Debug.Assert(image.Length == ImageWidth * ImageHeight);
+        }
+
+        VgaViewCustomColors = vgaCustomColors;
+        EgaPreviewCustomColors = egaPreviewColors;
+        EgaViewCustomColors = egaCustomColors;
+        Images = images;
+    }
+
+    public static VgaSpecial ReadFrom(Stream stream)
+    {
+        using var decompressor = new DatFileReader(stream, true);
+        if (!decompressor.TryGetDecompressedLength(out var decompressedLength))
+            throw new EndOfStreamException();
+        // The upper bound is the 40 header bytes plus, for each of the four images, twice its raw
+        // plane size plus one byte. That is 40 + (14400 * 2 + 1) * 4 = 115244 bytes.
+        if (decompressedLength > 24 + 8 + 8 + (ImageWidth * ImageHeight * 3 / 8 * 2 + 1) * 4)
+            throw new InvalidDataException();
+
+        var uncompressedData = new byte[(int)decompressedLength];
+        decompressor.Decompress(uncompressedData);
+
+        // The header holds 24 bytes of VGA colours, then 8 EGA preview colours, then 8 EGA view
+        // colours. The compressed images start at byte 40.
+        var vgaCustomColors = VgaColor.Read8ColorsFrom(uncompressedData.AsSpan()[0..24]);
+        var egaPreviewCustomColors = EgaColor.Read8ColorsFrom(uncompressedData.AsSpan()[24..(24 + 8)]);
+        var egaCustomColors = EgaColor.Read8ColorsFrom(uncompressedData.AsSpan()[32..(32 + 8)]);
+
+        // headerless RLE compressed images
+        var planarImages = new byte[4][];
+        // This 14400-byte buffer is reused for every image and is not cleared. Each image
+        // overwrites only as many bytes as its run data produces.
+        var data = new byte[ImageWidth * ImageHeight * 3 / 8];
+        var index = 24 + 8 + 8;
+        for (var i = 0; i < planarImages.Length; i++)
+        {
+            var count = 0;
+            try
+            {
+                while (true)
+                {
+                    var b = uncompressedData[index];
+                    index++;
+                    // Control bytes 0-127 copy the next b + 1 literal bytes. For example, 3 copies
+                    // 4 bytes.
+                    if (b < (byte)0b1000_0000)
+                    {
+                        var c = b + 1;
+                        for (var j = 0; j < c; j++)
+                            data[count + j] = uncompressedData[index + j];
+                        index += c;
+                        count += c;
+                    }
+                    else if (b == (byte)0b1000_0000)
+                    {
+                        break;
+                    }
+                    else
+                    {
+                        var c = uncompressedData[index];
+                        index++;
+                        // Control bytes 129-255 repeat the next byte 257 - b times: 129 gives 128
+                        // copies and 255 gives 2.
+                        var d = 257 - b;
+                        for (var j = 0; j < d; j++)
+                            data[count + j] = c;
+                        count += d;
+                    }
+                }
+            }
+            catch (IndexOutOfRangeException)
+            {
+                throw new InvalidDataException();
+            }
+
+            var image = new byte[ImageWidth * ImageHeight];
+
+            try
+            {
+                // Combine the three bitplanes into pixels; non-zero pixels use the upper half of the palette.
+                var planeLength = ImageWidth / 8 * ImageHeight;
+                for (var j = 0; j < 3; j++)
+                {
+                    var offset = j * planeLength;
+                    for (var k = 0; k < image.Length; k++)
+                    {
+                        // Each plane is 4800 bytes, and bits are read most significant first, so
+                        // pixel 0 comes from bit 7 of the plane's first byte.
+                        var p = offset + (k >> 3);
+                        var q = 7 - (k & 0b111);
+                        image[k] |= (byte)(((data[p] >> q) & 1) << j);
+                    }
+                }
+                for (var j = 0; j < image.Length; j++)
+                {
+                    var s = image[j];
+                    // For s = 0, s - 1 is -1 and its complement has no bit 3, so 0 stays 0. Values
+                    // 1-7 gain bit 3 and become 9-15.
+                    image[j] = (byte)(s | (~(s - 1) & 0b1000));
+                }
+            }
+            catch (IndexOutOfRangeException)
+            {
+                throw new InvalidDataException();
+            }
+
+            planarImages[i] = image;
+        }
+
+        return new(vgaCustomColors.UnsafeAsImmutable(),
+            egaPreviewCustomColors.UnsafeAsImmutable(),
+            egaCustomColors.UnsafeAsImmutable(),
+            planarImages.UnsafeAsImmutable());
+    }
+
+    /// <summary>
+    /// Entries 0-7 come from the ground colours and entries 9-15 from custom colours 1-7. Custom
+    /// colour 0 is never used.
+    /// </summary>
+    public VgaColor[] GetVgaViewPalette(bool holiday)
+    {
+        var colors = new VgaColor[16];
+        var groundColors = holiday ? Ground.VgaHolidayCommonColors : Ground.VgaStandardCommonColors;
+        for (var i = 0; i < 8; i++)
+            colors[i] = groundColors[i];
+        for (var i = 1; i < 8; i++)
+            colors[i + 8] = VgaViewCustomColors[i];
+        // Entry 8 is always the fixed colour, and entry 7 is then overwritten with it. This order
+        // matters: swapping these two lines would copy the wrong colour into entry 7.
+        colors[8] = VgaColor8;
+        colors[7] = colors[8];
+        return colors;
+    }
+}
