@@ -1,0 +1,23 @@
+// Members that the code calls on .NET 8 and that net48 and the packages referenced by the
+// project file lack, as C# 14 static extension members so that the call sites stay as they are.
+
+using System.Runtime.CompilerServices;
+
+namespace Golems;
+
+internal static class Net48
+{
+    extension(int)
+    {
+        public static int Min(int x, int y) => Math.Min(x, y);
+        public static int Max(int x, int y) => Math.Max(x, y);
+        public static int Abs(int value) => Math.Abs(value);
+        public static int Clamp(int value, int min, int max) => Math.Clamp(value, min, max);
+    }
+
+    extension(float)
+    {
+        public static float Round(float x) => MathF.Round(x);
+        public static float SinPi(float x) => MathF.Sin(x * MathF.PI);
+    }
+}
