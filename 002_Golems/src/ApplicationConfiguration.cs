@@ -8,14 +8,11 @@ using System.Windows.Forms;
 internal static class ApplicationConfiguration
 {
     /// <summary>
-    /// Initializes the application's default font and high DPI mode.
+    /// Initializes the application's visual styles and text rendering; net48 has no high DPI mode call.
     /// </summary>
     public static void Initialize()
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        // SystemAware scales by the primary monitor's DPI at startup and does not rescale when a
-        // window moves to a monitor with a different DPI.
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
     }
 }

@@ -16,7 +16,7 @@ internal sealed class ManagedBitmap : IDisposable
     /// Ties the array's lifetime to the Bitmap, so the pixels are not collected while the Bitmap is
     /// still reachable.
     /// </summary>
-    private static readonly ConditionalWeakTable<Bitmap, Array> _table = [];
+    private static readonly ConditionalWeakTable<Bitmap, Array> _table = new();
 
     public readonly uint[] Pixels;
     public readonly Bitmap Bitmap;

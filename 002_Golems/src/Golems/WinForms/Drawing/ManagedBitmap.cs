@@ -12,7 +12,7 @@ internal sealed class ManagedBitmap : IDisposable
     /// Ties each pinned array to its Bitmap, so the buffer outlives this wrapper for as long as the
     /// Bitmap is reachable.
     /// </summary>
-    private static readonly ConditionalWeakTable<Bitmap, Array> _keepAliveTable = [];
+    private static readonly ConditionalWeakTable<Bitmap, Array> _keepAliveTable = new();
 
     public readonly uint[] Pixels;
     public readonly Bitmap Bitmap;

@@ -9,7 +9,7 @@ internal sealed class ManagedBitmap8 : IDisposable
     /// <summary>
     /// Keeps the pinned array alive as long as its Bitmap is reachable.
     /// </summary>
-    private static readonly ConditionalWeakTable<Bitmap, Array> _keepAliveTable = [];
+    private static readonly ConditionalWeakTable<Bitmap, Array> _keepAliveTable = new();
 
     public readonly byte[] Pixels;
     public readonly Bitmap Bitmap;
