@@ -17,6 +17,36 @@ internal static class LevelRenderer
 		}
 	}
 
+	/// <summary>
+	/// Draws the terrain as the game builds it (the special graphics when given, else the pieces),
+	/// then the gadgets' base images over it.
+	/// </summary>
+	public static void Render(ReadOnlySpan<LevelPiece> levelPieces, ReadOnlySpan<LevelGadget> levelGadgets, VgaGround vgaGround, VgaSpecial? vgaSpecial, VgaImage image, int x, int y)
+	{
+		if (vgaSpecial != null)
+		{
+			RenderSpecial(vgaSpecial, image.Pixels, image.Width, image.Height, x, y);
+		}
+		else
+		{
+			foreach (var levelPiece in levelPieces)
+			{
+				if (levelPiece.Unused)
+					break;
+
+				RenderPiece(in vgaGround.PieceInfos.ItemRef(levelPiece.Id), levelPiece, image.Pixels, image.Width, image.Height, x, y);
+			}
+		}
+
+		foreach (var levelGadget in levelGadgets)
+		{
+			if (levelGadget.Unused)
+				continue;
+
+			RenderGadget(in vgaGround.GadgetInfos.ItemRef(levelGadget.Id), levelGadget, image.Pixels, image.Width, image.Height, x, y);
+		}
+	}
+
 	public static void RenderPieces(VgaGround vgaGround, Level level, byte[] image, int imageWidth, int imageHeight, int x, int y)
 	{
 		RenderPieces(vgaGround.PieceInfos.AsSpan(), level, image, imageWidth, imageHeight, x, y);
