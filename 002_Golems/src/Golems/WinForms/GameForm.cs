@@ -3,6 +3,7 @@ using Golems.Data;
 using System.Collections.Immutable;
 using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
+using System.Security.Cryptography;
 using System.Text;
 
 namespace Golems.WinForms;
@@ -41,6 +42,7 @@ internal sealed partial class GameForm : Form
     private readonly Thread _audioPlayerThread;
     private Size _windowedClientSize;
     private FormWindowState _windowedWindowState;
+    private GameKind _gameKind;
     private string _gameDirectoryPath;
     private string _levelsDirectoryPath;
     private VgaMain _vgaMain;
@@ -170,6 +172,208 @@ internal sealed partial class GameForm : Form
         {
             _gameControl.Focus();
         }
+    }
+
+    private void HandleLoadGameMenuItemClicked(object sender, EventArgs e)
+    {
+        string filePath;
+
+        using (var openFileDialog = new OpenFileDialog())
+        {
+            openFileDialog.Filter = "Game files|MAIN.DAT;CSTM.DAT;GOLEMS.DAT";
+
+            if (openFileDialog.ShowDialog() != DialogResult.OK)
+            {
+                return;
+            }
+
+            filePath = openFileDialog.FileName;
+        }
+
+        // The file name picks the kind; any other name the filter lets through counts as Golems.
+        var gameKind = Path.GetFileName(filePath).ToUpperInvariant() switch
+        {
+            FileNames.VgaMainFileName => GameKind.Official,
+            FileNames.CustomVgaMainFileName => GameKind.Customized,
+            _ => GameKind.Golems,
+        };
+
+        LoadGame(Path.GetDirectoryName(filePath), gameKind, null);
+    }
+
+    private async void HandleLoadLevelsMenuItemClicked(object sender, EventArgs e)
+    {
+        string filePath;
+
+        using (var openFileDialog = new OpenFileDialog())
+        {
+            openFileDialog.Filter = "Level files|*.DAT";
+
+            if (openFileDialog.ShowDialog() != DialogResult.OK)
+            {
+                return;
+            }
+
+            filePath = openFileDialog.FileName;
+        }
+
+        await LoadLevelsFileAsync(filePath);
+    }
+
+    /// <summary>
+    /// Reads a level pack and lists it in the Levels menu, played with the loaded game's graphics.
+    /// </summary>
+    internal async Task LoadLevelsFileAsync(string filePath)
+    {
+        Level[] levels;
+
+        try
+        {
+            levels = this.BusyWork(() =>
+            {
+                using var levelsFileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read);
+
+                return Level.ReadLevelsFrom(levelsFileStream).ToArray();
+            });
+        }
+        catch (Exception exception)
+        {
+            MessageBox.Show(exception.Message, "Failed to Load " + Path.GetFileName(filePath), MessageBoxButtons.OK, MessageBoxIcon.Error);
+
+            return;
+        }
+
+        await LoadLevelsAsync(Path.GetDirectoryName(filePath), levels, new(_gameDirectoryPath, _gameKind, 0, false));
+    }
+
+    /// <summary>
+    /// Loads the main file of the given kind and lists the given levels in the Levels menu; the
+    /// array is copied, as its owner may go on changing it. The given level is played when asked.
+    /// </summary>
+    public async Task LoadLevelsAsync(string directoryPath, Level[] levels, LoadLevelsOptions options)
+    {
+        if (LoadGame(options.GameDirectoryPath, options.GameKind, directoryPath, [.. levels]) &&
+            options.Play && options.LevelIndex >= 0 && options.LevelIndex < _levels.Length)
+        {
+            await PlayLevelAsync(options.LevelIndex);
+        }
+    }
+
+    /// <summary>
+    /// Reads the main file of the kind (from the levels directory first, then the game directory),
+    /// identifies the edition by its logo, loads the sound and, when no levels are given, the
+    /// edition's level files, then lists the levels in the Levels menu with no level loaded. A
+    /// failure is reported and leaves the loaded game as it was.
+    /// </summary>
+    private bool LoadGame(string gameDirectoryPath, GameKind gameKind, string levelsDirectoryPath, Level[] levels = null)
+    {
+        levelsDirectoryPath ??= gameDirectoryPath;
+
+        string GetFilePath(string fileName)
+        {
+            var filePath = Path.Combine(levelsDirectoryPath, fileName);
+
+            return !File.Exists(filePath) && gameDirectoryPath is not null ? Path.Combine(gameDirectoryPath, fileName) : filePath;
+        }
+
+        var fileName = gameKind switch
+        {
+            GameKind.Official => FileNames.VgaMainFileName,
+            GameKind.Customized => FileNames.CustomVgaMainFileName,
+            _ => FileNames.GolemsVgaMainFileName,
+        };
+        var ownLevels = levels is null;
+        VgaMain vgaMain = default;
+        LogoVersionInfo? logoVersionInfo = null;
+
+        try
+        {
+            this.BusyWork(() =>
+            {
+                using (var vgaMainFileStream = new FileStream(GetFilePath(fileName), FileMode.Open, FileAccess.Read))
+                {
+                    // Segment 3 is read only for the logo that tells the editions apart.
+                    vgaMain = VgaMain.ReadFrom(vgaMainFileStream, VgaMainSegments.Segment0 | VgaMainSegments.Segment1 | VgaMainSegments.Segment2 | VgaMainSegments.Segment3);
+                }
+
+                var logoImageHash = SHA512.HashData(vgaMain.Segment3.LogoImage.AsSpan());
+
+                foreach (var x in _logoVersionInfos)
+                {
+                    if (x.LogoImageHash.AsSpan().SequenceEqual(logoImageHash))
+                    {
+                        logoVersionInfo = x;
+                    }
+                }
+
+                levels ??= ReadLevelFiles();
+
+                fileName = FileNames.AdLibFileName;
+                _audioPlayer.Unload();
+
+                using var adLibFileStream = new FileStream(GetFilePath(fileName), FileMode.Open, FileAccess.Read);
+
+                _audioPlayer.Load(adLibFileStream);
+            });
+        }
+        catch (Exception exception)
+        {
+            MessageBox.Show(exception.Message, "Failed to Load " + fileName, MessageBoxButtons.OK, MessageBoxIcon.Error);
+
+            return false;
+        }
+
+        // Level files are numbered from 0 and read in order until one is missing. An edition's
+        // level ids are 1-based positions in that list; the odd table that some editions add has
+        // no reader.
+        Level[] ReadLevelFiles()
+        {
+            var levels = new List<Level>();
+
+            for (var i = 0; File.Exists(GetFilePath(fileName = string.Format(logoVersionInfo?.LevelsFileNameFormat ?? "LEVEL{0:D3}.DAT", i))); i++)
+            {
+                using var levelsFileStream = new FileStream(GetFilePath(fileName), FileMode.Open, FileAccess.Read);
+
+                levels.AddRange(Level.ReadLevelsFrom(levelsFileStream));
+            }
+
+            var gameVersionInfo = logoVersionInfo?.GameVersionInfo ?? default;
+
+            if (gameVersionInfo.UseOddTable)
+            {
+                fileName = FileNames.OddTableFileName;
+
+                throw new NotSupportedException("The odd table cannot be read.");
+            }
+
+            return gameVersionInfo.LevelIds.IsDefault ? [.. levels] : [.. gameVersionInfo.LevelIds.Select(id => levels[id - 1])];
+        }
+
+        var identified = logoVersionInfo is { } info;
+
+        _gameKind = gameKind;
+        _gameDirectoryPath = gameDirectoryPath;
+        _levelsDirectoryPath = levelsDirectoryPath;
+        _vgaMain = vgaMain;
+        _gameMode = identified ? info.GameVersionInfo.GameMode : gameKind == GameKind.Golems ? GameMode.Golems : GameMode.Original;
+        _holiday = identified && info.GameVersionInfo.Holiday;
+        _tuneIndexes = identified ? info.GameVersionInfo.TuneIndexes : default;
+        _specialTuneIndexes = identified ? info.GameVersionInfo.SpecialTuneIndexes : default;
+        // Given levels are not the edition's own, so they are listed flat.
+        _difficultyNames = identified && ownLevels ? info.DifficultyNames : default;
+        _levelsPerDifficulty = identified ? info.LevelsPerDifficulty : 0;
+        _levels = levels;
+        _levelIndex = -1;
+        _level = null;
+        _replay = null;
+        _loadReplayMenuItem.Enabled = false;
+        _gameControl.Unload();
+        _tuneIndex = 0;
+        _musicStarted = false;
+        Text = "Golems";
+        UpdateLevelsMenu();
+
+        return true;
     }
 
     private async void HandleLoadReplayMenuItemClicked(object sender, EventArgs e)
