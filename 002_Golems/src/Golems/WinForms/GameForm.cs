@@ -349,7 +349,8 @@ internal sealed partial class GameForm : Form
             return gameVersionInfo.LevelIds.IsDefault ? [.. levels] : [.. gameVersionInfo.LevelIds.Select(id => levels[id - 1])];
         }
 
-        var identified = logoVersionInfo is { } info;
+        var identified = logoVersionInfo.HasValue;
+        var info = logoVersionInfo.GetValueOrDefault();
 
         _gameKind = gameKind;
         _gameDirectoryPath = gameDirectoryPath;
