@@ -22,6 +22,16 @@ internal sealed partial class GameControl : Control
 	private byte[] _oldKeyState = new byte[256];
 	private byte[] _keyState = new byte[256];
 
+	/// <summary>
+	/// The key for each Game.Key code: F1 to F12 follow the control panel cells from the release
+	/// rate to nuke.
+	/// </summary>
+	internal static readonly Keys[] GameKeys =
+	[
+		(Keys)VK_F1, (Keys)VK_F2, (Keys)VK_F3, (Keys)VK_F4, (Keys)VK_F5, (Keys)VK_F6, (Keys)VK_F7, (Keys)VK_F8,
+		(Keys)VK_F9, (Keys)VK_F10, (Keys)VK_F11, (Keys)VK_F12, (Keys)VK_X, (Keys)VK_SPACE, (Keys)VK_LEFT, (Keys)VK_RIGHT,
+	];
+
 	public GameControl()
 	{
 		// With Opaque and the empty OnPaintBackground, OnPaint must cover every pixel it is asked
@@ -291,15 +301,6 @@ internal sealed partial class GameControl : Control
 		/// Indexed by Key code; the loop in Tick reads GameKeys for codes 0 to 15.
 		/// </summary>
 		private readonly bool[] _gameKeysDown = new bool[16];
-		/// <summary>
-		/// The key for each Key code: F1 to F12 follow the control panel cells from the release
-		/// rate to nuke.
-		/// </summary>
-		internal static readonly Keys[] GameKeys =
-		[
-			(Keys)VK_F1, (Keys)VK_F2, (Keys)VK_F3, (Keys)VK_F4, (Keys)VK_F5, (Keys)VK_F6, (Keys)VK_F7, (Keys)VK_F8,
-			(Keys)VK_F9, (Keys)VK_F10, (Keys)VK_F11, (Keys)VK_F12, (Keys)VK_X, (Keys)VK_SPACE, (Keys)VK_LEFT, (Keys)VK_RIGHT,
-		];
 		private ManagedBitmap _crosshairPointerBitmap;
 		private ManagedBitmap _selectionPointerBitmap;
 

@@ -265,7 +265,7 @@ internal sealed partial class GameForm : Form
     /// edition's level files, then lists the levels in the Levels menu with no level loaded. A
     /// failure is reported and leaves the loaded game as it was.
     /// </summary>
-    private bool LoadGame(string gameDirectoryPath, GameKind gameKind, string levelsDirectoryPath, Level[] levels = null)
+    internal bool LoadGame(string gameDirectoryPath, GameKind gameKind, string levelsDirectoryPath, Level[] levels = null)
     {
         levelsDirectoryPath ??= gameDirectoryPath;
 

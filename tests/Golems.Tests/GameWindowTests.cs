@@ -1,0 +1,143 @@
+using System.Reflection;
+using System.Windows.Forms;
+using Golems.Data;
+using Golems.PlaceholderData;
+using Golems.WinForms;
+
+namespace Golems.Tests;
+
+public sealed class GameWindowTests : IDisposable
+{
+    private readonly PlaceholderFolder _folder = new();
+    private readonly GameForm _form = new();
+    private readonly System.Windows.Forms.Timer _dialogCloser = new() { Interval = 50 };
+    private readonly List<string> _dialogs = [];
+
+    public GameWindowTests()
+    {
+        // Each modal dialog the form opens is noted by its title and closed.
+        _dialogCloser.Tick += (_, _) =>
+        {
+            foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f is not BusyForm).ToArray())
+            {
+                _dialogs.Add(form.Text);
+                form.Close();
+            }
+        };
+        _dialogCloser.Start();
+        _form.Show();
+    }
+
+    public void Dispose()
+    {
+        _dialogCloser.Dispose();
+        _form.Close();
+        _folder.Dispose();
+    }
+
+    private string[] LevelsMenuItems => [.. _form.MainMenuStrip.Items.Cast<ToolStripMenuItem>().Single(x => x.Text == "&Levels").DropDownItems.Cast<ToolStripItem>().Select(x => x.Text)];
+
+    private GameControl GameControl => _form.Controls.OfType<GameControl>().Single();
+
+    private static void Wait(Task task)
+    {
+        while (!task.IsCompleted)
+            Application.DoEvents();
+        task.GetAwaiter().GetResult();
+    }
+
+    [Fact]
+    public void LoadGameFillsLevelsMenu()
+    {
+        Assert.True(_form.LoadGame(_folder.Path, GameKind.Golems, null));
+
+        Assert.Equal(["PLACEHOLDER WALK", "PLACEHOLDER WALL", "PLACEHOLDER SPECIAL"], LevelsMenuItems);
+        Assert.Empty(_dialogs);
+    }
+
+    [Theory]
+    [InlineData(FileNames.GolemsVgaMainFileName, false)]
+    [InlineData(PlaceholderGame.LevelsFileName, true)]
+    [InlineData(FileNames.AdLibFileName, false)]
+    public void LoadGameReportsMissingOrDamagedFile(string fileName, bool damaged)
+    {
+        var filePath = Path.Combine(_folder.Path, fileName);
+        if (damaged)
+            File.WriteAllBytes(filePath, [.. File.ReadAllBytes(filePath).Take(40)]);
+        else
+            File.Delete(filePath);
+
+        Assert.False(_form.LoadGame(_folder.Path, GameKind.Golems, null));
+
+        Assert.Equal(["Failed to Load " + fileName], _dialogs);
+        Assert.Empty(LevelsMenuItems);
+    }
+
+    [Fact]
+    public void LoadLevelsFillsLevelsMenuAndReportsDamagedFile()
+    {
+        var packPath = Path.Combine(_folder.Path, "PACK.DAT");
+        using (var stream = File.Create(packPath))
+            PlaceholderGame.WriteLevels(stream, PlaceholderGame.CreateLevels().Take(2));
+        Wait(_form.LoadLevelsFileAsync(packPath));
+        Assert.Equal(["PLACEHOLDER WALK", "PLACEHOLDER WALL"], LevelsMenuItems);
+
+        File.WriteAllBytes(packPath, [1, 2, 3]);
+        Wait(_form.LoadLevelsFileAsync(packPath));
+        Assert.Equal(["Failed to Load PACK.DAT"], _dialogs);
+        Assert.Equal(["PLACEHOLDER WALK", "PLACEHOLDER WALL"], LevelsMenuItems);
+    }
+
+    [Fact]
+    public void LoadLevelsAsyncPlaysGivenLevel()
+    {
+        var levels = PlaceholderGame.CreateLevels();
+
+        Wait(_form.LoadLevelsAsync(_folder.Path, levels, new(null, GameKind.Golems, 2, true)));
+
+        Assert.Equal("PLACEHOLDER SPECIAL", _form.Text);
+        Assert.Equal(levels[2].Name, GameControl.GetInitialGameState()!.LevelName);
+        Assert.Empty(_dialogs);
+    }
+
+    [Fact]
+    public void GameEndedThroughGameControlRaisesResults()
+    {
+        var levels = PlaceholderGame.CreateLevels();
+        Wait(_form.LoadLevelsAsync(_folder.Path, levels, new(null, GameKind.Golems, 0, true)));
+        GameControl.GameResults? results = null;
+        GameControl.GameEnded += (_, r) => results = r;
+        var tick = typeof(GameControl).GetMethod("Tick", BindingFlags.NonPublic | BindingFlags.Instance)!;
+
+        for (var i = 0; i < 10000 && results is null; i++)
+            tick.Invoke(GameControl, null);
+
+        Assert.NotNull(results);
+        Assert.False(results.Replayed);
+        Assert.Equal(levels[0].ReleaseCount, results.TotalCount);
+        Assert.Equal(levels[0].SaveCount, results.RequiredCount);
+        Assert.Equal(levels[0].ReleaseCount, results.SavedCount);
+        Assert.Equal(GameControl.GetReplay()!.StepCount, results.StepCount);
+        Assert.True(results.HasTimeRemaining);
+        Assert.Equal(["Success"], _dialogs);
+    }
+
+    [Theory]
+    [InlineData(Game.Key.ReleaseRateDecrease, Keys.F1)]
+    [InlineData(Game.Key.ReleaseRateIncrease, Keys.F2)]
+    [InlineData(Game.Key.ClimbSkill, Keys.F3)]
+    [InlineData(Game.Key.FloatSkill, Keys.F4)]
+    [InlineData(Game.Key.BombSkill, Keys.F5)]
+    [InlineData(Game.Key.BlockSkill, Keys.F6)]
+    [InlineData(Game.Key.BuildSkill, Keys.F7)]
+    [InlineData(Game.Key.BashSkill, Keys.F8)]
+    [InlineData(Game.Key.MineSkill, Keys.F9)]
+    [InlineData(Game.Key.DigSkill, Keys.F10)]
+    [InlineData(Game.Key.Pause, Keys.F11)]
+    [InlineData(Game.Key.Nuke, Keys.F12)]
+    [InlineData(Game.Key.XrayView, Keys.X)]
+    [InlineData(Game.Key.Faster, Keys.Space)]
+    [InlineData(Game.Key.FastBackward, Keys.Left)]
+    [InlineData(Game.Key.FastForward, Keys.Right)]
+    public void GameKeysMapEachKeyCode(Game.Key code, Keys key) => Assert.Equal(key, GameControl.GameKeys[(int)code]);
+}
