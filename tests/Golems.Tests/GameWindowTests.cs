@@ -12,13 +12,14 @@ public sealed class GameWindowTests : IDisposable
     private readonly GameForm _form = new();
     private readonly System.Windows.Forms.Timer _dialogCloser = new() { Interval = 50 };
     private readonly List<string> _dialogs = [];
+    private readonly HashSet<Form> _closed = [];
 
     public GameWindowTests()
     {
         // Each modal dialog the form opens is noted by its title and closed.
         _dialogCloser.Tick += (_, _) =>
         {
-            foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f is not BusyForm).ToArray())
+            foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f is not BusyForm && _closed.Add(f)).ToArray())
             {
                 _dialogs.Add(form.Text);
                 form.Close();
