@@ -1,6 +1,7 @@
 // Members that the code calls on .NET 8 and that net48 and the packages referenced by the
 // project file lack, as C# 14 static extension members so that the call sites stay as they are.
 
+using System.Numerics;
 using System.Runtime.CompilerServices;
 
 namespace Golems;
@@ -38,6 +39,34 @@ internal static class Net48
             while (end > start && trimElements.IndexOf(span[end - 1]) >= 0)
                 end--;
             return span[start..end];
+        }
+    }
+
+    extension(nint)
+    {
+        public static nint Zero => IntPtr.Zero;
+    }
+
+    extension(Volatile)
+    {
+        public static bool Read(in bool location) => Volatile.Read(ref Unsafe.AsRef(in location));
+        public static byte Read(in byte location) => Volatile.Read(ref Unsafe.AsRef(in location));
+        public static ulong Read(in ulong location) => Volatile.Read(ref Unsafe.AsRef(in location));
+    }
+
+    extension(Interlocked)
+    {
+        public static ulong CompareExchange(ref ulong location, ulong value, ulong comparand) =>
+            (ulong)Interlocked.CompareExchange(ref Unsafe.As<ulong, long>(ref location), (long)value, (long)comparand);
+    }
+
+    extension(BitOperations)
+    {
+        public static int LeadingZeroCount(ulong value)
+        {
+            int count = 0;
+            for (ulong bit = 1UL << 63; bit != 0 && (value & bit) == 0; bit >>= 1) count++;
+            return count;
         }
     }
 }

@@ -63,6 +63,16 @@ internal sealed unsafe class WaveOutPlayer : IDisposable
     /// </summary>
     private const int _bufferLength = 1024;
     private const int _bufferCount = 3;
+    private const int _sampleRate = 44100;
+    /// <summary>
+    /// The OPL2's input clock in hertz (the NTSC colour burst frequency it was fed on sound cards).
+    /// </summary>
+    private const int _chipClock = 3579545;
+
+    /// <summary>
+    /// Kept in a static field so that the delegate outlives every device that holds its pointer.
+    /// </summary>
+    private static readonly WaveOutProc _callback = Callback;
 
     private readonly YM3812 _opl;
     private readonly SoundImagesAudioDriver _driver;
@@ -88,6 +98,38 @@ internal sealed unsafe class WaveOutPlayer : IDisposable
     /// is written lock-free from any thread.
     /// </summary>
     private ulong _soundEffectQueue;
+
+    /// <summary>
+    /// Opens the device for mono 16-bit PCM. The driver's update rate is not whole (72.8 Hz), so
+    /// _updateRate counts updates per 1000 seconds and the per-update sample count is split the
+    /// same way.
+    /// </summary>
+    public WaveOutPlayer()
+    {
+        _stateLock = new object();
+        _availableBuffers = new Queue<int>(_bufferCount);
+        _availableBuffersHandle = GCHandle.Alloc(_availableBuffers);
+        _opl = new YM3812(_chipClock, _sampleRate);
+        _driver = new SoundImagesAudioDriver(_opl);
+        _updateRate = (int)(_driver.UpdateRate * 1000);
+        _samplesPerUpdate = _sampleRate * 1000 / _updateRate;
+        _samplesPerUpdateFraction = _sampleRate * 1000 % _updateRate;
+        _handle = new WaveOutSafeHandle();
+        var format = new WAVEFORMATEX
+        {
+            wFormatTag = (ushort)PInvoke.WAVE_FORMAT_PCM,
+            nChannels = 1,
+            nSamplesPerSec = _sampleRate,
+            nAvgBytesPerSec = _sampleRate * sizeof(short),
+            nBlockAlign = sizeof(short),
+            wBitsPerSample = 16
+        };
+        HWAVEOUT handle;
+        ThrowIfError(PInvoke.waveOutOpen(&handle, PInvoke.WAVE_MAPPER, in format,
+            (nuint)(nint)Marshal.GetFunctionPointerForDelegate(_callback),
+            (nuint)(nint)GCHandle.ToIntPtr(_availableBuffersHandle), MIDI_WAVE_OPEN_TYPE.CALLBACK_FUNCTION));
+        _handle.SetHandle(handle);
+    }
 
     ~WaveOutPlayer() => Dispose(false);
 
@@ -140,8 +182,10 @@ internal sealed unsafe class WaveOutPlayer : IDisposable
 
         var buffers = new short[_bufferCount][];
         // The headers are pinned because the device keeps pointers to them until it marks them
-        // done.
-        var headers = GC.AllocateUninitializedArray<WAVEHDR>(_bufferCount, true);
+        // done. The last pin holds the headers, the others the sample buffers.
+        var headers = new WAVEHDR[_bufferCount];
+        var pins = new GCHandle[_bufferCount + 1];
+        pins[_bufferCount] = GCHandle.Alloc(headers, GCHandleType.Pinned);
         try
         {
             int readIndex;
@@ -151,7 +195,8 @@ internal sealed unsafe class WaveOutPlayer : IDisposable
                 {
                     // The samples are pinned too, so lpData stays valid after the fixed block
                     // below exits.
-                    buffers[i] = GC.AllocateUninitializedArray<short>(_bufferLength, true);
+                    buffers[i] = new short[_bufferLength];
+                    pins[i] = GCHandle.Alloc(buffers[i], GCHandleType.Pinned);
                     headers[i] = new()
                     {
                         dwBufferLength = _bufferLength * sizeof(short),
@@ -214,6 +259,8 @@ internal sealed unsafe class WaveOutPlayer : IDisposable
             for (int i = 0; i < _bufferCount; i++)
                 _ = PInvoke.waveOutUnprepareHeader(_handle.Handle, ref headers[i],
                     (uint)Unsafe.SizeOf<WAVEHDR>());
+            foreach (GCHandle pin in pins)
+                if (pin.IsAllocated) pin.Free();
 
             lock (_stateLock)
             {
@@ -309,10 +356,11 @@ internal sealed unsafe class WaveOutPlayer : IDisposable
         return (byte)initial;
     }
 
+    private delegate void WaveOutProc(HWAVEOUT hWaveOut, uint uMsg, nuint dwInstance, nuint dwParam1, nuint dwParam2);
+
     /// <summary>
     /// Runs on a WinMM thread. dwInstance must be the GCHandle of _availableBuffers.
     /// </summary>
-    [UnmanagedCallersOnly]
     private static void Callback(HWAVEOUT hWaveOut, uint uMsg, nuint dwInstance, nuint dwParam1, nuint dwParam2)
     {
         switch (uMsg)
@@ -346,7 +394,10 @@ internal sealed unsafe class WaveOutPlayer : IDisposable
         {
             if (_samplesUntilUpdate is 0)
             {
-                _driver.PlaySoundEffect(Dequeue8(ref _soundEffectQueue));
+                // Only a queued effect is handed on: the driver keeps a pending effect until an
+                // effect channel is free, and a 0 here would drop it.
+                byte soundEffect = Dequeue8(ref _soundEffectQueue);
+                if (soundEffect is not 0) _driver.PlaySoundEffect(soundEffect);
                 lock (_driver)
                     _driver.Update();
 

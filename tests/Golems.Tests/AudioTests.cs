@@ -1,0 +1,80 @@
+using Golems.Audio;
+using Golems.PlaceholderData;
+
+namespace Golems.Tests;
+
+public class AudioTests
+{
+    private const int _sampleRate = 44100;
+
+    private static MemoryStream CreateAdLibFile()
+    {
+        var stream = new MemoryStream();
+        AdLibFile.Write(stream);
+        stream.Position = 0;
+        return stream;
+    }
+
+    [Fact]
+    public void DriverLoadsThePlaceholderSoundBank()
+    {
+        var driver = new SoundImagesAudioDriver(new YM3812(3579545, _sampleRate));
+        driver.Load(CreateAdLibFile());
+        Assert.Equal(3, driver.TuneCount);
+        Assert.Equal(20, driver.SoundEffectCount);
+    }
+
+    [Fact]
+    public void TunesAndSoundEffectsSoundThroughTheChip()
+    {
+        var opl = new YM3812(3579545, _sampleRate);
+        var driver = new SoundImagesAudioDriver(opl);
+        driver.Load(CreateAdLibFile());
+        var samples = new short[_sampleRate / 4];
+        int Peak()
+        {
+            // A quarter of a second of driver updates, each followed by its share of samples.
+            int step = (int)(_sampleRate / driver.UpdateRate);
+            for (int start = 0; start + step <= samples.Length; start += step)
+            {
+                driver.Update();
+                opl.GenerateSamples(samples.AsSpan(start, step));
+            }
+            return samples.Max(sample => Math.Abs((int)sample));
+        }
+
+        driver.PlayTune(2);
+        Assert.True(Peak() > 1000);
+        driver.PlayTune(0);
+        _ = Peak();
+        Assert.Equal(0, Peak());
+        driver.PlaySoundEffect(4);
+        Assert.True(Peak() > 1000);
+    }
+
+    [Fact]
+    public void PlayerWritesTheSoundToTheDeviceFileUntilCancelled()
+    {
+        var path = Path.GetTempFileName();
+        Environment.SetEnvironmentVariable("WAVEOUT_PCM_FILE", path);
+        try
+        {
+            using (var player = new WaveOutPlayer())
+            using (var cancellationTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(0.5)))
+            {
+                player.Load(CreateAdLibFile());
+                player.PlayTune(1);
+                Assert.ThrowsAny<OperationCanceledException>(() => player.Play(cancellationTokenSource.Token));
+            }
+            var bytes = File.ReadAllBytes(path);
+            // Real-time pacing: about half a second of 16-bit samples, and not silence.
+            Assert.InRange(bytes.Length, _sampleRate / 4, _sampleRate * 2);
+            Assert.Contains(Enumerable.Range(0, bytes.Length / 2), index => Math.Abs((int)BitConverter.ToInt16(bytes, index * 2)) > 1000);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("WAVEOUT_PCM_FILE", null);
+            File.Delete(path);
+        }
+    }
+}
