@@ -965,5 +965,85 @@ namespace Golems
             }
 
         }
+
+        /// <summary>
+        /// Decodes a planar image: the planes lie one after another, each width / 8 * height
+        /// bytes, bit 7 of a byte is the leftmost of its 8 pixels, and plane j gives bit j of the
+        /// pixel value.
+        /// </summary>
+        public static byte[] DecodeImage(byte[] data, ushort offset, int width, int height, int planes)
+        {
+            var image = new byte[width * height];
+            var planeLength = width / 8 * height;
+            for (var j = 0; j < planes; j++)
+            {
+                var planeOffset = offset + (j * planeLength);
+                for (var k = 0; k < image.Length; k++)
+                {
+                    image[k] |= (byte)(((data[planeOffset + (k >> 3)] >> (7 - (k & 0b111))) & 1) << j);
+                }
+            }
+
+            return image;
+        }
+
+        /// <summary>
+        /// Decodes count images stored back to back.
+        /// </summary>
+        public static byte[][] DecodeImages(byte[] data, ushort offset, int width, int height, int planes, int count)
+        {
+            var images = new byte[count][];
+            for (var i = 0; i < count; i++)
+            {
+                images[i] = DecodeImage(data, (ushort)(offset + (i * (width / 8 * height * planes))), width, height, planes);
+            }
+
+            return images;
+        }
+
+        /// <summary>
+        /// Decodes a one-plane mask to one byte per pixel, 0xFF where the bit is set and 0x00
+        /// elsewhere.
+        /// </summary>
+        public static byte[] DecodeMask(byte[] data, ushort offset, int width, int height)
+        {
+            var mask = DecodeImage(data, offset, width, height, 1);
+            for (var k = 0; k < mask.Length; k++)
+            {
+                mask[k] = (byte)-mask[k];
+            }
+
+            return mask;
+        }
+
+        /// <summary>
+        /// Decodes count masks stored back to back.
+        /// </summary>
+        public static byte[][] DecodeMasks(byte[] data, ushort offset, int width, int height, int count)
+        {
+            var masks = new byte[count][];
+            for (var i = 0; i < count; i++)
+            {
+                masks[i] = DecodeMask(data, (ushort)(offset + (i * (width / 8 * height))), width, height);
+            }
+
+            return masks;
+        }
+
+        /// <summary>
+        /// Decodes a planar image and its mask, which may lie anywhere in data, into masked pixels.
+        /// </summary>
+        public static MaskedPixel[] DecodeMaskedImage(byte[] data, ushort imageOffset, ushort maskOffset, int width, int height, int planes)
+        {
+            var image = DecodeImage(data, imageOffset, width, height, planes);
+            var mask = DecodeMask(data, maskOffset, width, height);
+            var pixels = new MaskedPixel[image.Length];
+            for (var k = 0; k < pixels.Length; k++)
+            {
+                pixels[k] = new MaskedPixel(image[k], mask[k]);
+            }
+
+            return pixels;
+        }
     }
 }

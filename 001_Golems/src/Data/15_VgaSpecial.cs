@@ -170,4 +170,110 @@ internal sealed class VgaSpecial
         colors[7] = colors[8];
         return colors;
     }
+
+    /// <summary>
+    /// The EGA counterpart of GetVgaViewPalette: entries 0-7 from the EGA common colours, 9-15
+    /// from EGA view custom colours 1-7, and entries 7 and 8 the fixed colour.
+    /// </summary>
+    public EgaColor[] GetEgaViewPalette(bool holiday)
+    {
+        var colors = new EgaColor[16];
+        var groundColors = holiday ? Ground.EgaHolidayCommonColors : Ground.EgaStandardCommonColors;
+        for (var i = 0; i < 8; i++)
+            colors[i] = groundColors[i];
+        for (var i = 1; i < 8; i++)
+            colors[i + 8] = EgaViewCustomColors[i];
+        colors[8] = EgaColor8;
+        colors[7] = colors[8];
+        return colors;
+    }
+
+    /// <summary>
+    /// Entries 0-7 from sharedColors and 8-15 from all eight VGA custom colours, the only VGA set
+    /// a special holds.
+    /// </summary>
+    public VgaColor[] GetVgaPreviewPalette(ReadOnlySpan<VgaColor> sharedColors)
+    {
+        return GetPreviewPalette(sharedColors, VgaViewCustomColors.AsSpan());
+    }
+
+    /// <summary>
+    /// Entries 0-7 from sharedColors and 8-15 from the eight EGA preview custom colours.
+    /// </summary>
+    public EgaColor[] GetEgaPreviewPalette(ReadOnlySpan<EgaColor> sharedColors)
+    {
+        return GetPreviewPalette(sharedColors, EgaPreviewCustomColors.AsSpan());
+    }
+
+    private static T[] GetPreviewPalette<T>(ReadOnlySpan<T> sharedColors, ReadOnlySpan<T> customColors)
+    {
+        var colors = new T[16];
+        sharedColors[..8].CopyTo(colors);
+        customColors[..8].CopyTo(colors.AsSpan(8));
+        return colors;
+    }
+
+    /// <summary>
+    /// The inverse of ReadFrom: one section holding the 40 colour bytes, then each image as three
+    /// planes of pixel bits 0-2, run-length coded and ended by 0x80. Values 8-15 are written as
+    /// 0-7, which ReadFrom gives back as 0 and 9-15. The stream is left open.
+    /// </summary>
+    public void WriteTo(Stream stream)
+    {
+        var data = new List<byte>();
+        foreach (var color in VgaViewCustomColors)
+        {
+            data.Add(color.R6);
+            data.Add(color.G6);
+            data.Add(color.B6);
+        }
+        foreach (var color in EgaPreviewCustomColors)
+            data.Add(color.Rgb);
+        foreach (var color in EgaViewCustomColors)
+            data.Add(color.Rgb);
+
+        var planeLength = ImageWidth / 8 * ImageHeight;
+        foreach (var image in Images)
+        {
+            var planes = new byte[planeLength * 3];
+            for (var j = 0; j < 3; j++)
+            {
+                for (var k = 0; k < image.Length; k++)
+                {
+                    if ((image[k] >> j & 1) != 0)
+                        planes[j * planeLength + (k >> 3)] |= (byte)(0x80 >> (k & 0b111));
+                }
+            }
+
+            var index = 0;
+            while (index < planes.Length)
+            {
+                var b = planes[index];
+                var run = 1;
+                while (run < 128 && index + run < planes.Length && planes[index + run] == b)
+                    run++;
+                if (run > 1)
+                {
+                    // 257 - b repeats: 255 gives 2 copies and 129 gives 128.
+                    data.Add((byte)(257 - run));
+                    data.Add(b);
+                    index += run;
+                    continue;
+                }
+
+                // A literal run of up to 128 bytes stops before two equal bytes.
+                var start = index;
+                do
+                    index++;
+                while (index < planes.Length && index - start < 128 && (index + 1 == planes.Length || planes[index + 1] != planes[index]));
+                data.Add((byte)(index - start - 1));
+                for (var j = start; j < index; j++)
+                    data.Add(planes[j]);
+            }
+            data.Add(0b1000_0000);
+        }
+
+        using var writer = new DatFileWriter(stream, leaveOpen: true);
+        writer.Compress(data.ToArray());
+    }
 }

@@ -47,6 +47,12 @@ internal sealed class VgaGround
     public static readonly ImmutableArray<VgaColor> VgaHolidayCommonColors = Ground.VgaHolidayCommonColors;
 
     /// <summary>
+    /// A holiday ground set carries the holiday common colours in its preview palette, where red
+    /// and blue trade places: entry 1 is red rather than blue.
+    /// </summary>
+    public bool Holiday => this.VgaPreviewCommonColors[1].R6 > this.VgaPreviewCommonColors[1].B6;
+
+    /// <summary>
     /// Reads the first two compressed segments, in file order: terrain pieces first, then gadgets.
     /// Each PieceInfo and GadgetInfo in the ground supplies offsets and sizes into the decompressed
     /// bytes. The result has one entry per ground entry, at the same index.
