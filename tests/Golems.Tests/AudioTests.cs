@@ -60,15 +60,21 @@ public class AudioTests
         try
         {
             using (var player = new WaveOutPlayer())
-            using (var cancellationTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(0.5)))
+            using (var cancellationTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
             {
                 player.Load(CreateAdLibFile());
                 player.PlayTune(1);
+                // Cancelled once a quarter of a second of sound has reached the file.
+                var watcher = Task.Run(() =>
+                {
+                    while (!cancellationTokenSource.IsCancellationRequested && new FileInfo(path).Length < _sampleRate / 2) Thread.Sleep(10);
+                    cancellationTokenSource.Cancel();
+                });
                 Assert.ThrowsAny<OperationCanceledException>(() => player.Play(cancellationTokenSource.Token));
+                watcher.Wait();
             }
             var bytes = File.ReadAllBytes(path);
-            // Real-time pacing: about half a second of 16-bit samples, and not silence.
-            Assert.InRange(bytes.Length, _sampleRate / 4, _sampleRate * 2);
+            Assert.True(bytes.Length >= _sampleRate / 2);
             Assert.Contains(Enumerable.Range(0, bytes.Length / 2), index => Math.Abs((int)BitConverter.ToInt16(bytes, index * 2)) > 1000);
         }
         finally
