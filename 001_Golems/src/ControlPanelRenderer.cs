@@ -105,6 +105,34 @@ internal sealed class ControlPanelRenderer
 		}
 	}
 
+	/// <summary>
+	/// Builds the 40-character status line: the activity and count of the golems under the cursor,
+	/// then OUT (golems in play), IN (percentage saved) and TIME (minutes:seconds left).
+	/// </summary>
+	public void RenderStatusText(byte[] image, byte selectedGolemIndex, byte selectionGolemCount)
+	{
+		Span<char> text = stackalloc char[40];
+		text.Fill(' ');
+		if (selectedGolemIndex < _gameState.Golems.Length)
+		{
+			string name = _gameState.Golems[selectedGolemIndex].Activity.ToString().ToUpperInvariant();
+			name.AsSpan().CopyTo(text);
+			Format(text.Slice(name.Length + 1), selectionGolemCount);
+		}
+		"OUT".AsSpan().CopyTo(text.Slice(14));
+		Format(text.Slice(18), _gameState.ExistentCount);
+		"IN".AsSpan().CopyTo(text.Slice(22));
+		int savedPercent = _gameState.MaxReleasedCount == 0 ? 0 : _gameState.SavedCount * 100 / _gameState.MaxReleasedCount;
+		Format(text.Slice(25), savedPercent);
+		text[25 + (savedPercent >= 100 ? 3 : savedPercent >= 10 ? 2 : 1)] = '%';
+		"TIME".AsSpan().CopyTo(text.Slice(30));
+		text[35] = (char)('0' + _gameState.TimeMinutesRemaining % 10);
+		text[36] = ':';
+		text[37] = (char)('0' + _gameState.TimeSecondsRemaining / 10);
+		text[38] = (char)('0' + _gameState.TimeSecondsRemaining % 10);
+		RenderStatusText(image, text);
+	}
+
 	private void RenderDigits(byte[] image, int index, byte value)
 	{
 		if (value != 0)

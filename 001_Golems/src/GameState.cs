@@ -195,6 +195,8 @@ internal sealed partial class GameState
         Shrugging = 1 << 15,
     }
 
+    public const byte NoGolemIndex = Results.InvalidIndex;
+
     public const int ProblemHashLength = 32;
 
     public const int MaxReleaseRate = 99;
@@ -2868,12 +2870,11 @@ internal sealed partial class GameState
                 {
                     frameIndex = 0;
 
-                    // The StopAfterLoop flag is cleared, but Running stays set, so the gadget
-                    // keeps animating. Whether Running alone or both flags decide if a trap can
-                    // fire again depends on GadgetAnimation.
+                    // A gadget that stops after one loop clears Running and keeps StopAfterLoop,
+                    // so a trap rests on frame 0 and can fire again.
                     if ((gadget.Animation & GadgetAnimation.StopAfterLoop) != 0)
                     {
-                        gadget.Animation &= ~GadgetAnimation.StopAfterLoop;
+                        gadget.Animation &= ~GadgetAnimation.Running;
                     }
                 }
 

@@ -41,6 +41,43 @@ internal sealed class ReplayCalloutRenderer
         return expired;
     }
 
+    /// <summary>
+    /// Shows the skill over the golem's head, facing the way the golem faces.
+    /// </summary>
+    public void AddCallout(StepAction action, byte golemIndex)
+    {
+        var facingLeft = _gameState.Golems[golemIndex].Direction == ViewRenderer.FlipDirection.Left;
+        var imageIndex = ((action - StepAction.AssignClimbSkill) << 1) + (facingLeft ? 1 : 0);
+
+        _callouts.Enqueue(new Callout(Stopwatch.GetTimestamp(), imageIndex, golemIndex));
+    }
+
+    /// <summary>
+    /// Draws each callout centred above its golem, with 0 as transparent.
+    /// </summary>
+    public void Render(byte[] image, int width, int height, int viewX)
+    {
+        var golems = _gameState.Golems;
+
+        foreach (var callout in _callouts)
+        {
+            ref readonly var golem = ref golems[callout.GolemIndex];
+
+            if (golem.Nonexistent)
+            {
+                continue;
+            }
+
+            Vga.BlitKeyed(
+                _skillImages[callout.ImageIndex],
+                _skillImageWidth, _skillImageHeight,
+                image,
+                width, height,
+                golem.X - viewX - ViewRenderer.TerrainImageViewXOffset - (_skillImageWidth >> 1),
+                golem.Y + golem.TopOffset - _skillImageHeight);
+        }
+    }
+
     private static byte[][] CreateSkillImages(VgaMain0 vgaMain0)
     {
         // Two images per skill for eight skills; index 4 and 5 share one frame.

@@ -12,23 +12,23 @@ internal readonly struct ReplayStep : IEquatable<ReplayStep>
         byte golemIndex,
         byte xyOffset)
     {
-        // Skill actions are the values from ClimbSkillSelect to DigSkillSelect; anything higher is
+        // Skill actions are the values from AssignClimbSkill to AssignDigSkill; anything higher is
         // rejected.
-        if (action > StepAction.DigSkillSelect)
+        if (action > StepAction.AssignDigSkill)
         {
             throw new ArgumentException("Invalid action.", nameof(action));
         }
 
         // 255 means no golem and no offset, and it is required exactly when the action is not a
         // skill.
-        if ((golemIndex == 255) != (action < StepAction.ClimbSkillSelect))
+        if ((golemIndex == 255) != (action < StepAction.AssignClimbSkill))
         {
             throw new ArgumentException(
                 "Invalid value for action.",
                 nameof(golemIndex));
         }
 
-        if ((xyOffset == 255) != (action < StepAction.ClimbSkillSelect))
+        if ((xyOffset == 255) != (action < StepAction.AssignClimbSkill))
         {
             throw new ArgumentException(
                 "Invalid value for action.",

@@ -122,6 +122,12 @@ internal sealed class ReplayableGameState
     }
 
     /// <summary>
+    /// True while recorded steps drive play: a replay step count is set, or recorded steps lie
+    /// ahead of the current step (after stepping back).
+    /// </summary>
+    public bool Replaying => _replayStepCount is not null || _replayStepIndex < _replaySteps.Count;
+
+    /// <summary>
     /// Done also when the replay reaches its recorded length, even if the game could go on.
     /// </summary>
     public bool Done => _gameState.Done ||
@@ -232,7 +238,7 @@ internal sealed class ReplayableGameState
                                 out var x,
                                 out var y,
                                 out var idle) &&
-                            replayStep.Action >= StepAction.ClimbSkillSelect)
+                            replayStep.Action >= StepAction.AssignClimbSkill)
                         {
                             return null;
                         }

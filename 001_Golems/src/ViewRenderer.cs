@@ -257,7 +257,7 @@ internal sealed partial class ViewRenderer
 
 	private void RenderBackground(byte[] image, int imageWidth, int imageHeight, int viewX)
 	{
-		var srcTerrainImage = _gameState.TerrainImage.AsSpan();
+		var srcTerrainImage = _gameState.TerrainImage;
 		var srcIndex = viewX + TerrainImageViewXOffset;
 		var dstIndex = 0;
 
@@ -278,7 +278,7 @@ internal sealed partial class ViewRenderer
 
 	private void RenderXrayBackground(byte[] image, int imageWidth, int imageHeight, int viewX)
 	{
-		var srcTerrainImage = _gameState.TerrainImage.AsSpan();
+		var srcTerrainImage = _gameState.TerrainImage;
 		var srcIndex = viewX + TerrainImageViewXOffset;
 		var dstIndex = 0;
 

@@ -15,6 +15,11 @@ internal static class Net48
         public static int Clamp(int value, int min, int max) => Math.Clamp(value, min, max);
     }
 
+    extension(BinaryWriter writer)
+    {
+        public void Write(ReadOnlySpan<byte> buffer) => writer.Write(buffer.ToArray());
+    }
+
     extension(float)
     {
         public static float Round(float x) => MathF.Round(x);

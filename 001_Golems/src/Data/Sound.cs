@@ -7,19 +7,26 @@ enum Sound : byte
 {
     None,
     SelectSkill,
-    OpenEntrance,
-    LetsGo,
-    AssignSkill,
-    OhNo,
+    EntranceOpen,
+    EntranceIn,
+    Select,
+    Bomb,
     /// <summary>
-    /// Numbers are explicit and have gaps; Exit 0x10 comes before Drown 0x11.
+    /// Numbers are explicit and have gaps; Exit 0x10 comes before Splash 0x11. Each name is the
+    /// event that plays the slot: Plunk lands after a long fall, Brick hits metal, Build lays the
+    /// last bricks and Splat falls out of the bottom of the level.
     /// </summary>
-    Splat = 0x08,
-    HitMetal = 0x0a,
+    Plunk = 0x08,
+    Brick = 0x0a,
     Explode = 0x0c,
     Burn = 0x0d,
-    Drown = 0x11,
+    Splash = 0x11,
     Exit = 0x10,
-    Brick = 0x12,
-    Fall = 0x13,
+    Build = 0x12,
+    Splat = 0x13,
+    /// <summary>
+    /// Nothing raises Walking; a sound bank without this slot plays Player's instead.
+    /// </summary>
+    Walking = 0x14,
+    Player = SelectSkill,
 }
