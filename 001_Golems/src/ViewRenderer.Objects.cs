@@ -45,10 +45,7 @@ internal sealed partial class ViewRenderer
 			if (golem.Nonexistent)
 				continue;
 
-			var (golemImage, width, height) = GetGolemImage(_vgaMain0, in golem);
-			var x = golem.X + golem.LeftOffset - viewX - TerrainImageViewXOffset;
-			var y = golem.Y + golem.TopOffset;
-
+			var (golemImage, width, height, x, y) = GetGolemImage(in golem, viewX);
 			Vga.BlitKeyed(golemImage.AsSpan(), width, height, image, imageWidth, imageHeight, x, y);
 
 			// The bomb countdown shows 5 down to 1 above the head, one digit per 16 steps.
@@ -89,9 +86,8 @@ internal sealed partial class ViewRenderer
 		if (golem.Nonexistent)
 			return;
 
-		var (golemImage, width, height) = GetGolemImage(_vgaMain0, in golem);
-		BlitSelectedGolem(golemImage.AsSpan(), width, height, image, imageWidth, imageHeight,
-			golem.X + golem.LeftOffset - viewX - TerrainImageViewXOffset, golem.Y + golem.TopOffset);
+		var (golemImage, width, height, x, y) = GetGolemImage(in golem, viewX);
+		BlitSelectedGolem(golemImage.AsSpan(), width, height, image, imageWidth, imageHeight, x, y);
 	}
 
 	private void RenderXrayGadgets(byte[] image, int imageWidth, int imageHeight, int viewX)
@@ -144,9 +140,18 @@ internal sealed partial class ViewRenderer
 			if (golem.Nonexistent)
 				continue;
 
-			var (golemImage, width, height) = GetGolemImage(_vgaMain0, in golem);
-			BlitXrayGolem(golemImage.AsSpan(), width, height, image, imageWidth, imageHeight,
-				golem.X + golem.LeftOffset - viewX - TerrainImageViewXOffset, golem.Y + golem.TopOffset);
+			var (golemImage, width, height, x, y) = GetGolemImage(in golem, viewX);
+			BlitXrayGolem(golemImage.AsSpan(), width, height, image, imageWidth, imageHeight, x, y);
 		}
+	}
+
+	/// <summary>
+	/// The golem's frame and size, and where it goes in the view: the golem's offsets place the
+	/// frame's top left corner.
+	/// </summary>
+	private (ImmutableArray<byte>, int, int, int, int) GetGolemImage(in GameState.ReadOnlyGolem golem, int viewX)
+	{
+		var (image, width, height) = GetGolemImage(_vgaMain0, in golem);
+		return (image, width, height, golem.X + golem.LeftOffset - viewX - TerrainImageViewXOffset, golem.Y + golem.TopOffset);
 	}
 }
