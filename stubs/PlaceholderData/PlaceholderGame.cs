@@ -2,8 +2,9 @@
 // folder whose art is plain solid-colour blocks. GOLEMS.DAT (all seven segments), GROUND0O.DAT,
 // VGAGR0.DAT (four pieces; an exit, an entrance, water and a trap), VGASPEC0.DAT and the level pack
 // LEVEL000.DAT (one level won with no skill, one that needs a skill, one on the special graphics)
-// go through the game's own writers (DatFileWriter, Level.WriteTo, VgaSpecial.WriteTo), and plain
-// bytes where the game has no writer (the ground records, the planar images).
+// go through the game's own writers (DatFileWriter, Level.WriteTo, VgaSpecial.WriteTo), with plain
+// bytes where the game has no writer (the ground records, the planar images). ADLIB.DAT comes from
+// AdLibFile.cs.
 using System.Buffers.Binary;
 using System.Collections.Immutable;
 using Golems.Data;
@@ -38,7 +39,7 @@ public static class PlaceholderGame
         (32, 24, 5, 4, GadgetAnimation.Running, Effect.Exit, 3, 4, 2, 3, Sound.None),
         (40, 24, 4, 8, GadgetAnimation.Running | GadgetAnimation.StopAfterLoop, Effect.None, 0, 0, 0, 0, Sound.None),
         (64, 16, 1, 4, GadgetAnimation.Running, Effect.Drown, 0, 1, 16, 3, Sound.None),
-        (16, 16, 6, 4, GadgetAnimation.StopAfterLoop, Effect.Trap, 1, 2, 2, 3, Sound.Explode),
+        (16, 16, 6, 40, GadgetAnimation.StopAfterLoop, Effect.Trap, 1, 2, 2, 3, Sound.Explode),
     ];
 
     private static readonly VgaColor[] _vgaColors = [new(40, 24, 8), new(8, 40, 8), new(48, 16, 16), new(16, 24, 48), new(48, 48, 16), new(40, 40, 40), new(24, 8, 40), new(8, 40, 40)];
@@ -52,7 +53,8 @@ public static class PlaceholderGame
         WriteFile(directoryPath, FileNames.GetVgaGroundFileName(0), WriteVgaGround);
         WriteFile(directoryPath, FileNames.GetVgaSpecialFileName(1), stream => CreateSpecial().WriteTo(stream));
         WriteFile(directoryPath, LevelsFileName, stream => WriteLevels(stream, CreateLevels()));
-        // ADLIB.DAT (FileNames.AdLibFileName), the sound bank, is written here.
+        // The sound bank, in the music driver's format (AdLibFile.cs).
+        WriteFile(directoryPath, FileNames.AdLibFileName, AdLibFile.Write);
     }
 
     internal static void WriteLevels(Stream stream, IEnumerable<Level> levels)
@@ -72,22 +74,23 @@ public static class PlaceholderGame
         var floor = Enumerable.Range(0, 7).Select(i => Piece(_floor, 320 + i * 64, 120));
         return
         [
-            CreateLevel("PLACEHOLDER WALK", 0, 0, 0, [.. floor],
+            CreateLevel("PLACEHOLDER WALK", 5, 0, 0, 0, [.. floor],
                 [Gadget(_entrance, 352, 72), Gadget(_exit, 640, 96)], []),
             // A wall turns the golems back to fall into the water: a climber or basher is needed.
-            CreateLevel("PLACEHOLDER WALL", 3, 3, 0, [.. floor, Piece(_wall, 520, 88)],
+            CreateLevel("PLACEHOLDER WALL", 5, 3, 3, 0, [.. floor, Piece(_wall, 520, 88)],
                 [Gadget(_entrance, 352, 72), Gadget(_exit, 640, 96), Gadget(_water, 256, 128)],
                 [new LevelMetal((640 / 4) << 7 | 120 / 4, 0xF1, 0x80)]),
-            // The special's floor runs from X 320 to 1279 at Y 136.
-            CreateLevel("PLACEHOLDER SPECIAL", 0, 0, 1, [],
+            // The special's floor runs from X 320 to 1279 at Y 136. The trap takes a golem and then
+            // rests for 40 steps, about one release interval.
+            CreateLevel("PLACEHOLDER SPECIAL", 3, 0, 0, 1, [],
                 [Gadget(_entrance, 352, 88), Gadget(_trap, 696, 120), Gadget(_exit, 1000, 112)], []),
         ];
     }
 
-    private static Level CreateLevel(string name, byte climbSkillCount, byte bashSkillCount, byte specialId,
+    private static Level CreateLevel(string name, byte saveCount, byte climbSkillCount, byte bashSkillCount, byte specialId,
         LevelPiece[] pieces, LevelGadget[] gadgets, LevelMetal[] metals)
     {
-        return new(50, 10, 5, 5, climbSkillCount, 0, 0, 0, 0, bashSkillCount, 0, 0, 320, 0, specialId, LevelMode.None,
+        return new(50, 10, saveCount, 5, climbSkillCount, 0, 0, 0, 0, bashSkillCount, 0, 0, 320, 0, specialId, LevelMode.None,
             [.. gadgets, .. Enumerable.Repeat(LevelGadget.UnusedInstance, 32 - gadgets.Length)],
             [.. pieces, .. Enumerable.Repeat(LevelPiece.UnusedInstance, 400 - pieces.Length)],
             [.. metals, .. Enumerable.Repeat(LevelMetal.UnusedInstance, 32 - metals.Length)],
@@ -168,9 +171,9 @@ public static class PlaceholderGame
         // Each piece: its four planes, then its mask.
         writer.Compress(Concat([.. _pieces.Select(p => Concat(Planar(p.Width, p.Height, 4, 1, (_, _, _) => p.Color), Planar(p.Width, p.Height, 1, 1, (_, _, _) => 1)))]));
         // Each gadget: its frames one after another, each four planes then a mask; a band of
-        // colour 3 moves 4 pixels right every frame.
+        // colour 3 moves 4 pixels right every frame, round the gadget's width.
         writer.Compress(Concat([.. _gadgets.SelectMany(g => Enumerable.Range(0, g.FrameCount).Select(frame => Concat(
-            Planar(g.Width, g.Height, 4, 1, (_, x, _) => x / 4 == frame ? 3 : g.Color),
+            Planar(g.Width, g.Height, 4, 1, (_, x, _) => x / 4 == frame % (g.Width / 4) ? 3 : g.Color),
             Planar(g.Width, g.Height, 1, 1, (_, _, _) => 1))))]));
     }
 
