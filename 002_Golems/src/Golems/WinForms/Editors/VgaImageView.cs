@@ -1,8 +1,9 @@
-using Golems.WinForms.Drawing;
 using System.ComponentModel;
 using System.Drawing.Drawing2D;
 
 namespace Golems.WinForms.Editors;
+
+using Golems.WinForms.Drawing;
 
 /// <summary>
 /// Represents a control responsible for displaying a <see cref="ManagedBitmap"/>.

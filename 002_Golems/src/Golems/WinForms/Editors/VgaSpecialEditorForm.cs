@@ -12,6 +12,7 @@ using System.Windows.Forms;
 
 using Data;
 using Drawing;
+using IO;
 
 internal partial class VgaSpecialEditorForm : Form
 {
@@ -243,7 +244,7 @@ internal partial class VgaSpecialEditorForm : Form
             vgaSpecialFilePath = dialog.FileName;
         }
 
-        string vgaSpecialFileName = Path.GetFileName(vgaSpecialFilePath).ToUpperInvariant();
+        string vgaSpecialFileName = Path.GetFileName(vgaSpecialFilePath);
         if (!FileNames.TryParseVgaSpecialFileName(vgaSpecialFileName, out byte specialId))
         {
             _ = MessageBox.Show(this, "Invalid file name.", "Failed to Load Special", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -441,17 +442,17 @@ internal partial class VgaSpecialEditorForm : Form
             // stored in the special.
             if (selectedItem == _vgaViewPaletteItem || selectedItem == _vgaPreviewPaletteItem)
             {
-                vgaViewCustomColors = Argb.ToVgaColor(colors.AsSpan(8)).ToImmutableArray();
+                vgaViewCustomColors = Argb.ToVgaColor(colors.AsSpan(8, 8)).ToImmutableArray();
             }
             else if (selectedItem == _egaViewPaletteItem)
             {
                 // Colors imported for the EGA view palette are converted to CGA-compatible colors,
                 // the same form the view uses to display them.
-                egaViewCustomColors = Argb.ToEgaColorFromCgaCompatible(colors.AsSpan(8)).ToImmutableArray();
+                egaViewCustomColors = Argb.ToEgaColorFromCgaCompatible(colors.AsSpan(8, 8)).ToImmutableArray();
             }
             else if (selectedItem == _egaPreviewPaletteItem)
             {
-                egaPreviewCustomColors = Argb.ToEgaColor(colors.AsSpan(8)).ToImmutableArray();
+                egaPreviewCustomColors = Argb.ToEgaColor(colors.AsSpan(8, 8)).ToImmutableArray();
             }
             else
             {
@@ -1053,7 +1054,7 @@ internal partial class VgaSpecialEditorForm : Form
                 vgaSpecialFilePath = dialog.FileName;
             }
 
-            string vgaSpecialFileName = Path.GetFileName(vgaSpecialFilePath).ToUpperInvariant();
+            string vgaSpecialFileName = Path.GetFileName(vgaSpecialFilePath);
             if (!FileNames.TryParseVgaSpecialFileName(vgaSpecialFileName, out specialId))
             {
                 _ = MessageBox.Show(this, "Invalid file name.", "Failed to Save Special", MessageBoxButtons.OK, MessageBoxIcon.Error);
