@@ -22,16 +22,16 @@ internal sealed class PaletteListBox : ListBox
         {
             var bounds = e.Bounds;
             // The swatch is drawn opaque, whatever the alpha of the item.
-            var swatch = new Rectangle(bounds.X + 2, bounds.Y + 2, 2 * (bounds.Height - 4), bounds.Height - 4);
+            var swatch = new Rectangle(bounds.X + 2, bounds.Y + 2, bounds.Height - 4, bounds.Height - 4);
             using (var brush = new SolidBrush(Color.FromArgb(unchecked((int)(argb | 0xFF00_0000)))))
             {
                 e.Graphics.FillRectangle(brush, swatch);
             }
             e.Graphics.DrawRectangle(SystemPens.WindowText, swatch);
 
-            var textBounds = Rectangle.FromLTRB(swatch.Right + 4, bounds.Top, bounds.Right, bounds.Bottom);
+            var textBounds = Rectangle.FromLTRB(swatch.Right + 3, bounds.Top, bounds.Right, bounds.Bottom);
             var text = $"{e.Index,2} {argb & 0xFF_FFFF:X6}";
-            TextRenderer.DrawText(e.Graphics, text, e.Font, textBounds, e.ForeColor, TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
+            TextRenderer.DrawText(e.Graphics, text, e.Font, textBounds, e.ForeColor, TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix);
         }
 
         e.DrawFocusRectangle();
