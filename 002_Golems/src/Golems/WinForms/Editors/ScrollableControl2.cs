@@ -12,6 +12,7 @@ internal class ScrollableControl2 : Control
 {
     private readonly HScrollBar _hScrollBar;
     private readonly VScrollBar _vScrollBar;
+    private readonly Control _corner;
     private Point _scrollPosition;
     private Size _virtualSize;
     private bool _updatingScrollBars;
@@ -22,8 +23,11 @@ internal class ScrollableControl2 : Control
         _vScrollBar = new VScrollBar { Visible = false, Cursor = Cursors.Default };
         _hScrollBar.ValueChanged += HandleScrollBarValueChanged;
         _vScrollBar.ValueChanged += HandleScrollBarValueChanged;
+        // Covers the square between the two bars, which the subclass would paint over.
+        _corner = new Control { Visible = false, BackColor = SystemColors.Control };
         Controls.Add(_hScrollBar);
         Controls.Add(_vScrollBar);
+        Controls.Add(_corner);
     }
 
     /// <summary>
@@ -133,6 +137,8 @@ internal class ScrollableControl2 : Control
         _vScrollBar.Visible = needV;
         _hScrollBar.SetBounds(0, clientSize.Height - barHeight, int.Max(0, clientSize.Width - (needV ? barWidth : 0)), barHeight);
         _vScrollBar.SetBounds(clientSize.Width - barWidth, 0, barWidth, int.Max(0, clientSize.Height - (needH ? barHeight : 0)));
+        _corner.Visible = needH && needV;
+        _corner.SetBounds(clientSize.Width - barWidth, clientSize.Height - barHeight, barWidth, barHeight);
 
         // Re-clamp the position to the new range.
         var max = MaxScrollPosition;
