@@ -20,4 +20,56 @@ internal static class Net48
         public static float Round(float x) => MathF.Round(x);
         public static float SinPi(float x) => MathF.Sin(x * MathF.PI);
     }
+
+    extension<T>(Span<T> span)
+    {
+        /// <summary>
+        /// Compares with Equals, also for types that do not implement IEquatable.
+        /// </summary>
+        public bool SequenceEqual(ReadOnlySpan<T> other, IEqualityComparer<T>? comparer = null)
+        {
+            if (span.Length != other.Length)
+            {
+                return false;
+            }
+
+            comparer ??= EqualityComparer<T>.Default;
+
+            for (var i = 0; i < span.Length; i++)
+            {
+                if (!comparer.Equals(span[i], other[i]))
+                {
+                    return false;
+                }
+            }
+
+            return true;
+        }
+    }
+
+    extension(FolderBrowserDialog dialog)
+    {
+        /// <summary>
+        /// The net48 dialog keeps its own title and shows the description inside, so there is
+        /// nothing to switch.
+        /// </summary>
+        public bool UseDescriptionForTitle
+        {
+            get => false;
+            set { }
+        }
+    }
+}
+
+/// <summary>
+/// A set of values to look for, as .NET 8 has it; a plain array search serves the few values here.
+/// </summary>
+internal static class SearchValues
+{
+    public static SearchValues<char> Create(ReadOnlySpan<char> values) => new(values.ToArray());
+}
+
+internal sealed class SearchValues<T>(T[] values)
+{
+    public bool Contains(T value) => Array.IndexOf(values, value) >= 0;
 }

@@ -69,9 +69,6 @@ internal sealed class LevelEditorControl : ScrollableControl2
     private int _changeCount;
     private LevelChanges _changes;
 
-    [UnsafeAccessor(UnsafeAccessorKind.Constructor)]
-    private static extern ColorPalette CreateColorPalette(int flags, Color[] colors);
-
     public LevelEditorControl()
     {
         _selectedItems = new List<LevelItem>();
@@ -79,8 +76,8 @@ internal sealed class LevelEditorControl : ScrollableControl2
         _levelMetalsBuilder = new LevelMetal[32];
         _levelGadgetsBuilder = new LevelGadget[32];
         _image = new ManagedBitmap8(_imageWidth, _imageHeight);
-        // Creates a 32-entry palette through the non-public ColorPalette constructor.
-        _palette = CreateColorPalette(1, new Color[32]);
+        // A palette with alpha and at least 32 entries, which UpdatePalette fills.
+        _palette = VgaColorExtensions.ToColorPalette(new VgaColor[32]);
         _xrayPalette = VgaColorExtensions.ToColorPalette(LevelXrayRenderer.XrayColors.AsSpan());
         _zoom = 1;
 
@@ -902,6 +899,8 @@ internal sealed class LevelEditorControl : ScrollableControl2
 
                 item.Piece = new LevelPiece(0, id);
                 item.Position = new Point(x, y);
+                // Position writes the builder only when it changes the piece, so it is written here.
+                _levelPiecesBuilder[item.Index] = item.Piece;
                 _changes |= LevelChanges.Pieces;
 
                 item.Selected = true;
@@ -972,6 +971,7 @@ internal sealed class LevelEditorControl : ScrollableControl2
                 // The default blit mode 0x0F matches GadgetItem._defaultMode.
                 item.Gadget = new LevelGadget(1, 0, id, (BlitMode)0x0F);
                 item.Position = new Point(x, y);
+                _levelGadgetsBuilder[item.Index] = item.Gadget;
                 _changes |= LevelChanges.Gadgets;
 
                 item.Selected = true;
@@ -3487,8 +3487,8 @@ internal sealed class LevelEditorControl : ScrollableControl2
             {
                 ArgumentOutOfRangeException.ThrowIfLessThan(value.Width, LevelMetal.MinWidth * 4);
                 ArgumentOutOfRangeException.ThrowIfGreaterThan(value.Width, LevelMetal.MaxWidth * 4);
-                ArgumentOutOfRangeException.ThrowIfLessThan(value.Height, LevelMetal.MinWidth * 4);
-                ArgumentOutOfRangeException.ThrowIfGreaterThan(value.Height, LevelMetal.MaxWidth * 4);
+                ArgumentOutOfRangeException.ThrowIfLessThan(value.Height, LevelMetal.MinHeight * 4);
+                ArgumentOutOfRangeException.ThrowIfGreaterThan(value.Height, LevelMetal.MaxHeight * 4);
                 ThrowIfUnused();
 
                 // Packs width/4 - 1 into the high nibble and height/4 - 1 into the low nibble. For

@@ -1514,8 +1514,8 @@ partial class LevelEditorForm : Form
                 using (var file = new ReplacementFile(levelsFilePath))
                 {
                     // The writer is disposed before Commit so all compressed output reaches the
-                    // stream first.
-                    using (DatWriter writer = new(file.Stream))
+                    // stream first; it leaves the stream open for Commit.
+                    using (DatFileWriter writer = new(file.Stream, leaveOpen: true))
                     {
                         Span<byte> buffer = stackalloc byte[2048];
 
