@@ -44,6 +44,16 @@ internal sealed class LevelItemPickerDialog : Form
             }
         }
 
+        _okButton = new Button
+        {
+            Text = "OK",
+            DialogResult = DialogResult.OK,
+            Location = new Point(156, 376),
+            Size = new Size(75, 25),
+            Anchor = AnchorStyles.Bottom | AnchorStyles.Right,
+            Enabled = false,
+        };
+
         _listBox = new ListBox
         {
             Location = new Point(8, 8),
@@ -67,16 +77,6 @@ internal sealed class LevelItemPickerDialog : Form
         {
             _listBox.Items.Add(choice);
         }
-
-        _okButton = new Button
-        {
-            Text = "OK",
-            DialogResult = DialogResult.OK,
-            Location = new Point(156, 376),
-            Size = new Size(75, 25),
-            Anchor = AnchorStyles.Bottom | AnchorStyles.Right,
-            Enabled = false,
-        };
 
         var cancelButton = new Button
         {
