@@ -21,26 +21,6 @@ internal static class Net48
         public static float SinPi(float x) => MathF.Sin(x * MathF.PI);
     }
 
-    extension(GC)
-    {
-        // Callers pin the array with a GCHandle right after, so the flag needs no runtime support.
-        public static T[] AllocateArray<T>(int length, bool pinned = false) => new T[length];
-    }
-
-    extension<T>(ReadOnlySpan<T> span) where T : IEquatable<T>
-    {
-        public ReadOnlySpan<T> Trim(ReadOnlySpan<T> trimElements)
-        {
-            var start = 0;
-            var end = span.Length;
-            while (start < end && trimElements.IndexOf(span[start]) >= 0)
-                start++;
-            while (end > start && trimElements.IndexOf(span[end - 1]) >= 0)
-                end--;
-            return span[start..end];
-        }
-    }
-
     extension<T>(Span<T> span)
     {
         /// <summary>
@@ -77,6 +57,26 @@ internal static class Net48
         {
             get => false;
             set { }
+        }
+    }
+
+    extension(GC)
+    {
+        // Callers pin the array with a GCHandle right after, so the flag needs no runtime support.
+        public static T[] AllocateArray<T>(int length, bool pinned = false) => new T[length];
+    }
+
+    extension<T>(ReadOnlySpan<T> span) where T : IEquatable<T>
+    {
+        public ReadOnlySpan<T> Trim(ReadOnlySpan<T> trimElements)
+        {
+            var start = 0;
+            var end = span.Length;
+            while (start < end && trimElements.IndexOf(span[start]) >= 0)
+                start++;
+            while (end > start && trimElements.IndexOf(span[end - 1]) >= 0)
+                end--;
+            return span[start..end];
         }
     }
 }
