@@ -1,3 +1,5 @@
+using System.Drawing;
+using System.Windows.Forms;
 using Golems.Data;
 using Golems.PlaceholderData;
 using Golems.WinForms;
