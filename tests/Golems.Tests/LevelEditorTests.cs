@@ -111,7 +111,7 @@ public class LevelEditorTests(PlaceholderFolder folder) : IClassFixture<Placehol
         Click(form, "Tools", "Play...");
         using var gameForm = Application.OpenForms.OfType<GameForm>().Single();
 
-        WaitFor(() => gameForm.Text.Contains("PLAYED"));
+        WaitFor(() => gameForm.Text.Contains("PLAYED") || dialogs.Unexpected.Count > 0);
         gameForm.Close();
         Assert.Empty(dialogs.Unexpected);
     }

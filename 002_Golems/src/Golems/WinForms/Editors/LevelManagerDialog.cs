@@ -47,14 +47,17 @@ internal sealed class LevelManagerDialog : Form
 
     public List<Level> Levels { get; } = new();
 
+    /// <summary>
+    /// The list's selection while the dialog is shown; the one it was closed with afterwards.
+    /// </summary>
     public int SelectedIndex
     {
-        get => IsHandleCreated ? _listBox.SelectedIndex : _selectedIndex;
+        get => Visible ? _listBox.SelectedIndex : _selectedIndex;
         set
         {
             _selectedIndex = value;
 
-            if (IsHandleCreated)
+            if (Visible)
             {
                 _listBox.SelectedIndex = value;
             }
@@ -73,6 +76,12 @@ internal sealed class LevelManagerDialog : Form
     {
         base.OnLoad(e);
         UpdateList(_selectedIndex);
+    }
+
+    protected override void OnFormClosing(FormClosingEventArgs e)
+    {
+        _selectedIndex = _listBox.SelectedIndex;
+        base.OnFormClosing(e);
     }
 
     private Button AddButton(string text, int y, EventHandler? click)
