@@ -13,6 +13,9 @@ internal sealed class LevelManagerDialog : Form
 
     public LevelManagerDialog()
     {
+        // The size comes first, so that the controls anchored to it stay where they are placed.
+        ClientSize = new Size(372, 316);
+
         _listBox = new ListBox
         {
             Location = new Point(8, 8),
@@ -37,7 +40,6 @@ internal sealed class LevelManagerDialog : Form
 
         AcceptButton = okButton;
         CancelButton = cancelButton;
-        ClientSize = new Size(372, 316);
         MinimumSize = new Size(300, 250);
         FormBorderStyle = FormBorderStyle.SizableToolWindow;
         ShowInTaskbar = false;
