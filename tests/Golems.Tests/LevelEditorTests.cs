@@ -178,8 +178,8 @@ public class LevelEditorTests(PlaceholderFolder folder) : IClassFixture<Placehol
         => control.Controls.Cast<Control>().SelectMany(x => AllControls(x).Prepend(x));
 
     /// <summary>
-    /// Answers the modal dialogs shown while it lives, in order; any other dialog is closed and
-    /// listed, so that none is left open.
+    /// Answers the modal dialogs that this thread shows while it lives, in order; any other dialog
+    /// is closed and listed, so that none is left open.
     /// </summary>
     private sealed class DialogAnswers : IDisposable
     {
@@ -200,7 +200,7 @@ public class LevelEditorTests(PlaceholderFolder folder) : IClassFixture<Placehol
 
         private void HandleTimerTicked(object? sender, EventArgs e)
         {
-            var dialog = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Modal && x.Visible && x is not BusyForm);
+            var dialog = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Modal && x.Visible && x is not BusyForm && !x.InvokeRequired);
 
             if (dialog == null || dialog == _answered)
             {
