@@ -6,22 +6,30 @@ using Golems.WinForms;
 
 namespace Golems.Tests;
 
-public sealed class GameWindowTests : IDisposable
+public sealed class GameWindowTests : IDisposable, IClassFixture<PlaceholderFolder>
 {
-    private readonly PlaceholderFolder _folder = new();
+    private readonly string _path = Path.Combine(Path.GetTempPath(), "golems-" + Guid.NewGuid().ToString("N"));
     private readonly GameForm _form = new();
     private readonly System.Windows.Forms.Timer _dialogCloser = new() { Interval = 50 };
     private readonly List<string> _dialogs = [];
     private readonly HashSet<Form> _closed = [];
 
-    public GameWindowTests()
+    public GameWindowTests(PlaceholderFolder folder)
     {
+        // A copy of the placeholder folder, which a test may damage.
+        Directory.CreateDirectory(_path);
+        foreach (var filePath in Directory.GetFiles(folder.Path))
+            File.Copy(filePath, Path.Combine(_path, Path.GetFileName(filePath)));
+
         // Each modal dialog the form opens is noted by its title and closed.
         _dialogCloser.Tick += (_, _) =>
         {
-            foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f is not BusyForm && _closed.Add(f)).ToArray())
+            // Only this thread's dialogs: other test classes may run windows of their own. A dialog
+            // may take more than one Close while its modal loop starts.
+            foreach (var form in Application.OpenForms.Cast<Form>().Where(f => !f.InvokeRequired && f.Modal && f is not BusyForm).ToArray())
             {
-                _dialogs.Add(form.Text);
+                if (_closed.Add(form))
+                    _dialogs.Add(form.Text);
                 form.Close();
             }
         };
@@ -33,7 +41,7 @@ public sealed class GameWindowTests : IDisposable
     {
         _dialogCloser.Dispose();
         _form.Close();
-        _folder.Dispose();
+        Directory.Delete(_path, true);
     }
 
     private string[] LevelsMenuItems => [.. _form.MainMenuStrip.Items.Cast<ToolStripMenuItem>().Single(x => x.Text == "&Levels").DropDownItems.Cast<ToolStripItem>().Select(x => x.Text)];
@@ -50,7 +58,7 @@ public sealed class GameWindowTests : IDisposable
     [Fact]
     public void LoadGameFillsLevelsMenu()
     {
-        Assert.True(_form.LoadGame(_folder.Path, GameKind.Golems, null));
+        Assert.True(_form.LoadGame(_path, GameKind.Golems, null));
 
         Assert.Equal(["PLACEHOLDER WALK", "PLACEHOLDER WALL", "PLACEHOLDER SPECIAL"], LevelsMenuItems);
         Assert.Empty(_dialogs);
@@ -62,13 +70,13 @@ public sealed class GameWindowTests : IDisposable
     [InlineData(FileNames.AdLibFileName, false)]
     public void LoadGameReportsMissingOrDamagedFile(string fileName, bool damaged)
     {
-        var filePath = Path.Combine(_folder.Path, fileName);
+        var filePath = Path.Combine(_path, fileName);
         if (damaged)
             File.WriteAllBytes(filePath, [.. File.ReadAllBytes(filePath).Take(40)]);
         else
             File.Delete(filePath);
 
-        Assert.False(_form.LoadGame(_folder.Path, GameKind.Golems, null));
+        Assert.False(_form.LoadGame(_path, GameKind.Golems, null));
 
         Assert.Equal(["Failed to Load " + fileName], _dialogs);
         Assert.Empty(LevelsMenuItems);
@@ -77,7 +85,7 @@ public sealed class GameWindowTests : IDisposable
     [Fact]
     public void LoadLevelsFillsLevelsMenuAndReportsDamagedFile()
     {
-        var packPath = Path.Combine(_folder.Path, "PACK.DAT");
+        var packPath = Path.Combine(_path, "PACK.DAT");
         using (var stream = File.Create(packPath))
             PlaceholderGame.WriteLevels(stream, PlaceholderGame.CreateLevels().Take(2));
         Wait(_form.LoadLevelsFileAsync(packPath));
@@ -94,7 +102,7 @@ public sealed class GameWindowTests : IDisposable
     {
         var levels = PlaceholderGame.CreateLevels();
 
-        Wait(_form.LoadLevelsAsync(_folder.Path, levels, new(null, GameKind.Golems, 2, true)));
+        Wait(_form.LoadLevelsAsync(_path, levels, new(null, GameKind.Golems, 2, true)));
 
         Assert.Equal("PLACEHOLDER SPECIAL", _form.Text);
         Assert.Equal(levels[2].Name, GameControl.GetInitialGameState()!.LevelName);
@@ -105,7 +113,7 @@ public sealed class GameWindowTests : IDisposable
     public void GameEndedThroughGameControlRaisesResults()
     {
         var levels = PlaceholderGame.CreateLevels();
-        Wait(_form.LoadLevelsAsync(_folder.Path, levels, new(null, GameKind.Golems, 0, true)));
+        Wait(_form.LoadLevelsAsync(_path, levels, new(null, GameKind.Golems, 0, true)));
         GameControl.GameResults? results = null;
         GameControl.GameEnded += (_, r) => results = r;
         var tick = typeof(GameControl).GetMethod("Tick", BindingFlags.NonPublic | BindingFlags.Instance)!;
@@ -120,9 +128,13 @@ public sealed class GameWindowTests : IDisposable
         Assert.Equal(levels[0].ReleaseCount, results.SavedCount);
         Assert.Equal(GameControl.GetReplay()!.StepCount, results.StepCount);
         Assert.True(results.HasTimeRemaining);
-        Assert.Equal(["Success"], _dialogs);
+        // The control's own timer ticks too while the dialog is open, so it may end the game again.
+        Assert.Equal("Success", _dialogs.Distinct().Single());
     }
+}
 
+public class GameKeysTests
+{
     [Theory]
     [InlineData((int)Game.Key.ReleaseRateDecrease, Keys.F1)]
     [InlineData((int)Game.Key.ReleaseRateIncrease, Keys.F2)]
