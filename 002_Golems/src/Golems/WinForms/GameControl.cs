@@ -180,6 +180,8 @@ internal sealed partial class GameControl : Control
 
 	protected override void OnMouseDown(MouseEventArgs e)
 	{
+		// A click gives the keys to the game, which Mono does not do for a plain control.
+		Focus();
 		_game?.OnMouseDown(e.X, e.Y, e.Button);
 		base.OnMouseDown(e);
 	}
