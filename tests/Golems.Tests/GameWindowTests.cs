@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Golems.Data;
 using Golems.PlaceholderData;
@@ -130,6 +131,17 @@ public sealed class GameWindowTests : IDisposable, IClassFixture<PlaceholderFold
         Assert.True(results.HasTimeRemaining);
         // The control's own timer ticks too while the dialog is open, so it may end the game again.
         Assert.Equal("Success", _dialogs.Distinct().Single());
+    }
+
+    [Fact]
+    public void ClosingTheFormClosesTheSoundDevice()
+    {
+        static object GetField(object o, string name) => o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o)!;
+        var handle = (SafeHandle)GetField(GetField(_form, "_audioPlayer"), "_handle");
+
+        _form.Close();
+
+        Assert.True(handle.IsClosed);
     }
 }
 

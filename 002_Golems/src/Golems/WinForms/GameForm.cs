@@ -134,10 +134,12 @@ internal sealed partial class GameForm : Form
     protected override void OnFormClosed(FormClosedEventArgs e)
     {
         // Cancelling ends the audio thread's Play loop. Joining before disposing the token source
-        // makes sure the thread no longer reads its token.
+        // makes sure the thread no longer reads its token. Disposing the player closes the device,
+        // whose thread would otherwise keep the process alive under Mono.
         _audioPlayerCts.Cancel();
         _audioPlayerThread.Join();
         _audioPlayerCts.Dispose();
+        _audioPlayer.Dispose();
 
         base.OnFormClosed(e);
     }
