@@ -112,24 +112,12 @@ internal sealed class VgaSpecial
                 throw new InvalidDataException();
             }
 
-            var image = new byte[ImageWidth * ImageHeight];
+            byte[] image;
 
             try
             {
                 // Combine the three bitplanes into pixels; non-zero pixels use the upper half of the palette.
-                var planeLength = ImageWidth / 8 * ImageHeight;
-                for (var j = 0; j < 3; j++)
-                {
-                    var offset = j * planeLength;
-                    for (var k = 0; k < image.Length; k++)
-                    {
-                        // Each plane is 4800 bytes, and bits are read most significant first, so
-                        // pixel 0 comes from bit 7 of the plane's first byte.
-                        var p = offset + (k >> 3);
-                        var q = 7 - (k & 0b111);
-                        image[k] |= (byte)(((data[p] >> q) & 1) << j);
-                    }
-                }
+                image = Vga.DecodeImage(data, 0, ImageWidth, ImageHeight, 3);
                 for (var j = 0; j < image.Length; j++)
                 {
                     var s = image[j];
