@@ -112,12 +112,24 @@ internal sealed class VgaSpecial
                 throw new InvalidDataException();
             }
 
-            byte[] image;
+            var image = new byte[ImageWidth * ImageHeight];
 
             try
             {
                 // Combine the three bitplanes into pixels; non-zero pixels use the upper half of the palette.
-                image = Vga.DecodeImage(data, 0, ImageWidth, ImageHeight, 3);
+                var planeLength = ImageWidth / 8 * ImageHeight;
+                for (var j = 0; j < 3; j++)
+                {
+                    var offset = j * planeLength;
+                    for (var k = 0; k < image.Length; k++)
+                    {
+                        // Each plane is 4800 bytes, and bits are read most significant first, so
+                        // pixel 0 comes from bit 7 of the plane's first byte.
+                        var p = offset + (k >> 3);
+                        var q = 7 - (k & 0b111);
+                        image[k] |= (byte)(((data[p] >> q) & 1) << j);
+                    }
+                }
                 for (var j = 0; j < image.Length; j++)
                 {
                     var s = image[j];
