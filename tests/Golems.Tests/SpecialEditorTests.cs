@@ -11,6 +11,8 @@ public class SpecialEditorTests
 	/// <summary>
 	/// Drives a VgaSpecialEditorForm through its menus; file dialogs get the next queued path
 	/// typed in and accepted, any other dialog but the busy form is closed and counted.
+	/// GIF files go to a folder of their own: Mono's file dialog makes thumbnails of the images it
+	/// lists on a thread that deadlocks with the dialog's closing, so no dialog may list one.
 	/// </summary>
 	private sealed class Editor : IDisposable
 	{
@@ -24,7 +26,7 @@ public class SpecialEditorTests
 
 		public Editor()
 		{
-			System.IO.Directory.CreateDirectory(Directory);
+			System.IO.Directory.CreateDirectory(Path.Combine(Directory, "gif"));
 			_timer.Tick += HandleTick;
 			_timer.Start();
 			Form.Show();
@@ -37,7 +39,7 @@ public class SpecialEditorTests
 		public void Click(string menuItem, params string[] fileNames)
 		{
 			foreach (var fileName in fileNames) {
-				_paths.Enqueue(Path.Combine(Directory, fileName));
+				_paths.Enqueue(Path.Combine(Directory, fileName.EndsWith(".gif") ? "gif" : "", fileName));
 			}
 			Get<ToolStripMenuItem>(menuItem).PerformClick();
 			Assert.Empty(_paths);
