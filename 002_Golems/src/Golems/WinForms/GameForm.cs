@@ -176,20 +176,22 @@ internal sealed partial class GameForm : Form
         }
     }
 
+    /// <summary>
+    /// Asks for a file to open; null when the user cancels.
+    /// </summary>
+    private static string? AskForFilePath(string filter)
+    {
+        using var openFileDialog = new OpenFileDialog();
+        openFileDialog.Filter = filter;
+
+        return openFileDialog.ShowDialog() == DialogResult.OK ? openFileDialog.FileName : null;
+    }
+
     private void HandleLoadGameMenuItemClicked(object sender, EventArgs e)
     {
-        string filePath;
-
-        using (var openFileDialog = new OpenFileDialog())
+        if (AskForFilePath("Game files|MAIN.DAT;CSTM.DAT;GOLEMS.DAT") is not { } filePath)
         {
-            openFileDialog.Filter = "Game files|MAIN.DAT;CSTM.DAT;GOLEMS.DAT";
-
-            if (openFileDialog.ShowDialog() != DialogResult.OK)
-            {
-                return;
-            }
-
-            filePath = openFileDialog.FileName;
+            return;
         }
 
         // The file name picks the kind; any other name the filter lets through counts as Golems.
@@ -205,18 +207,9 @@ internal sealed partial class GameForm : Form
 
     private async void HandleLoadLevelsMenuItemClicked(object sender, EventArgs e)
     {
-        string filePath;
-
-        using (var openFileDialog = new OpenFileDialog())
+        if (AskForFilePath("Level files|*.DAT") is not { } filePath)
         {
-            openFileDialog.Filter = "Level files|*.DAT";
-
-            if (openFileDialog.ShowDialog() != DialogResult.OK)
-            {
-                return;
-            }
-
-            filePath = openFileDialog.FileName;
+            return;
         }
 
         await LoadLevelsFileAsync(filePath);
@@ -381,18 +374,9 @@ internal sealed partial class GameForm : Form
 
     private async void HandleLoadReplayMenuItemClicked(object sender, EventArgs e)
     {
-        string replayFilePath;
-
-        using (var openFileDialog = new OpenFileDialog())
+        if (AskForFilePath("Replay files|*.replay") is not { } replayFilePath)
         {
-            openFileDialog.Filter = "Replay files|*.replay";
-
-            if (openFileDialog.ShowDialog() != DialogResult.OK)
-            {
-                return;
-            }
-
-            replayFilePath = openFileDialog.FileName;
+            return;
         }
 
         // The form is disabled while loading so no second load or level switch can start before
