@@ -164,25 +164,7 @@ public class LevelEditorTests(PlaceholderFolder folder) : IClassFixture<Placehol
         }
     }
 
-    /// <summary>
-    /// Types the path into a file dialog and confirms it. The dialog starts in the folder it used
-    /// last, which may be gone, so it is moved to the path's folder first; the click comes from a
-    /// timer of its own, so that the answering timer still ticks for any message box it shows.
-    /// </summary>
-    private static Action<Form> FileName(string path) => dialog =>
-    {
-        var view = dialog.Controls.Cast<Control>().First(c => c.GetType().Name == "MWFFileView");
-        view.GetType().GetMethod("ChangeDirectory", [typeof(object), typeof(string)])!.Invoke(view, [null, Path.GetDirectoryName(path)]);
-        var label = dialog.Controls.OfType<Label>().First(l => l.Text == "File name:");
-        dialog.Controls.OfType<ComboBox>().OrderBy(c => Math.Abs(c.Top - label.Top)).First().Text = path;
-        var click = new System.Windows.Forms.Timer { Interval = 1 };
-        click.Tick += (_, _) =>
-        {
-            click.Dispose();
-            ((IButtonControl)dialog.AcceptButton!).PerformClick();
-        };
-        click.Start();
-    };
+    private static Action<Form> FileName(string path) => dialog => FileDialogs.Accept(dialog, Path.GetDirectoryName(path)!, path);
 
     private static IEnumerable<Control> AllControls(Control control)
         => control.Controls.Cast<Control>().SelectMany(x => AllControls(x).Prepend(x));

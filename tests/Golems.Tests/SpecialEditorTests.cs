@@ -74,20 +74,8 @@ public class SpecialEditorTests
 					form.Close();
 					continue;
 				}
-				// The dialog starts in the folder it used last, which may be gone: it is moved first.
-				var path = _paths.Dequeue();
-				var view = form.Controls.Cast<Control>().First(c => c.GetType().Name == "MWFFileView");
-				view.GetType().GetMethod("ChangeDirectory", [typeof(object), typeof(string)])!.Invoke(view, [null, Directory]);
-				form.Controls.OfType<ComboBox>().OrderBy(c => Math.Abs(c.Top - label.Top)).First().Text = path;
 				_accepted.Add(form, 0);
-				// Clicked from a timer of its own, so that this one still ticks for any message box the
-				// click shows.
-				var click = new System.Windows.Forms.Timer { Interval = 1 };
-				click.Tick += (_, _) => {
-					click.Dispose();
-					((IButtonControl)form.AcceptButton).PerformClick();
-				};
-				click.Start();
+				FileDialogs.Accept(form, Directory, _paths.Dequeue());
 			}
 		}
 	}
