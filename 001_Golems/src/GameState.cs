@@ -440,6 +440,7 @@ internal sealed partial class GameState
         ReleaseRate = other.ReleaseRate;
         ReleasedCount = other.ReleasedCount;
         ExistentCount = other.ExistentCount;
+        ExplodingCount = other.ExplodingCount;
         MinSavedCount = other.MinSavedCount;
         SavedCount = other.SavedCount;
         TimeMinutesRemaining = other.TimeMinutesRemaining;

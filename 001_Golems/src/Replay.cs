@@ -152,7 +152,7 @@ internal sealed class Replay : IEquatable<Replay?>
 		byte spawnCount = 0;
 		while (true)
 		{
-			int count = stream.Read(stepBuffer);
+			int count = stream.ReadAtLeast(stepBuffer, stepBuffer.Length, throwOnEndOfStream: false);
 			// End of stream only counts as a normal end at a record boundary; a partial record
 			// throws.
 			if (count < stepBuffer.Length)
@@ -173,7 +173,7 @@ internal sealed class Replay : IEquatable<Replay?>
 			spawnCount += spawnCountAdd;
 			// A zero delta is allowed only for a first step at count 0. A repeated count would
 			// break the ordering the constructor requires.
-			if (stepCountAdd == 0 && replayStepCount != 0)
+			if (stepCountAdd == 0 && (replayStepCount != 0 || replaySteps.Count != 0))
 				throw new InvalidDataException();
 
 			if (replayStepCount >= stepCount)

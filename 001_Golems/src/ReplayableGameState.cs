@@ -516,7 +516,7 @@ internal sealed class ReplayableGameState
             _gameState.MusicStarted -= HandleMusicStarted;
             _gameState.SoundPlayed -= HandleSoundPlayed;
 
-            while (_gameState.StepCount + 1 < stepCount)
+            while (_gameState.StepCount + 1 < stepCount && _gameState.StepCount != _replayStepCount)
             {
                 Step();
             }

@@ -46,9 +46,9 @@ internal sealed partial class ViewRenderer
 		Debug.Assert(image.Length == imageWidth * imageHeight);
 
 		RenderBackground(image, imageWidth, imageHeight, viewX);
-		RenderGolems(image, imageWidth, imageHeight, viewX);
-		// Gadgets are drawn after golems, so they cover them.
 		RenderGadgets(image, imageWidth, imageHeight, viewX);
+		// Golems are drawn after gadgets, as in the x-ray view, so no gadget hides them.
+		RenderGolems(image, imageWidth, imageHeight, viewX);
 	}
 
 	public void RenderSelection(

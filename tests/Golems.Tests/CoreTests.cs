@@ -125,8 +125,7 @@ public class CoreTests
         using var stream = new MemoryStream();
 
         replay.WriteTo(stream);
-        stream.Position = 0;
-        var readReplay = Replay.LoadFrom(stream);
+        var readReplay = Replay.LoadFrom(new TrickleStream(stream.ToArray()));
         var replayed = ReplayableGameState.Validate(initialGameState, readReplay);
 
         Assert.Equal(replay, readReplay);
@@ -135,6 +134,17 @@ public class CoreTests
         PlayToEnd(replayed);
         Assert.Equal(gameState.SavedCount, replayed.SavedCount);
         Assert.Equal(gameState.StepCount, replayed.StepCount);
+        // A seek past the recorded end stops there.
+        Assert.True(Task.Run(() => replayed.StepTo(replayed.StepCount + 2)).Wait(TimeSpan.FromSeconds(10)));
+        Assert.Equal(gameState.StepCount, replayed.StepCount);
+    }
+
+    /// <summary>
+    /// Hands out one byte a read, as a network or compressed stream may.
+    /// </summary>
+    private sealed class TrickleStream(byte[] buffer) : MemoryStream(buffer)
+    {
+        public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 1));
     }
 
     /// <summary>
@@ -160,15 +170,21 @@ public class CoreTests
     {
         var gameState = new ReplayableGameState(CreateGameState(_walkLevel));
         var game = new TestGame(gameState, Data.Levels[_walkLevel]);
-        while (gameState.ReleasedCount == 0 || gameState.Golems[0].Activity != GolemActivity.Walking)
+        while (gameState.ReleasedCount == 0)
+            game.Tick();
+        // Just released, the golem is drawn over the entrance.
+        var golem = gameState.Golems[0];
+        var x = golem.X - game.GetViewX() - ViewRenderer.TerrainImageViewXOffset;
+        Assert.Equal(3, game.GetViewImage()[(golem.Y - 5) * 320 + x]);
+        while (gameState.Golems[0].Activity != GolemActivity.Walking)
             game.Tick();
 
         var view = game.GetViewImage();
         var panel = game.GetControlPanelImage();
 
         // The placeholder golem is a 4-pixel column of colour 3 in the middle of its frame.
-        var golem = gameState.Golems[0];
-        var x = golem.X - game.GetViewX() - ViewRenderer.TerrainImageViewXOffset;
+        golem = gameState.Golems[0];
+        x = golem.X - game.GetViewX() - ViewRenderer.TerrainImageViewXOffset;
         Assert.Equal(3, view[(golem.Y - 5) * 320 + x]);
         Assert.Equal(0, view[(golem.Y - 5) * 320 + x - 6]);
         // "OUT 1" in the status line: glyph cells 14 and 18 hold the font's colour-3 block.
