@@ -60,21 +60,25 @@ public class AudioTests
         try
         {
             using (var player = new WaveOutPlayer())
-            using (var cancellationTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
             {
                 player.Load(CreateAdLibFile());
                 player.PlayTune(1);
-                // Cancelled once a quarter of a second of sound has reached the file.
-                var watcher = Task.Run(() =>
+                // Played twice, each time cancelled once another quarter of a second of sound has
+                // reached the file.
+                for (var length = _sampleRate / 2; length <= _sampleRate; length += _sampleRate / 2)
                 {
-                    while (!cancellationTokenSource.IsCancellationRequested && new FileInfo(path).Length < _sampleRate / 2) Thread.Sleep(10);
-                    cancellationTokenSource.Cancel();
-                });
-                Assert.ThrowsAny<OperationCanceledException>(() => player.Play(cancellationTokenSource.Token));
-                watcher.Wait();
+                    using var cancellationTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+                    var watcher = Task.Run(() =>
+                    {
+                        while (!cancellationTokenSource.IsCancellationRequested && new FileInfo(path).Length < length) Thread.Sleep(10);
+                        cancellationTokenSource.Cancel();
+                    });
+                    Assert.ThrowsAny<OperationCanceledException>(() => player.Play(cancellationTokenSource.Token));
+                    watcher.Wait();
+                }
             }
             var bytes = File.ReadAllBytes(path);
-            Assert.True(bytes.Length >= _sampleRate / 2);
+            Assert.True(bytes.Length >= _sampleRate);
             Assert.Contains(Enumerable.Range(0, bytes.Length / 2), index => Math.Abs((int)BitConverter.ToInt16(bytes, index * 2)) > 1000);
         }
         finally

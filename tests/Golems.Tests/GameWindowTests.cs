@@ -133,10 +133,27 @@ public sealed class GameWindowTests : IDisposable, IClassFixture<PlaceholderFold
         Assert.Equal("Success", _dialogs.Distinct().Single());
     }
 
+    private static object GetField(object o, string name) => o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o)!;
+
+    [Fact]
+    public void AGameLoadedOverAnotherWithThePointerInsideReleasesTheOldOnesPointer()
+    {
+        Wait(_form.LoadLevelsAsync(_path, PlaceholderGame.CreateLevels(), new(null, GameKind.Golems, 0, true)));
+        typeof(GameControl).GetMethod("OnMouseEnter", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(GameControl, [EventArgs.Empty]);
+        var oldGame = GetField(GameControl, "_game");
+        Assert.True((bool)GetField(oldGame, "_mousePointerHidden"));
+
+        // As Load Replay loads the replayed game with the current level's graphics.
+        var vgaMain = (VgaMain)GetField(_form, "_vgaMain");
+        GameControl.Load(new ReplayableGameState(GameControl.GetInitialGameState()!), (Level)GetField(_form, "_level"), (VgaGround)GetField(_form, "_vgaGround"), null,
+            vgaMain.Segment0!, vgaMain.Segment1!, vgaMain.Segment2!, false);
+
+        Assert.False((bool)GetField(oldGame, "_mousePointerHidden"));
+    }
+
     [Fact]
     public void ClosingTheFormClosesTheSoundDevice()
     {
-        static object GetField(object o, string name) => o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o)!;
         var handle = (SafeHandle)GetField(GetField(_form, "_audioPlayer"), "_handle");
 
         _form.Close();
@@ -165,4 +182,10 @@ public class GameKeysTests
     [InlineData((int)Game.Key.FastBackward, Keys.Left)]
     [InlineData((int)Game.Key.FastForward, Keys.Right)]
     public void GameKeysMapEachKeyCode(int code, Keys key) => Assert.Equal(key, GameControl.GameKeys[code]);
+
+    /// <summary>
+    /// GetKeyboardState's BOOL result: any nonzero value is success.
+    /// </summary>
+    [Fact]
+    public void AnyNonzeroBoolIsTrue() => Assert.True((bool)(Windows.Win32.Foundation.BOOL)256);
 }

@@ -191,6 +191,8 @@ internal sealed unsafe class WaveOutPlayer : IDisposable
             int readIndex;
             lock (_availableBuffers)
             {
+                // A previous Play leaves every index queued; they are queued anew below.
+                _availableBuffers.Clear();
                 for (int i = 0; i < _bufferCount; i++)
                 {
                     // The samples are pinned too, so lpData stays valid after the fixed block

@@ -23,7 +23,8 @@ internal sealed partial class AboutForm : Form
 		var product = assembly.GetCustomAttribute<AssemblyProductAttribute>()!.Product;
 		var version = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()!.InformationalVersion;
 
-		_iconPictureBox.Image = new Icon(Properties.Resources.icon, 32, 32).ToBitmap();
+		using (var icon = new Icon(Properties.Resources.icon, 32, 32))
+			_iconPictureBox.Image = icon.ToBitmap();
 		_productLabel.Text = product;
 		_versionLabel.Text = $"Version {version}";
 		Text = $"About {product}";

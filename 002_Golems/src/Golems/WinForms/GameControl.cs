@@ -50,7 +50,15 @@ internal sealed partial class GameControl : Control
 			if (canTick)
 			{
 				canTick = false;
-				Invoke(Tick);
+				try
+				{
+					Invoke(Tick);
+				}
+				catch (InvalidOperationException) when (!IsHandleCreated)
+				{
+					// The handle is already destroyed (the control is being disposed), so the tick
+					// is dropped.
+				}
 				canTick = true;
 			}
 		});
@@ -108,8 +116,9 @@ internal sealed partial class GameControl : Control
 		if (vgaMain2 is null)
 			throw new ArgumentNullException(nameof(vgaMain2));
 
-		// Stops ticks before the game is replaced.
+		// Stops ticks before the game is replaced, and releases the old game's pointer and clip.
 		_timer.Change(-1, -1);
+		_game?.Dispose();
 		_game = new Game(this, gameState, level, vgaGround, vgaSpecial, vgaMain0, vgaMain1, vgaMain2, holiday)
 		{
 			Paused = _paused,
@@ -478,17 +487,17 @@ internal sealed partial class GameControl : Control
 			base.OnMouseMove(x, y);
 
 			// Snaps to the scale grid anchored at the viewport origin. C# % keeps the sign of the
-			// dividend, so left of the origin one Scale is added. With Scale 3 and viewport X 10,
-			// mouse X 15 snaps to 13 and mouse X 8 snaps to 7.
+			// dividend, so a negative remainder gets one Scale added. With Scale 3 and viewport X
+			// 10, mouse X 15 snaps to 13, mouse X 8 snaps to 7 and mouse X 7 stays at 7.
 			var snappedX = MousePoint.X - ViewportRectangle.X;
 			var extraPixels = snappedX % Scale;
-			if (MousePoint.X < ViewportRectangle.X)
+			if (extraPixels < 0)
 				extraPixels += Scale;
 			snappedX = snappedX - extraPixels + ViewportRectangle.X;
 
 			var snappedY = MousePoint.Y - ViewportRectangle.Y;
 			extraPixels = snappedY % Scale;
-			if (MousePoint.Y < ViewportRectangle.Y)
+			if (extraPixels < 0)
 				extraPixels += Scale;
 			snappedY = snappedY - extraPixels + ViewportRectangle.Y;
 

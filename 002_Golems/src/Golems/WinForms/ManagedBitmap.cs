@@ -300,7 +300,7 @@ internal sealed class ManagedBitmap : IDisposable
                 uint color = srcImage[srcOffset];
                 // The signed shift spreads bit 31 across the word, so only the top alpha bit
                 // decides; a partial alpha such as 0x7F gives zero.
-                uint alpha = (uint)((int)color >> 24);
+                uint alpha = (uint)((int)color >> 31);
                 ref uint outputColor = ref dstImage[dstOffset];
 
                 // Branch-free select: alpha is all ones or all zeros after the arithmetic shift,

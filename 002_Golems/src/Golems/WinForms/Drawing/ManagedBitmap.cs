@@ -185,9 +185,8 @@ internal sealed class ManagedBitmap : IDisposable
 
         if (y < 0)
         {
-            // Skips the rows above the top edge. This multiplies by Width rather than the source
-            // Pitch, so both must be equal for this to be right.
-            src -= y * width;
+            // Skips the rows above the top edge, a source pitch each.
+            src -= y * srcBitmap.Pitch;
             height += y;
             y = 0;
         }
@@ -221,10 +220,10 @@ internal sealed class ManagedBitmap : IDisposable
             for (var xp = 0; xp < width; xp++)
             {
                 var sp = srcPixels[src];
-                var a = (uint)((int)sp >> 24);
+                var a = (uint)((int)sp >> 31);
                 ref var dp = ref dstPixels[dst];
-                // Copies the source pixel only where its alpha is negative as a signed byte, i.e.
-                // 128..255; a becomes 0xFFFFFFFF or 0, so the XOR picks sp or keeps dp.
+                // Copies the source pixel only where the top bit of its alpha is set, i.e. 128..255;
+                // a becomes 0xFFFFFFFF or 0, so the XOR picks sp or keeps dp.
                 dp ^= (dp ^ sp) & a;
                 dst++;
                 src++;

@@ -367,9 +367,8 @@ internal partial class VgaSpecialEditorForm : Form
             _vgaSpecial.EgaViewCustomColors,
             images);
         this.UpdateImage();
-        // An empty key never equals the key of another kind of edit, so an import always starts
-        // its own undo step.
-        this.AddUndo(null, []);
+        // A null key never merges, so an import always starts its own undo step.
+        this.AddUndo(null, null);
     }
 
     private void HandleExportSpecialMenuItemClicked(object? sender, EventArgs e)

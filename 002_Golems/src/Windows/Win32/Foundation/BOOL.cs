@@ -23,12 +23,9 @@ namespace Windows.Win32.Foundation
             this.value = value;
         }
 
-        public unsafe static implicit operator bool(BOOL value)
+        public static implicit operator bool(BOOL value)
         {
-            // This throws OverflowException when the stored value is outside the sbyte range, for
-            // example 256.
-            sbyte b = checked((sbyte)value.value);
-            return *(byte*)(&b) != 0;
+            return value.value != 0;
         }
 
         public static implicit operator BOOL(bool value)

@@ -53,8 +53,7 @@ namespace Windows.Win32.Foundation
 
         public override int GetHashCode()
         {
-            // This throws OverflowException for addresses outside the int range.
-            return checked((int)Value);
+            return ((nint)Value).GetHashCode();
         }
     }
 }

@@ -54,7 +54,7 @@ namespace Windows.Win32.Foundation
 
         public override int GetHashCode()
         {
-            return checked((int)Value);
+            return ((nint)Value).GetHashCode();
         }
 
         /// <summary>
