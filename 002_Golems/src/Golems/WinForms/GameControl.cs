@@ -116,9 +116,8 @@ internal sealed partial class GameControl : Control
 		if (vgaMain2 is null)
 			throw new ArgumentNullException(nameof(vgaMain2));
 
-		// Stops ticks before the game is replaced, and releases the old game's pointer and clip.
-		_timer.Change(-1, -1);
-		_game?.Dispose();
+		// Stops ticks and releases the old game's pointer and clip before the game is replaced.
+		Unload();
 		_game = new Game(this, gameState, level, vgaGround, vgaSpecial, vgaMain0, vgaMain1, vgaMain2, holiday)
 		{
 			Paused = _paused,
