@@ -4,7 +4,7 @@
  * its own thread, holds each for as long as it would take to play at the format's byte rate,
  * appends its PCM bytes to the file named by the WAVEOUT_PCM_FILE environment variable when that
  * is set, and hands it back done through the callback (MM_WOM_DONE). waveOutReset hands back
- * every queued buffer at once, unplayed. Built by 002_Golems/Golems.csproj beside the program.
+ * every queued buffer at once, unplayed. Built by Golems/Golems.csproj beside the program.
  */
 #include <pthread.h>
 #include <stdint.h>
