@@ -2856,7 +2856,7 @@ internal sealed class LevelEditorControl : ScrollableControl2
         [Description("Controls whether the gadget is drawn upside-down.")]
         public bool Flip
         {
-            get => ((int)_gadget.BlitMode & 0x80) != 0;
+            get => (_gadget.BlitMode & BlitMode.Flip) != 0;
             set
             {
                 ThrowIfUnused();
@@ -2865,12 +2865,11 @@ internal sealed class LevelEditorControl : ScrollableControl2
 
                 if (value)
                 {
-                    // In a gadget's blit mode, Flip is bit 0x80.
-                    blitMode |= (BlitMode)0x80;
+                    blitMode |= BlitMode.Flip;
                 }
                 else
                 {
-                    blitMode &= (BlitMode)0xFF7F;
+                    blitMode &= ~BlitMode.Flip;
                 }
 
                 if (blitMode == _gadget.BlitMode)
