@@ -2926,7 +2926,7 @@ internal sealed class LevelEditorControl : ScrollableControl2
                 // Mask 0x3F9F clears the Behind, Filter, Solid and Broken bits before the new mode
                 // is applied. The low default bits 0x0F are always set again.
                 var blitMode = _gadget.BlitMode & (BlitMode)0x3F9F;
-                blitMode |= (BlitMode)(ushort)value | _defaultMode;
+                blitMode |= (BlitMode)value | _defaultMode;
 
                 if (blitMode == _gadget.BlitMode)
                 {
