@@ -3484,10 +3484,10 @@ internal sealed class LevelEditorControl : ScrollableControl2
             get => new(_metal.Width * 4, _metal.Height * 4);
             set
             {
-                ArgumentOutOfRangeException.ThrowIfLessThan(value.Width, LevelMetal.MinWidth * 4);
-                ArgumentOutOfRangeException.ThrowIfGreaterThan(value.Width, LevelMetal.MaxWidth * 4);
-                ArgumentOutOfRangeException.ThrowIfLessThan(value.Height, LevelMetal.MinHeight * 4);
-                ArgumentOutOfRangeException.ThrowIfGreaterThan(value.Height, LevelMetal.MaxHeight * 4);
+                ArgumentOutOfRangeException.ThrowIfLessThan(value.Width, MinWidth);
+                ArgumentOutOfRangeException.ThrowIfGreaterThan(value.Width, MaxWidth);
+                ArgumentOutOfRangeException.ThrowIfLessThan(value.Height, MinHeight);
+                ArgumentOutOfRangeException.ThrowIfGreaterThan(value.Height, MaxHeight);
                 ThrowIfUnused();
 
                 // Packs width/4 - 1 into the high nibble and height/4 - 1 into the low nibble. For
