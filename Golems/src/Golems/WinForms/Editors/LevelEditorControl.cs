@@ -2243,8 +2243,8 @@ internal sealed class LevelEditorControl : ScrollableControl2
         // An 8-pixel margin surrounds the image. The level starts _levelYOffset rows down, and the
         // viewable frame skips 16 pixels on the left and spans 1584 columns.
         _imageRect = new Rectangle(8, 8, _imageWidth * _zoom, _imageHeight * _zoom);
-        _levelRect = new Rectangle(_imageRect.X, _imageRect.Y + _levelYOffset * _zoom, _imageWidth * _zoom, 160 * _zoom);
-        _viewableRect = new Rectangle(_imageRect.X + 16 * _zoom, _imageRect.Y + _levelYOffset * _zoom, 1584 * _zoom, 160 * _zoom);
+        _levelRect = new Rectangle(_imageRect.X, _imageRect.Y + _levelYOffset * _zoom, _imageWidth * _zoom, GameState.TerrainImageHeight * _zoom);
+        _viewableRect = new Rectangle(_imageRect.X + ViewRenderer.TerrainImageViewXOffset * _zoom, _imageRect.Y + _levelYOffset * _zoom, ViewRenderer.MaxWidth * _zoom, ViewRenderer.Height * _zoom);
     }
 
     private void UpdatePalette()
