@@ -141,7 +141,7 @@ internal sealed partial class GameControl : Control
 
 	public void Unload()
 	{
-		_timer.Change(-1, -1);
+		_timer.Change(Timeout.Infinite, Timeout.Infinite);
 		_game?.Dispose();
 		_game = null;
 		Invalidate();
@@ -402,8 +402,8 @@ internal sealed partial class GameControl : Control
 		{
 
 			// The size is never taken below 320×200.
-			if (width < 320) width = 320;
-			if (height < 200) height = 200;
+			if (width < MinWidth) width = MinWidth;
+			if (height < MinHeight) height = MinHeight;
 
 			if (width == _width && height == _height) return;
 
