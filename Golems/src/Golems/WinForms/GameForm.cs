@@ -731,7 +731,7 @@ internal sealed partial class GameForm : Form
         var level = _levels[index];
 
         // Ground IDs above 78 are rejected here, before a file name is built from them.
-        if (level.GroundId > 78)
+        if (level.GroundId > FileNames.MaxGroundId)
         {
             MessageBox.Show("Invalid ground ID.", "Failed to Load Level", MessageBoxButtons.OK, MessageBoxIcon.Error);
 
@@ -795,7 +795,7 @@ internal sealed partial class GameForm : Form
         // A SpecialId of 0 means the level has no special graphics, and vgaSpecial stays null.
         if (level.SpecialId != 0)
         {
-            if (level.SpecialId > 79)
+            if (level.SpecialId > FileNames.MaxSpecialId)
             {
                 MessageBox.Show("Invalid special ID.", "Failed to Load Level", MessageBoxButtons.OK, MessageBoxIcon.Error);
 
