@@ -405,10 +405,10 @@ internal sealed partial class GameForm : Form
                     {
                         // Scratch buffers of 32 bytes each for Replay.LoadReplayFileFrom. Being
                         // stackalloc, they live only inside this lambda.
-                        Span<byte> segment0Bytes = stackalloc byte[32];
-                        Span<byte> segment1Bytes = stackalloc byte[32];
+                        Span<byte> levelName = stackalloc byte[32];
+                        Span<byte> problemHash = stackalloc byte[32];
 
-                        replay = Replay.LoadReplayFileFrom(replayFileStream, segment0Bytes, segment1Bytes);
+                        replay = Replay.LoadReplayFileFrom(replayFileStream, levelName, problemHash);
                     }
 
                     var replayableGameState = ReplayableGameState.Validate(gameState, replay);
