@@ -293,11 +293,11 @@ internal sealed partial class GameForm : Form
 
                 var logoImageHash = SHA512.HashData(vgaMain.Segment3.LogoImage.AsSpan());
 
-                foreach (var x in _logoVersionInfos)
+                foreach (var candidate in _logoVersionInfos)
                 {
-                    if (x.LogoImageHash.AsSpan().SequenceEqual(logoImageHash))
+                    if (candidate.LogoImageHash.AsSpan().SequenceEqual(logoImageHash))
                     {
-                        logoVersionInfo = x;
+                        logoVersionInfo = candidate;
                     }
                 }
 
