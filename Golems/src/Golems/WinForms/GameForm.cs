@@ -546,9 +546,6 @@ internal sealed partial class GameForm : Form
             return;
         }
 
-        _gameControl.GetReplay();
-        _gameControl.GetInitialGameState();
-
         // Fewer saved than required counts as failure. When the player chooses to retry, the level
         // restarts paused.
         if (results.SavedCount < results.RequiredCount)
