@@ -30,10 +30,10 @@ internal sealed class ManagedBitmap : IDisposable
         // 128, height 10 gives 1280 elements.
         Pixels = GC.AllocateArray<uint>(pitch * height, pinned: true);
         _pixelsHandle = GCHandle.Alloc(Pixels, GCHandleType.Pinned);
-        var pixelsHandle = _pixelsHandle.AddrOfPinnedObject();
+        var pixelsAddress = _pixelsHandle.AddrOfPinnedObject();
 
         // The stride is in bytes, so 4 per pixel; with pitch 128 it is 512.
-        Bitmap = new(width, height, pitch * sizeof(uint), PixelFormat.Format32bppPArgb, pixelsHandle);
+        Bitmap = new(width, height, pitch * sizeof(uint), PixelFormat.Format32bppPArgb, pixelsAddress);
         _keepAliveTable.Add(Bitmap, Pixels);
         Pitch = pitch;
     }
@@ -82,12 +82,12 @@ internal sealed class ManagedBitmap : IDisposable
 
         var pixels = Pixels.AsSpan();
 
-        var acc = y * Pitch + x;
+        var offset = y * Pitch + x;
         var width = rectangle.Width;
         for (var count = rectangle.Height; count > 0; count--)
         {
-            pixels.Slice(acc, width).Clear();
-            acc += Pitch;
+            pixels.Slice(offset, width).Clear();
+            offset += Pitch;
         }
     }
 
@@ -179,9 +179,9 @@ internal sealed class ManagedBitmap : IDisposable
         if (y >= bitmapHeight || y + height <= 0)
             return;
 
-        var offset = y + height - bitmapHeight;
-        if (offset > 0)
-            height -= offset;
+        var overflow = y + height - bitmapHeight;
+        if (overflow > 0)
+            height -= overflow;
 
         if (y < 0)
         {
@@ -197,11 +197,11 @@ internal sealed class ManagedBitmap : IDisposable
         // Source row skip; it grows by the pixels trimmed at each edge so src still lands on the
         // next row's start.
         var spitch = srcBitmap.Pitch - width;
-        offset = x + width - bitmapWidth;
-        if (offset > 0)
+        overflow = x + width - bitmapWidth;
+        if (overflow > 0)
         {
-            width -= offset;
-            spitch += offset;
+            width -= overflow;
+            spitch += overflow;
         }
 
         if (x < 0)

@@ -21,11 +21,11 @@ internal sealed class ManagedBitmap8 : IDisposable
         // Rows are packed with no padding, so width bytes per row.
         Pixels = GC.AllocateArray<byte>(width * height, pinned: true);
         _pixelsHandle = GCHandle.Alloc(Pixels, GCHandleType.Pinned);
-        var pixelsHandle = _pixelsHandle.AddrOfPinnedObject();
+        var pixelsAddress = _pixelsHandle.AddrOfPinnedObject();
 
         // The stride equals width in bytes; GDI+ expects it to be a multiple of 4, so width should
         // be too.
-        Bitmap = new(width, height, width, PixelFormat.Format8bppIndexed, pixelsHandle);
+        Bitmap = new(width, height, width, PixelFormat.Format8bppIndexed, pixelsAddress);
         _keepAliveTable.Add(Bitmap, Pixels);
     }
 
