@@ -88,7 +88,7 @@ internal sealed class ManagedBitmap : IDisposable
         uint[] dstImage = Pixels;
         int offset = rectY * Pitch + rectX;
         // Moves from the end of one cleared span to the start of the same span on the next row.
-        int nSkipIncrement = Pitch - rectWidth;
+        int dstSkipIncrement = Pitch - rectWidth;
 
         while (remainingRows-- > 0)
         {
@@ -98,7 +98,7 @@ internal sealed class ManagedBitmap : IDisposable
                 ++drawnPixelInRow;
             }
 
-            offset += nSkipIncrement;
+            offset += dstSkipIncrement;
         }
     }
 
@@ -170,13 +170,13 @@ internal sealed class ManagedBitmap : IDisposable
         int srcOffset = 0;
         uint[] dstImage = Pixels;
         int dstOffset = y * Pitch + x;
-        int nSkipIncrement = Pitch - srcWidth * scale;
+        int dstSkipIncrement = Pitch - srcWidth * scale;
 
         while (srcHeight-- > 0)
         {
             // Each source row is written scale times. srcOffset steps back after each copy so the
             // same row is read again.
-            for (int outterScaleLoopIndex = scale; outterScaleLoopIndex > 0; outterScaleLoopIndex--)
+            for (int outerScaleLoopIndex = scale; outerScaleLoopIndex > 0; outerScaleLoopIndex--)
             {
                 for (int innerLoopIndex = srcWidth; innerLoopIndex > 0; --innerLoopIndex)
                 {
@@ -191,7 +191,7 @@ internal sealed class ManagedBitmap : IDisposable
                     ++srcOffset;
                 }
 
-                dstOffset += nSkipIncrement;
+                dstOffset += dstSkipIncrement;
                 srcOffset -= srcWidth;
             }
 
@@ -204,11 +204,11 @@ internal sealed class ManagedBitmap : IDisposable
         int srcOffset = 0;
         uint[] dstImage = Pixels;
         int dstOffset = y * Pitch + x;
-        int nSkipIncrement = Pitch - srcWidth * scale;
+        int dstSkipIncrement = Pitch - srcWidth * scale;
 
         while (srcHeight-- > 0)
         {
-            for (int outterScaleLoopIndex = scale; outterScaleLoopIndex > 0; outterScaleLoopIndex--)
+            for (int outerScaleLoopIndex = scale; outerScaleLoopIndex > 0; outerScaleLoopIndex--)
             {
                 for (int innerLoopIndex = srcWidth; innerLoopIndex > 0; --innerLoopIndex)
                 {
@@ -226,7 +226,7 @@ internal sealed class ManagedBitmap : IDisposable
                     ++srcOffset;
                 }
 
-                dstOffset += nSkipIncrement;
+                dstOffset += dstSkipIncrement;
                 srcOffset -= srcWidth;
             }
 
