@@ -3,13 +3,6 @@ namespace Windows.Win32.Graphics.Gdi;
 /// <summary>
 /// A handle to the region.
 /// </summary>
-/// <remarks>
-/// <para>
-/// These are not generated, because some of the P/Invokes are using the explicit
-/// return type which is a derived type from the HGDIOBJ you would expect to use.
-/// This is from CreateEllipticRgn not being annotated.
-/// </para>
-/// </remarks>
 internal readonly partial struct HRGN
 {
     /// <summary>
