@@ -293,11 +293,11 @@ internal sealed partial class GameForm : Form
 
                 var logoImageHash = SHA512.HashData(vgaMain.Segment3.LogoImage.AsSpan());
 
-                foreach (var x in _logoVersionInfos)
+                foreach (var candidate in _logoVersionInfos)
                 {
-                    if (x.LogoImageHash.AsSpan().SequenceEqual(logoImageHash))
+                    if (candidate.LogoImageHash.AsSpan().SequenceEqual(logoImageHash))
                     {
-                        logoVersionInfo = x;
+                        logoVersionInfo = candidate;
                     }
                 }
 
@@ -405,10 +405,10 @@ internal sealed partial class GameForm : Form
                     {
                         // Scratch buffers of 32 bytes each for Replay.LoadReplayFileFrom. Being
                         // stackalloc, they live only inside this lambda.
-                        Span<byte> segment0Bytes = stackalloc byte[32];
-                        Span<byte> segment1Bytes = stackalloc byte[32];
+                        Span<byte> levelName = stackalloc byte[32];
+                        Span<byte> problemHash = stackalloc byte[32];
 
-                        replay = Replay.LoadReplayFileFrom(replayFileStream, segment0Bytes, segment1Bytes);
+                        replay = Replay.LoadReplayFileFrom(replayFileStream, levelName, problemHash);
                     }
 
                     var replayableGameState = ReplayableGameState.Validate(gameState, replay);
@@ -545,9 +545,6 @@ internal sealed partial class GameForm : Form
         {
             return;
         }
-
-        _gameControl.GetReplay();
-        _gameControl.GetInitialGameState();
 
         // Fewer saved than required counts as failure. When the player chooses to retry, the level
         // restarts paused.
@@ -731,7 +728,7 @@ internal sealed partial class GameForm : Form
         var level = _levels[index];
 
         // Ground IDs above 78 are rejected here, before a file name is built from them.
-        if (level.GroundId > 78)
+        if (level.GroundId > FileNames.MaxGroundId)
         {
             MessageBox.Show("Invalid ground ID.", "Failed to Load Level", MessageBoxButtons.OK, MessageBoxIcon.Error);
 
@@ -795,7 +792,7 @@ internal sealed partial class GameForm : Form
         // A SpecialId of 0 means the level has no special graphics, and vgaSpecial stays null.
         if (level.SpecialId != 0)
         {
-            if (level.SpecialId > 79)
+            if (level.SpecialId > FileNames.MaxSpecialId)
             {
                 MessageBox.Show("Invalid special ID.", "Failed to Load Level", MessageBoxButtons.OK, MessageBoxIcon.Error);
 
