@@ -145,10 +145,10 @@ public class SpecialEditorTests
 		// The same colours with blank images.
 		WriteSample(editor, "VGASPEC1.DAT", new(sample.VgaViewCustomColors, sample.EgaPreviewCustomColors, sample.EgaViewCustomColors, [.. Enumerable.Repeat(ImmutableArray.Create(new byte[38400]), 4)]));
 		editor.Click("_loadMenuItem", "VGASPEC0.DAT");
-		editor.Click("_exportPieceMenuItem", "Special.gif");
+		editor.Click("_exportSpecialMenuItem", "Special.gif");
 		editor.Click("_loadMenuItem", "VGASPEC1.DAT");
 
-		editor.Click("_importPieceMenuItem", "Special.gif");
+		editor.Click("_importSpecialMenuItem", "Special.gif");
 
 		Assert.Equal(sample.Images.Select(i => i.ToArray()), editor.Special.Images.Select(i => i.ToArray()));
 	}

@@ -44,8 +44,8 @@ partial class VgaSpecialEditorForm
             _zoomInMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             _zoomOutMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             _specialMenu = new System.Windows.Forms.ToolStripMenuItem();
-            _importPieceMenuItem = new System.Windows.Forms.ToolStripMenuItem();
-            _exportPieceMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            _importSpecialMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            _exportSpecialMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             _paletteMenu = new System.Windows.Forms.ToolStripMenuItem();
             _importPaletteMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             _exportPaletteMenuItem = new System.Windows.Forms.ToolStripMenuItem();
@@ -189,24 +189,24 @@ partial class VgaSpecialEditorForm
             // 
             // _specialMenu
             // 
-            _specialMenu.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] { _importPieceMenuItem, _exportPieceMenuItem });
+            _specialMenu.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] { _importSpecialMenuItem, _exportSpecialMenuItem });
             _specialMenu.Name = "_specialMenu";
             _specialMenu.Size = new System.Drawing.Size(56, 22);
             _specialMenu.Text = "&Special";
             // 
-            // _importPieceMenuItem
+            // _importSpecialMenuItem
             // 
-            _importPieceMenuItem.Name = "_importPieceMenuItem";
-            _importPieceMenuItem.Size = new System.Drawing.Size(119, 22);
-            _importPieceMenuItem.Text = "&Import...";
-            _importPieceMenuItem.Click += HandleImportSpecialMenuItemClicked;
+            _importSpecialMenuItem.Name = "_importSpecialMenuItem";
+            _importSpecialMenuItem.Size = new System.Drawing.Size(119, 22);
+            _importSpecialMenuItem.Text = "&Import...";
+            _importSpecialMenuItem.Click += HandleImportSpecialMenuItemClicked;
             // 
-            // _exportPieceMenuItem
+            // _exportSpecialMenuItem
             // 
-            _exportPieceMenuItem.Name = "_exportPieceMenuItem";
-            _exportPieceMenuItem.Size = new System.Drawing.Size(119, 22);
-            _exportPieceMenuItem.Text = "&Export...";
-            _exportPieceMenuItem.Click += HandleExportSpecialMenuItemClicked;
+            _exportSpecialMenuItem.Name = "_exportSpecialMenuItem";
+            _exportSpecialMenuItem.Size = new System.Drawing.Size(119, 22);
+            _exportSpecialMenuItem.Text = "&Export...";
+            _exportSpecialMenuItem.Click += HandleExportSpecialMenuItemClicked;
             // 
             // _paletteMenu
             // 
@@ -464,8 +464,8 @@ partial class VgaSpecialEditorForm
     private System.Windows.Forms.ToolStripMenuItem _zoomInMenuItem;
     private System.Windows.Forms.ToolStripMenuItem _zoomOutMenuItem;
     private System.Windows.Forms.ToolStripMenuItem _specialMenu;
-    private System.Windows.Forms.ToolStripMenuItem _importPieceMenuItem;
-    private System.Windows.Forms.ToolStripMenuItem _exportPieceMenuItem;
+    private System.Windows.Forms.ToolStripMenuItem _importSpecialMenuItem;
+    private System.Windows.Forms.ToolStripMenuItem _exportSpecialMenuItem;
     private System.Windows.Forms.ToolStripMenuItem _paletteMenu;
     private System.Windows.Forms.ToolStripMenuItem _importPaletteMenuItem;
     private System.Windows.Forms.ToolStripMenuItem _exportPaletteMenuItem;
