@@ -892,38 +892,38 @@ internal partial class VgaSpecialEditorForm : Form
 
     private static readonly VgaColor[] _defaultVgaStandardPreviewSharedColors =
     [
-        new((byte)0, (byte)0, (byte)0),
-        new((byte)16, (byte)16, (byte)56),
-        new((byte)0, (byte)44, (byte)0),
-        new((byte)60, (byte)52, (byte)52),
-        new((byte)60, (byte)60, (byte)0),
-        new((byte)60, (byte)8, (byte)8),
-        new((byte)32, (byte)32, (byte)32),
-        new((byte)56, (byte)32, (byte)8),
+        new(0, 0, 0),
+        new(16, 16, 56),
+        new(0, 44, 0),
+        new(60, 52, 52),
+        new(60, 60, 0),
+        new(60, 8, 8),
+        new(32, 32, 32),
+        new(56, 32, 8),
     ];
 
     private static readonly VgaColor[] _defaultVgaHolidayPreviewSharedColors =
     [
-        new((byte)0, (byte)0, (byte)0),
-        new((byte)60, (byte)8, (byte)8),
-        new((byte)0, (byte)44, (byte)0),
-        new((byte)60, (byte)52, (byte)52),
-        new((byte)60, (byte)60, (byte)0),
-        new((byte)16, (byte)16, (byte)56),
-        new((byte)32, (byte)32, (byte)32),
-        new((byte)52, (byte)52, (byte)36),
+        new(0, 0, 0),
+        new(60, 8, 8),
+        new(0, 44, 0),
+        new(60, 52, 52),
+        new(60, 60, 0),
+        new(16, 16, 56),
+        new(32, 32, 32),
+        new(52, 52, 36),
     ];
 
     private static readonly EgaColor[] _defaultEgaPreviewSharedColors =
     [
-        new((byte)0),
-        new((byte)63),
-        new((byte)2),
-        new((byte)57),
-        new((byte)60),
-        new((byte)62),
-        new((byte)7),
-        new((byte)7),
+        new(0),
+        new(63),
+        new(2),
+        new(57),
+        new(60),
+        new(62),
+        new(7),
+        new(7),
     ];
 
     /// <summary>
