@@ -182,8 +182,8 @@ internal partial class VgaSpecialEditorForm : Form
             egaViewCustomColors.Add(default);
         }
 
-        ImmutableArray<byte>.Builder imageBuilder = ImmutableArray.CreateBuilder<byte>(38400);
-        for (int i = 0; i < 38400; ++i)
+        ImmutableArray<byte>.Builder imageBuilder = ImmutableArray.CreateBuilder<byte>(VgaSpecial.ImageWidth * VgaSpecial.ImageHeight);
+        for (int i = 0; i < VgaSpecial.ImageWidth * VgaSpecial.ImageHeight; ++i)
         {
             imageBuilder.Add(0);
         }
@@ -389,16 +389,16 @@ internal partial class VgaSpecialEditorForm : Form
 
         // The four 960 × 40 images are stacked into one 960 × 160 image, 153600 bytes. Index 0 is
         // written as the transparent key.
-        byte[] bitmapPixels = new byte[38400 * 4];
+        byte[] bitmapPixels = new byte[VgaSpecial.ImageWidth * VgaSpecial.ImageHeight * 4];
         for (int i = 0; i < 4; ++i)
         {
-            _vgaSpecial.Images[i].CopyTo(bitmapPixels.AsSpan(38400 * i));
+            _vgaSpecial.Images[i].CopyTo(bitmapPixels.AsSpan(VgaSpecial.ImageWidth * VgaSpecial.ImageHeight * i));
         }
 
         try
         {
             using FileStream stream = new(imageFilePath, FileMode.Create, FileAccess.Write);
-            GifExport.WriteKeyed(stream, bitmapPixels, 960, 160, _colors, 0);
+            GifExport.WriteKeyed(stream, bitmapPixels, VgaSpecial.ImageWidth, VgaSpecial.ImageHeight * 4, _colors, 0);
         }
         catch (Exception ex)
         {
@@ -981,8 +981,8 @@ internal partial class VgaSpecialEditorForm : Form
 
     private void UpdateImage()
     {
-        const int width = 960;
-        const int height = 160;
+        const int width = VgaSpecial.ImageWidth;
+        const int height = VgaSpecial.ImageHeight * 4;
 
         // The bitmap is reused when its size already matches, to avoid allocating a new one on
         // every redraw.
@@ -999,7 +999,7 @@ internal partial class VgaSpecialEditorForm : Form
         for (int i = 0; i < 4; ++i)
         {
             // Each image is 960 × 40 and is drawn at row 40 × i, giving a 960 × 160 view.
-            bitmap.BlitUnclipped(_vgaSpecial.Images[i].AsSpan(), width, 40, _colors, 0, 40 * i, 1);
+            bitmap.BlitUnclipped(_vgaSpecial.Images[i].AsSpan(), width, VgaSpecial.ImageHeight, _colors, 0, VgaSpecial.ImageHeight * i, 1);
         }
 
         _imageView.Bitmap = bitmap;
