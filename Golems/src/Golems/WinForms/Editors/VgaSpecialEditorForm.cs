@@ -175,11 +175,11 @@ internal partial class VgaSpecialEditorForm : Form
         }
 
         ImmutableArray<EgaColor> egaPreviewCustomColors = ImmutableCollectionsMarshal.AsImmutableArray(new EgaColor[8]);
-        ImmutableArray<EgaColor>.Builder egaViewCustomColors = ImmutableArray.CreateBuilder<EgaColor>(8);
-        egaViewCustomColors.Add(VgaSpecial.EgaColor8);
+        ImmutableArray<EgaColor>.Builder egaViewCustomColorsBuilder = ImmutableArray.CreateBuilder<EgaColor>(8);
+        egaViewCustomColorsBuilder.Add(VgaSpecial.EgaColor8);
         for (int i = 1; i < 8; ++i)
         {
-            egaViewCustomColors.Add(default);
+            egaViewCustomColorsBuilder.Add(default);
         }
 
         ImmutableArray<byte>.Builder imageBuilder = ImmutableArray.CreateBuilder<byte>(VgaSpecial.ImageWidth * VgaSpecial.ImageHeight);
@@ -200,7 +200,7 @@ internal partial class VgaSpecialEditorForm : Form
         return new(
             vgaViewCustomColorsBuilder.MoveToImmutable(),
             egaPreviewCustomColors,
-            egaViewCustomColors.MoveToImmutable(),
+            egaViewCustomColorsBuilder.MoveToImmutable(),
             imagesBuilder.MoveToImmutable());
     }
 
@@ -870,13 +870,13 @@ internal partial class VgaSpecialEditorForm : Form
 
         if (_autoGeneratePreviewPalettesCheckBox.Checked)
         {
-            Span<EgaColor> egaColor = new ReadOnlySpan<EgaColor>(_egaViewPalette).ToArray();
-            for (int i = 0; i < egaColor.Length; ++i)
+            Span<EgaColor> cgaCompatibleColors = new ReadOnlySpan<EgaColor>(_egaViewPalette).ToArray();
+            for (int i = 0; i < cgaCompatibleColors.Length; ++i)
             {
-                egaColor[i] = egaColor[i].ToCgaCompatible();
+                cgaCompatibleColors[i] = cgaCompatibleColors[i].ToCgaCompatible();
             }
 
-            ImmutableArray<EgaColor> customColors = ImmutableArray.Create(egaColor.Slice(8, 8));
+            ImmutableArray<EgaColor> customColors = ImmutableArray.Create(cgaCompatibleColors.Slice(8, 8));
             _vgaSpecial = new(_vgaSpecial.VgaViewCustomColors, customColors, _vgaSpecial.EgaViewCustomColors, _vgaSpecial.Images);
         }
 
