@@ -352,8 +352,6 @@ internal partial class VgaSpecialEditorForm : Form
             // The bitmap is mapped to indices through the current 16 colors, so the combo box
             // selection changes how an imported GIF is read.
             images = ImageImport.ReadVgaSpecialImages(bitmap, _colors);
-            _ = bitmap.Width;
-            _ = bitmap.Height;
         }
         catch (Exception ex)
         {
