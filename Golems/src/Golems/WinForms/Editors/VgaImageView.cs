@@ -170,10 +170,10 @@ internal sealed class VgaImageView : ScrollableControl2
             e.Graphics.PixelOffsetMode = PixelOffsetMode.Default;
             // Border drawn one pixel outside the image, with width and height plus one to enclose
             // it.
-            var effectAreaBounds = new Rectangle(_bitmapRect.X - 1, _bitmapRect.Y - 1, _bitmapRect.Width + 1, _bitmapRect.Height + 1);
-            e.Graphics.DrawRectangle(Pens.Black, effectAreaBounds);
+            var bitmapBorderBounds = new Rectangle(_bitmapRect.X - 1, _bitmapRect.Y - 1, _bitmapRect.Width + 1, _bitmapRect.Height + 1);
+            e.Graphics.DrawRectangle(Pens.Black, bitmapBorderBounds);
             using var dashPen = new Pen(Color.Gray) { DashStyle = DashStyle.Dash, DashPattern = [2, 2] };
-            DrawRect(e.Graphics, dashPen, effectAreaBounds);
+            DrawRect(e.Graphics, dashPen, bitmapBorderBounds);
         }
 
         if (_effectArea is { } effectArea)
@@ -201,10 +201,10 @@ internal sealed class VgaImageView : ScrollableControl2
                 {
                     // Whole notches, signed; e.g. an accumulated -250 gives -2 and leaves -10
                     // behind.
-                    var sgn = _mouseDelta / _mouseDeltaUnit;
+                    var notches = _mouseDelta / _mouseDeltaUnit;
                     _mouseDelta %= _mouseDeltaUnit;
                     // Never below 1, which the Zoom setter would otherwise reject.
-                    Zoom = int.Max(1, Zoom + sgn);
+                    Zoom = int.Max(1, Zoom + notches);
                 }
                 // Marking the event handled stops the base class from also scrolling on
                 // Ctrl+Wheel.
