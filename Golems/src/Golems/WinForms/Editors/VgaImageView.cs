@@ -100,9 +100,7 @@ internal sealed class VgaImageView : ScrollableControl2
 
             // Re-project the same image point at the new zoom so it stays under the cursor: 60 at
             // zoom 3 gives scroll 180 - 20 = 160.
-            savedScrollPosition = new Point((int)float.Round(zoomFocusX * _zoom) - cursorPos.X, (int)float.Round(zoomFocusY * _zoom) - cursorPos.Y);
-
-            ScrollPosition = savedScrollPosition;
+            ScrollPosition = new Point((int)float.Round(zoomFocusX * _zoom) - cursorPos.X, (int)float.Round(zoomFocusY * _zoom) - cursorPos.Y);
             Invalidate();
 
             // Raised on every change that gets past the equality check, even if clamping left the
