@@ -175,15 +175,15 @@ internal partial class VgaSpecialEditorForm : Form
         }
 
         ImmutableArray<EgaColor> egaPreviewCustomColors = ImmutableCollectionsMarshal.AsImmutableArray(new EgaColor[8]);
-        ImmutableArray<EgaColor>.Builder egaViewCustomColors = ImmutableArray.CreateBuilder<EgaColor>(8);
-        egaViewCustomColors.Add(VgaSpecial.EgaColor8);
+        ImmutableArray<EgaColor>.Builder egaViewCustomColorsBuilder = ImmutableArray.CreateBuilder<EgaColor>(8);
+        egaViewCustomColorsBuilder.Add(VgaSpecial.EgaColor8);
         for (int i = 1; i < 8; ++i)
         {
-            egaViewCustomColors.Add(default);
+            egaViewCustomColorsBuilder.Add(default);
         }
 
-        ImmutableArray<byte>.Builder imageBuilder = ImmutableArray.CreateBuilder<byte>(38400);
-        for (int i = 0; i < 38400; ++i)
+        ImmutableArray<byte>.Builder imageBuilder = ImmutableArray.CreateBuilder<byte>(VgaSpecial.ImageWidth * VgaSpecial.ImageHeight);
+        for (int i = 0; i < VgaSpecial.ImageWidth * VgaSpecial.ImageHeight; ++i)
         {
             imageBuilder.Add(0);
         }
@@ -200,7 +200,7 @@ internal partial class VgaSpecialEditorForm : Form
         return new(
             vgaViewCustomColorsBuilder.MoveToImmutable(),
             egaPreviewCustomColors,
-            egaViewCustomColors.MoveToImmutable(),
+            egaViewCustomColorsBuilder.MoveToImmutable(),
             imagesBuilder.MoveToImmutable());
     }
 
@@ -352,8 +352,6 @@ internal partial class VgaSpecialEditorForm : Form
             // The bitmap is mapped to indices through the current 16 colors, so the combo box
             // selection changes how an imported GIF is read.
             images = ImageImport.ReadVgaSpecialImages(bitmap, _colors);
-            _ = bitmap.Width;
-            _ = bitmap.Height;
         }
         catch (Exception ex)
         {
@@ -389,16 +387,16 @@ internal partial class VgaSpecialEditorForm : Form
 
         // The four 960 × 40 images are stacked into one 960 × 160 image, 153600 bytes. Index 0 is
         // written as the transparent key.
-        byte[] bitmapPixels = new byte[38400 * 4];
+        byte[] bitmapPixels = new byte[VgaSpecial.ImageWidth * VgaSpecial.ImageHeight * 4];
         for (int i = 0; i < 4; ++i)
         {
-            _vgaSpecial.Images[i].CopyTo(bitmapPixels.AsSpan(38400 * i));
+            _vgaSpecial.Images[i].CopyTo(bitmapPixels.AsSpan(VgaSpecial.ImageWidth * VgaSpecial.ImageHeight * i));
         }
 
         try
         {
             using FileStream stream = new(imageFilePath, FileMode.Create, FileAccess.Write);
-            GifExport.WriteKeyed(stream, bitmapPixels, 960, 160, _colors, 0);
+            GifExport.WriteKeyed(stream, bitmapPixels, VgaSpecial.ImageWidth, VgaSpecial.ImageHeight * 4, _colors, 0);
         }
         catch (Exception ex)
         {
@@ -870,13 +868,13 @@ internal partial class VgaSpecialEditorForm : Form
 
         if (_autoGeneratePreviewPalettesCheckBox.Checked)
         {
-            Span<EgaColor> egaColor = new ReadOnlySpan<EgaColor>(_egaViewPalette).ToArray();
-            for (int i = 0; i < egaColor.Length; ++i)
+            Span<EgaColor> cgaCompatibleColors = new ReadOnlySpan<EgaColor>(_egaViewPalette).ToArray();
+            for (int i = 0; i < cgaCompatibleColors.Length; ++i)
             {
-                egaColor[i] = egaColor[i].ToCgaCompatible();
+                cgaCompatibleColors[i] = cgaCompatibleColors[i].ToCgaCompatible();
             }
 
-            ImmutableArray<EgaColor> customColors = ImmutableArray.Create(egaColor.Slice(8, 8));
+            ImmutableArray<EgaColor> customColors = ImmutableArray.Create(cgaCompatibleColors.Slice(8, 8));
             _vgaSpecial = new(_vgaSpecial.VgaViewCustomColors, customColors, _vgaSpecial.EgaViewCustomColors, _vgaSpecial.Images);
         }
 
@@ -892,38 +890,38 @@ internal partial class VgaSpecialEditorForm : Form
 
     private static readonly VgaColor[] _defaultVgaStandardPreviewSharedColors =
     [
-        new((byte)0, (byte)0, (byte)0),
-        new((byte)16, (byte)16, (byte)56),
-        new((byte)0, (byte)44, (byte)0),
-        new((byte)60, (byte)52, (byte)52),
-        new((byte)60, (byte)60, (byte)0),
-        new((byte)60, (byte)8, (byte)8),
-        new((byte)32, (byte)32, (byte)32),
-        new((byte)56, (byte)32, (byte)8),
+        new(0, 0, 0),
+        new(16, 16, 56),
+        new(0, 44, 0),
+        new(60, 52, 52),
+        new(60, 60, 0),
+        new(60, 8, 8),
+        new(32, 32, 32),
+        new(56, 32, 8),
     ];
 
     private static readonly VgaColor[] _defaultVgaHolidayPreviewSharedColors =
     [
-        new((byte)0, (byte)0, (byte)0),
-        new((byte)60, (byte)8, (byte)8),
-        new((byte)0, (byte)44, (byte)0),
-        new((byte)60, (byte)52, (byte)52),
-        new((byte)60, (byte)60, (byte)0),
-        new((byte)16, (byte)16, (byte)56),
-        new((byte)32, (byte)32, (byte)32),
-        new((byte)52, (byte)52, (byte)36),
+        new(0, 0, 0),
+        new(60, 8, 8),
+        new(0, 44, 0),
+        new(60, 52, 52),
+        new(60, 60, 0),
+        new(16, 16, 56),
+        new(32, 32, 32),
+        new(52, 52, 36),
     ];
 
     private static readonly EgaColor[] _defaultEgaPreviewSharedColors =
     [
-        new((byte)0),
-        new((byte)63),
-        new((byte)2),
-        new((byte)57),
-        new((byte)60),
-        new((byte)62),
-        new((byte)7),
-        new((byte)7),
+        new(0),
+        new(63),
+        new(2),
+        new(57),
+        new(60),
+        new(62),
+        new(7),
+        new(7),
     ];
 
     /// <summary>
@@ -981,8 +979,8 @@ internal partial class VgaSpecialEditorForm : Form
 
     private void UpdateImage()
     {
-        const int width = 960;
-        const int height = 160;
+        const int width = VgaSpecial.ImageWidth;
+        const int height = VgaSpecial.ImageHeight * 4;
 
         // The bitmap is reused when its size already matches, to avoid allocating a new one on
         // every redraw.
@@ -999,7 +997,7 @@ internal partial class VgaSpecialEditorForm : Form
         for (int i = 0; i < 4; ++i)
         {
             // Each image is 960 × 40 and is drawn at row 40 × i, giving a 960 × 160 view.
-            bitmap.BlitUnclipped(_vgaSpecial.Images[i].AsSpan(), width, 40, _colors, 0, 40 * i, 1);
+            bitmap.BlitUnclipped(_vgaSpecial.Images[i].AsSpan(), width, VgaSpecial.ImageHeight, _colors, 0, VgaSpecial.ImageHeight * i, 1);
         }
 
         _imageView.Bitmap = bitmap;
