@@ -523,7 +523,7 @@ internal sealed partial class GameState
             throw new InvalidOperationException("Must be initial state.");
         }
 
-        Span<byte> temp = stackalloc byte[ProblemHashLength * 2];
+        Span<byte> hash = stackalloc byte[ProblemHashLength * 2];
         // Sized for the terrain bit-plane (1664 * 160 / 8 = 33280 bytes). The scalar block and the
         // mask planes fit inside this size.
         Span<byte> buffer = stackalloc byte[TerrainImageWidth * TerrainImageHeight / 8];
@@ -561,30 +561,30 @@ internal sealed partial class GameState
 
         buffer[bufferLength++] = (byte)this.GameMode;
 
-        SHA512.HashData(buffer[..bufferLength], temp);
+        SHA512.HashData(buffer[..bufferLength], hash);
 
         for (var i = 0; i < ProblemHashLength; i++)
         {
-            destination[i] = temp[i];
+            destination[i] = hash[i];
         }
 
         // Add terrain image.
         var terrainImage = (ReadOnlySpan<byte>)(_terrainImage ?? _terrainImageReference.AsSpan());
         ExtractPlane3(buffer, terrainImage);
 
-        SHA512.HashData(buffer, temp);
+        SHA512.HashData(buffer, hash);
 
         for (var i = 0; i < ProblemHashLength; i++)
         {
-            destination[i] ^= temp[i];
+            destination[i] ^= hash[i];
         }
 
         // Add effect map.
-        SHA512.HashData(Unsafe.As<AscribedEffect[], byte[]>(ref _effectMap!) ?? Unsafe.As<ImmutableArray<AscribedEffect>, ImmutableArray<byte>>(ref _effectMapReference).AsSpan(), temp);
+        SHA512.HashData(Unsafe.As<AscribedEffect[], byte[]>(ref _effectMap!) ?? Unsafe.As<ImmutableArray<AscribedEffect>, ImmutableArray<byte>>(ref _effectMapReference).AsSpan(), hash);
 
         for (var i = 0; i < ProblemHashLength; i++)
         {
-            destination[i] ^= temp[i];
+            destination[i] ^= hash[i];
         }
 
         // Add bash and mine styles.
@@ -604,11 +604,11 @@ internal sealed partial class GameState
         // The length assumes 8 bash masks of 16x10, 4 mine masks of 16x13 and one 16x22 explode
         // mask, 414 bytes in all. Any other number of masks would leave part of the plane unhashed
         // or include stale data.
-        SHA512.HashData(buffer[..((8 * 16 * 10 + 4 * 16 * 13 + 16 * 22) / 8)], temp);
+        SHA512.HashData(buffer[..((8 * 16 * 10 + 4 * 16 * 13 + 16 * 22) / 8)], hash);
 
         for (var i = 0; i < ProblemHashLength; i++)
         {
-            destination[i] ^= temp[i];
+            destination[i] ^= hash[i];
         }
     }
 
