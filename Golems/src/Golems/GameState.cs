@@ -569,7 +569,7 @@ internal sealed partial class GameState
         }
 
         // Add terrain image.
-        var terrainImage = (ReadOnlySpan<byte>)(_terrainImage ?? _terrainImageReference.AsSpan());
+        var terrainImage = _terrainImage ?? _terrainImageReference.AsSpan();
         ExtractPlane3(buffer, terrainImage);
 
         SHA512.HashData(buffer, hash);
