@@ -667,10 +667,10 @@ internal sealed partial class GameState
                 continue;
             }
 
-            var x2 = golem.X + golem.LeftOffset + 3;
-            var y2 = golem.YPlus16 - 16 + golem.TopOffset - 1;
+            var boxLeft = golem.X + golem.LeftOffset + 3;
+            var boxTop = golem.YPlus16 - 16 + golem.TopOffset - 1;
 
-            if (x < x2 || x >= x2 + 13 || y < y2 || y >= y2 + 13)
+            if (x < boxLeft || x >= boxLeft + 13 || y < boxTop || y >= boxTop + 13)
             {
                 continue;
             }
@@ -691,20 +691,19 @@ internal sealed partial class GameState
 
         // With idle set, or with no forward golem, the idle golem is preferred. It may itself be
         // 255.
-        var forwardGolemIndex2 = forwardGolemIndex != 255 && !idle ? (byte)forwardGolemIndex : (byte)idleGolemIndex;
-        var idleGolemIndex2 = (byte)idleGolemIndex;
+        var selectedGolemIndex = forwardGolemIndex != 255 && !idle ? (byte)forwardGolemIndex : (byte)idleGolemIndex;
         var sound = Sound.None;
 
         var assignedGolemIndex = skill switch
         {
-            StepAction.AssignClimbSkill => GetAssignClimbSkillGolem(forwardGolemIndex2),
-            StepAction.AssignFloatSkill => GetAssignFloatSkillGolem(forwardGolemIndex2),
-            StepAction.AssignBombSkill => GetAssignBombSkillGolem(forwardGolemIndex2),
-            StepAction.AssignBlockSkill => GetAssignBlockSkillGolem(forwardGolemIndex2),
-            StepAction.AssignBuildSkill => GetAssignBuildSkillGolem(forwardGolemIndex2, idleGolemIndex2),
-            StepAction.AssignBashSkill => GetAssignBashSkillGolem(forwardGolemIndex2, idleGolemIndex2, out sound),
-            StepAction.AssignMineSkill => GetAssignMineSkillGolem(forwardGolemIndex2, idleGolemIndex2, out sound),
-            StepAction.AssignDigSkill => GetAssignDigSkillGolem(forwardGolemIndex2, idleGolemIndex2),
+            StepAction.AssignClimbSkill => GetAssignClimbSkillGolem(selectedGolemIndex),
+            StepAction.AssignFloatSkill => GetAssignFloatSkillGolem(selectedGolemIndex),
+            StepAction.AssignBombSkill => GetAssignBombSkillGolem(selectedGolemIndex),
+            StepAction.AssignBlockSkill => GetAssignBlockSkillGolem(selectedGolemIndex),
+            StepAction.AssignBuildSkill => GetAssignBuildSkillGolem(selectedGolemIndex, (byte)idleGolemIndex),
+            StepAction.AssignBashSkill => GetAssignBashSkillGolem(selectedGolemIndex, (byte)idleGolemIndex, out sound),
+            StepAction.AssignMineSkill => GetAssignMineSkillGolem(selectedGolemIndex, (byte)idleGolemIndex, out sound),
+            StepAction.AssignDigSkill => GetAssignDigSkillGolem(selectedGolemIndex, (byte)idleGolemIndex),
             _ => throw new ArgumentException("Invalid value.", nameof(skill)),
         };
 
@@ -715,10 +714,10 @@ internal sealed partial class GameState
         if (assignedGolemIndex != 255)
         {
             ref var golem = ref _golems[assignedGolemIndex];
-            var x2 = golem.X + golem.LeftOffset + 3;
-            var y2 = golem.YPlus16 - 16 + golem.TopOffset - 1;
-            var dy = y - y2;
-            var dx = x - x2;
+            var boxLeft = golem.X + golem.LeftOffset + 3;
+            var boxTop = golem.YPlus16 - 16 + golem.TopOffset - 1;
+            var dy = y - boxTop;
+            var dx = x - boxLeft;
             // The click position is packed as row in the high nibble and column in the low nibble,
             // both 0 to 12, relative to the box. Example: dx=5, dy=3 gives 0x35. TryGetSelectionXY
             // unpacks the same layout.
@@ -729,7 +728,7 @@ internal sealed partial class GameState
             xyOffset = 255;
         }
 
-        results = new Results(forwardGolemIndex2, assignedGolemIndex, xyOffset, sound);
+        results = new Results(selectedGolemIndex, assignedGolemIndex, xyOffset, sound);
     }
 
     /// <summary>
@@ -757,11 +756,11 @@ internal sealed partial class GameState
             return false;
         }
 
-        var x2 = golem.X + golem.LeftOffset + 3;
-        var y2 = golem.YPlus16 - 16 + golem.TopOffset - 1;
+        var boxLeft = golem.X + golem.LeftOffset + 3;
+        var boxTop = golem.YPlus16 - 16 + golem.TopOffset - 1;
 
-        x = x2 + (xyOffset & 15);
-        y = y2 + (xyOffset >> 4);
+        x = boxLeft + (xyOffset & 15);
+        y = boxTop + (xyOffset >> 4);
 
         var forward = IsForward(in golem);
 
