@@ -1494,12 +1494,11 @@ internal sealed partial class GameState
                 continue;
             }
 
-            // A nonzero bombing countdown takes over the step. The golem's normal activity runs
-            // only when no countdown is active or when the countdown has just reached zero and
-            // switched the activity.
-            var bombed = golem.BombingStepsRemaining == 0 || !StepBombingGolem(ref golem);
+            // The golem's normal activity runs unless a bombing countdown has just reached zero
+            // and switched the activity, which takes over the step.
+            var stepsActivity = golem.BombingStepsRemaining == 0 || !StepBombingGolem(ref golem);
 
-            if (bombed)
+            if (stepsActivity)
             {
                 switch (golem.Activity)
                 {
