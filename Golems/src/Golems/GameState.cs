@@ -1358,9 +1358,9 @@ internal sealed partial class GameState
 
         DigSkillCount--;
         golem.Activity = GolemActivity.Digging;
-        // Starting at StepsPerTimeSecond (17) makes StepDiggingGolem clear the first two rows at
-        // once. Later frames only count up to 15, so the 17 value is reached only here.
-        golem.FrameIndex = StepsPerTimeSecond;
+        // Starting at 17 makes StepDiggingGolem clear the first two rows at once. Later frames
+        // only count up to 15, so the 17 value is reached only here.
+        golem.FrameIndex = 17;
         golem.LeftOffset = -8;
         golem.TopOffset = -12;
     }
@@ -1885,7 +1885,7 @@ internal sealed partial class GameState
     {
         // At 17, reached only through AssignDigSkill, two rows are cleared before the normal
         // one-row dig. Otherwise the golem digs one row every 8 frames.
-        if (golem.FrameIndex == StepsPerTimeSecond)
+        if (golem.FrameIndex == 17)
         {
             var leftX = golem.X + golem.LeftOffset + 4;
             var topY = golem.YPlus16 - 16 - 2;
