@@ -221,7 +221,7 @@ internal sealed partial class GameState
 
     /// <summary>
     /// Per-step animation frame and vertical offset while floating. Indexes 0 to 7 play once. After
-    /// that, the update at 1661 keeps bit 3 set, so playback cycles between 8 and 15.
+    /// that, the update in StepFloatingGolem keeps bit 3 set, so playback cycles between 8 and 15.
     /// </summary>
     private static readonly (byte FrameIndex, sbyte YOffset)[] _floatingFrameSequence =
     {
@@ -709,8 +709,7 @@ internal sealed partial class GameState
 
         byte xyOffset;
 
-        // NOTE: Fix a reported bug with the game where the XY offset was always valid even if the golem couldn't be
-        //       assigned.
+        // NOTE: The XY offset is valid only when a golem is assigned.
         if (assignedGolemIndex != 255)
         {
             ref var golem = ref _golems[assignedGolemIndex];
@@ -2602,7 +2601,7 @@ internal sealed partial class GameState
     private bool IsSolidTerrainClipYAfterAdd(in Golem golem, int ry)
     {
         var x = golem.X;
-        // Clip in case of negative values (was unsigned).
+        // Clip negative values to 0.
         var y = golem.YPlus16 - 16 + ry;
 
         if (y < 0)
@@ -2619,7 +2618,7 @@ internal sealed partial class GameState
     private bool IsSolidTerrainClipYBeforeAdd(in Golem golem, int rx, int ry)
     {
         var x = golem.X + rx;
-        // Clip in case of negative values (was unsigned).
+        // Clip negative values to 0.
         var y = golem.YPlus16 - 16;
 
         if (y < 0)
