@@ -1777,16 +1777,16 @@ internal sealed partial class GameState
 
     private void StepFloatingGolem(ref Golem golem)
     {
-        ref var tuple = ref _floatingFrameSequence[golem.FloatingFrameIndex];
+        ref var sequenceEntry = ref _floatingFrameSequence[golem.FloatingFrameIndex];
 
-        golem.FrameIndex = tuple.FrameIndex;
+        golem.FrameIndex = sequenceEntry.FrameIndex;
         // Example of the index sequence: 7 goes to (0 | 8) = 8, and 15 goes to (8 | 0) = 8, so the
         // opening frames never play again.
         golem.FloatingFrameIndex = (byte)(
             (golem.FloatingFrameIndex & 8) |
             ((golem.FloatingFrameIndex + 1) & 15));
 
-        var dy = tuple.YOffset;
+        var dy = sequenceEntry.YOffset;
         bool hitGround;
 
         // Upward or zero offsets from the sequence are applied without any terrain test.
