@@ -2888,11 +2888,9 @@ internal sealed partial class GameState
     /// </summary>
     private void StepTime()
     {
-        var done = true;
-
         if (TimeMinutesRemaining == 0 && TimeSecondsRemaining == 0)
         {
-            Done |= done;
+            Done = true;
             return;
         }
 
