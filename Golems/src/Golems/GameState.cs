@@ -2926,15 +2926,15 @@ internal sealed partial class GameState
         var buffer = Array.Empty<byte>();
         var index = 0;
 
-        var dx = 0;
+        var dataIndex = 0;
 
-        while (dx < data.Length)
+        while (dataIndex < data.Length)
         {
             ushort copyLength = 0;
 
-            for (; dx < data.Length && copyLength < ushort.MaxValue; copyLength++, dx++)
+            for (; dataIndex < data.Length && copyLength < ushort.MaxValue; copyLength++, dataIndex++)
             {
-                if (data[dx] != referenceData[dx])
+                if (data[dataIndex] != referenceData[dataIndex])
                 {
                     break;
                 }
@@ -2942,9 +2942,9 @@ internal sealed partial class GameState
 
             byte litLength = 0;
 
-            for (; dx < data.Length && litLength < byte.MaxValue; litLength++, dx++)
+            for (; dataIndex < data.Length && litLength < byte.MaxValue; litLength++, dataIndex++)
             {
-                if (data[dx] == referenceData[dx])
+                if (data[dataIndex] == referenceData[dataIndex])
                 {
                     break;
                 }
@@ -2964,7 +2964,7 @@ internal sealed partial class GameState
 
             index += sizeof(byte);
 
-            data.AsSpan(dx - litLength, litLength).CopyTo(buffer.AsSpan(index));
+            data.AsSpan(dataIndex - litLength, litLength).CopyTo(buffer.AsSpan(index));
 
             index += litLength;
         }
