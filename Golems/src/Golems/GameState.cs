@@ -691,7 +691,7 @@ internal sealed partial class GameState
 
         // With idle set, or with no forward golem, the idle golem is preferred. It may itself be
         // 255.
-        var selectedGolemIndex = forwardGolemIndex != 255 && !idle ? (byte)forwardGolemIndex : (byte)idleGolemIndex;
+        var selectedGolemIndex = forwardGolemIndex != NoGolemIndex && !idle ? (byte)forwardGolemIndex : (byte)idleGolemIndex;
         var sound = Sound.None;
 
         var assignedGolemIndex = skill switch
@@ -710,7 +710,7 @@ internal sealed partial class GameState
         byte xyOffset;
 
         // NOTE: The XY offset is valid only when a golem is assigned.
-        if (assignedGolemIndex != 255)
+        if (assignedGolemIndex != NoGolemIndex)
         {
             ref var golem = ref _golems[assignedGolemIndex];
             var boxLeft = golem.X + golem.LeftOffset + 3;
@@ -724,7 +724,7 @@ internal sealed partial class GameState
         }
         else
         {
-            xyOffset = 255;
+            xyOffset = Results.InvalidXYOffset;
         }
 
         results = new Results(selectedGolemIndex, assignedGolemIndex, xyOffset, sound);
@@ -894,7 +894,7 @@ internal sealed partial class GameState
 
                 // A rejected assignment has already played any bump sound, but never plays the
                 // select sound.
-                if (results.AssignedGolemIndex == 255)
+                if (results.AssignedGolemIndex == NoGolemIndex)
                 {
                     return false;
                 }
@@ -923,19 +923,19 @@ internal sealed partial class GameState
     {
         if (ClimbSkillCount == 0)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
-        if (golemIndex == 255)
+        if (golemIndex == NoGolemIndex)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         ref readonly var golem = ref _golems[golemIndex];
 
         if (!GolemIsAssignableClimb(in golem))
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         return golemIndex;
@@ -960,19 +960,19 @@ internal sealed partial class GameState
     {
         if (FloatSkillCount == 0)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
-        if (golemIndex == 255)
+        if (golemIndex == NoGolemIndex)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         ref readonly var golem = ref _golems[golemIndex];
 
         if (!GolemIsAssignableFloat(in golem))
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         return golemIndex;
@@ -990,19 +990,19 @@ internal sealed partial class GameState
     {
         if (BombSkillCount == 0)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
-        if (golemIndex == 255)
+        if (golemIndex == NoGolemIndex)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         ref readonly var golem = ref _golems[golemIndex];
 
         if (!GolemIsAssignableBomb(in golem))
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         return golemIndex;
@@ -1024,19 +1024,19 @@ internal sealed partial class GameState
 
         if (BlockSkillCount == 0)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
-        if (golemIndex == 255)
+        if (golemIndex == NoGolemIndex)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         ref readonly var golem = ref _golems[golemIndex];
 
         if (!GolemIsAssignableBlock(in golem))
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         // A new blocker is refused if any cell of its 3x3 area already holds a turning or blocking
@@ -1048,63 +1048,63 @@ internal sealed partial class GameState
 
         if (IsBlockingEffect(effect.Effect))
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         effect = GetEffect(in golem, +0, -6);
 
         if (IsBlockingEffect(effect.Effect))
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         effect = GetEffect(in golem, +4, -6);
 
         if (IsBlockingEffect(effect.Effect))
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         effect = GetEffect(in golem, -4, -2);
 
         if (IsBlockingEffect(effect.Effect))
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         effect = GetEffect(in golem, +0, -2);
 
         if (IsBlockingEffect(effect.Effect))
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         effect = GetEffect(in golem, +4, -2);
 
         if (IsBlockingEffect(effect.Effect))
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         effect = GetEffect(in golem, -4, +2);
 
         if (IsBlockingEffect(effect.Effect))
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         effect = GetEffect(in golem, +0, +2);
 
         if (IsBlockingEffect(effect.Effect))
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         effect = GetEffect(in golem, +4, +2);
 
         if (IsBlockingEffect(effect.Effect))
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         return golemIndex;
@@ -1139,12 +1139,12 @@ internal sealed partial class GameState
     {
         if (BuildSkillCount == 0)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
-        if (golemIndex == 255)
+        if (golemIndex == NoGolemIndex)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         ref readonly var golem = ref _golems[golemIndex];
@@ -1153,7 +1153,7 @@ internal sealed partial class GameState
         // around.
         if (golem.YPlus16 + golem.TopOffset <= 10)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         // Prefer the forward golem.
@@ -1162,9 +1162,9 @@ internal sealed partial class GameState
             return golemIndex;
         }
 
-        if (idleGolemIndex == 255)
+        if (idleGolemIndex == NoGolemIndex)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         ref readonly var idleGolem = ref _golems[idleGolemIndex];
@@ -1174,7 +1174,7 @@ internal sealed partial class GameState
             return idleGolemIndex;
         }
 
-        return 255;
+        return NoGolemIndex;
     }
 
     private void AssignBuildSkill(byte golemIndex)
@@ -1197,12 +1197,12 @@ internal sealed partial class GameState
 
         if (BashSkillCount == 0)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
-        if (golemIndex == 255)
+        if (golemIndex == NoGolemIndex)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         // Prefer the forward golem.
@@ -1212,15 +1212,15 @@ internal sealed partial class GameState
         {
             if (!GolemCheckForwardEffectAssignable(in golem, ref sound))
             {
-                return 255;
+                return NoGolemIndex;
             }
 
             return golemIndex;
         }
 
-        if (idleGolemIndex == 255)
+        if (idleGolemIndex == NoGolemIndex)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         ref readonly var idleGolem = ref _golems[idleGolemIndex];
@@ -1229,13 +1229,13 @@ internal sealed partial class GameState
         {
             if (!GolemCheckForwardEffectAssignable(in idleGolem, ref sound))
             {
-                return 255;
+                return NoGolemIndex;
             }
 
             return idleGolemIndex;
         }
 
-        return 255;
+        return NoGolemIndex;
     }
 
     private void AssignBashSkill(byte golemIndex)
@@ -1255,12 +1255,12 @@ internal sealed partial class GameState
 
         if (MineSkillCount == 0)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
-        if (golemIndex == 255)
+        if (golemIndex == NoGolemIndex)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         // Prefer the forward golem.
@@ -1270,15 +1270,15 @@ internal sealed partial class GameState
         {
             if (!GolemIsAssignableMineEffect(in golem, ref sound))
             {
-                return 255;
+                return NoGolemIndex;
             }
 
             return golemIndex;
         }
 
-        if (idleGolemIndex == 255)
+        if (idleGolemIndex == NoGolemIndex)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         ref readonly var idleGolem = ref _golems[idleGolemIndex];
@@ -1287,13 +1287,13 @@ internal sealed partial class GameState
         {
             if (!GolemIsAssignableMineEffect(in idleGolem, ref sound))
             {
-                return 255;
+                return NoGolemIndex;
             }
 
             return idleGolemIndex;
         }
 
-        return 255;
+        return NoGolemIndex;
     }
 
     private void AssignMineSkill(byte golemIndex)
@@ -1313,12 +1313,12 @@ internal sealed partial class GameState
     {
         if (DigSkillCount == 0)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
-        if (golemIndex == 255)
+        if (golemIndex == NoGolemIndex)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         ref readonly var golem = ref _golems[golemIndex];
@@ -1327,7 +1327,7 @@ internal sealed partial class GameState
         // one assigned. Only the forward golem is tested against indestructible ground.
         if (golem.BelowEffect.Effect == Effect.Indestructible)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         // Prefer the forward golem.
@@ -1336,9 +1336,9 @@ internal sealed partial class GameState
             return golemIndex;
         }
 
-        if (idleGolemIndex == 255)
+        if (idleGolemIndex == NoGolemIndex)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         ref readonly var idleGolem = ref _golems[idleGolemIndex];
@@ -1348,7 +1348,7 @@ internal sealed partial class GameState
             return idleGolemIndex;
         }
 
-        return 255;
+        return NoGolemIndex;
     }
 
     private void AssignDigSkill(byte golemIndex)
