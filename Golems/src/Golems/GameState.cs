@@ -144,7 +144,7 @@ internal sealed partial class GameState
             {
                 _activity = value;
 
-                if (value == 0)
+                if (value == GolemActivity.Walking)
                 {
                     Activities = GolemActivities.Walking;
                     Blocking = false;
