@@ -359,26 +359,26 @@ internal sealed partial class GameState
         GameMode = gameMode;
         LevelName = level.Name;
         StepsPerSecond = level.Mode == LevelMode.SuperSpeed ? _timerRate / 2 : _timerRate / 5;
-        MinReleaseRate = (byte)level.ReleaseRate;
+        MinReleaseRate = level.ReleaseRate;
         ReleaseRate = MinReleaseRate;
-        var maxReleasedCount = (byte)level.ReleaseCount;
+        var maxReleasedCount = level.ReleaseCount;
         ReleasedCount = 0;
         ExistentCount = 0;
-        MinSavedCount = (byte)level.SaveCount;
+        MinSavedCount = level.SaveCount;
         SavedCount = 0;
-        TimeMinutesRemaining = (byte)level.TimeMinutes;
+        TimeMinutesRemaining = level.TimeMinutes;
         TimeSecondsRemaining = 0;
         // The timer begins at 1 so that the first second is 18 steps long. StepTime rolls a second
         // over when the sub-step counter reaches -17.
         TimeStepsRemaining = 1;
-        ClimbSkillCount = (byte)level.ClimbSkillCount;
-        FloatSkillCount = (byte)level.FloatSkillCount;
-        BombSkillCount = (byte)level.BombSkillCount;
-        BlockSkillCount = (byte)level.BlockSkillCount;
-        BuildSkillCount = (byte)level.BuildSkillCount;
-        BashSkillCount = (byte)level.BashSkillCount;
-        MineSkillCount = (byte)level.MineSkillCount;
-        DigSkillCount = (byte)level.DigSkillCount;
+        ClimbSkillCount = level.ClimbSkillCount;
+        FloatSkillCount = level.FloatSkillCount;
+        BombSkillCount = level.BombSkillCount;
+        BlockSkillCount = level.BlockSkillCount;
+        BuildSkillCount = level.BuildSkillCount;
+        BashSkillCount = level.BashSkillCount;
+        MineSkillCount = level.MineSkillCount;
+        DigSkillCount = level.DigSkillCount;
 
         if (vgaSpecial != null)
         {
