@@ -2190,9 +2190,9 @@ internal sealed partial class GameState
 
         if (bashFrameIndex < 6)
         {
-            var sequenceIndex = bashFrameIndex - 2;
-            var maskIndex = golem.Direction < 0 ? 4 : 0;
-            var bashMask = BashMasks[sequenceIndex + maskIndex];
+            var maskIndex = bashFrameIndex - 2;
+            var maskOffset = golem.Direction < 0 ? 4 : 0;
+            var bashMask = BashMasks[maskIndex + maskOffset];
 
             var srcWidth = 16;
             var srcHeight = 10;
