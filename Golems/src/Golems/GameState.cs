@@ -602,7 +602,7 @@ internal sealed partial class GameState
 
         bufferOffset += ExtractPlane3(buffer[bufferOffset..], ExplodeMask.AsSpan());
         // The length assumes 8 bash masks of 16x10, 4 mine masks of 16x13 and one 16x22 explode
-        // mask, 414 bytes in all. Any other number of masks would leave part of the plane unhashed
+        // mask, 308 bytes in all. Any other number of masks would leave part of the plane unhashed
         // or include stale data.
         SHA512.HashData(buffer[..((8 * 16 * 10 + 4 * 16 * 13 + 16 * 22) / 8)], hash);
 
