@@ -144,7 +144,7 @@ internal sealed partial class GameState
             {
                 _activity = value;
 
-                if (value == 0)
+                if (value == GolemActivity.Walking)
                 {
                     Activities = GolemActivities.Walking;
                     Blocking = false;
@@ -221,7 +221,7 @@ internal sealed partial class GameState
 
     /// <summary>
     /// Per-step animation frame and vertical offset while floating. Indexes 0 to 7 play once. After
-    /// that, the update at 1661 keeps bit 3 set, so playback cycles between 8 and 15.
+    /// that, the update in StepFloatingGolem keeps bit 3 set, so playback cycles between 8 and 15.
     /// </summary>
     private static readonly (byte FrameIndex, sbyte YOffset)[] _floatingFrameSequence =
     {
@@ -359,26 +359,26 @@ internal sealed partial class GameState
         GameMode = gameMode;
         LevelName = level.Name;
         StepsPerSecond = level.Mode == LevelMode.SuperSpeed ? _timerRate / 2 : _timerRate / 5;
-        MinReleaseRate = (byte)level.ReleaseRate;
+        MinReleaseRate = level.ReleaseRate;
         ReleaseRate = MinReleaseRate;
-        var maxReleasedCount = (byte)level.ReleaseCount;
+        var maxReleasedCount = level.ReleaseCount;
         ReleasedCount = 0;
         ExistentCount = 0;
-        MinSavedCount = (byte)level.SaveCount;
+        MinSavedCount = level.SaveCount;
         SavedCount = 0;
-        TimeMinutesRemaining = (byte)level.TimeMinutes;
+        TimeMinutesRemaining = level.TimeMinutes;
         TimeSecondsRemaining = 0;
         // The timer begins at 1 so that the first second is 18 steps long. StepTime rolls a second
         // over when the sub-step counter reaches -17.
         TimeStepsRemaining = 1;
-        ClimbSkillCount = (byte)level.ClimbSkillCount;
-        FloatSkillCount = (byte)level.FloatSkillCount;
-        BombSkillCount = (byte)level.BombSkillCount;
-        BlockSkillCount = (byte)level.BlockSkillCount;
-        BuildSkillCount = (byte)level.BuildSkillCount;
-        BashSkillCount = (byte)level.BashSkillCount;
-        MineSkillCount = (byte)level.MineSkillCount;
-        DigSkillCount = (byte)level.DigSkillCount;
+        ClimbSkillCount = level.ClimbSkillCount;
+        FloatSkillCount = level.FloatSkillCount;
+        BombSkillCount = level.BombSkillCount;
+        BlockSkillCount = level.BlockSkillCount;
+        BuildSkillCount = level.BuildSkillCount;
+        BashSkillCount = level.BashSkillCount;
+        MineSkillCount = level.MineSkillCount;
+        DigSkillCount = level.DigSkillCount;
 
         if (vgaSpecial != null)
         {
@@ -523,7 +523,7 @@ internal sealed partial class GameState
             throw new InvalidOperationException("Must be initial state.");
         }
 
-        Span<byte> temp = stackalloc byte[ProblemHashLength * 2];
+        Span<byte> hash = stackalloc byte[ProblemHashLength * 2];
         // Sized for the terrain bit-plane (1664 * 160 / 8 = 33280 bytes). The scalar block and the
         // mask planes fit inside this size.
         Span<byte> buffer = stackalloc byte[TerrainImageWidth * TerrainImageHeight / 8];
@@ -561,30 +561,30 @@ internal sealed partial class GameState
 
         buffer[bufferLength++] = (byte)this.GameMode;
 
-        SHA512.HashData(buffer[..bufferLength], temp);
+        SHA512.HashData(buffer[..bufferLength], hash);
 
         for (var i = 0; i < ProblemHashLength; i++)
         {
-            destination[i] = temp[i];
+            destination[i] = hash[i];
         }
 
         // Add terrain image.
-        var terrainImage = (ReadOnlySpan<byte>)(_terrainImage ?? _terrainImageReference.AsSpan());
+        var terrainImage = _terrainImage ?? _terrainImageReference.AsSpan();
         ExtractPlane3(buffer, terrainImage);
 
-        SHA512.HashData(buffer, temp);
+        SHA512.HashData(buffer, hash);
 
         for (var i = 0; i < ProblemHashLength; i++)
         {
-            destination[i] ^= temp[i];
+            destination[i] ^= hash[i];
         }
 
         // Add effect map.
-        SHA512.HashData(Unsafe.As<AscribedEffect[], byte[]>(ref _effectMap!) ?? Unsafe.As<ImmutableArray<AscribedEffect>, ImmutableArray<byte>>(ref _effectMapReference).AsSpan(), temp);
+        SHA512.HashData(Unsafe.As<AscribedEffect[], byte[]>(ref _effectMap!) ?? Unsafe.As<ImmutableArray<AscribedEffect>, ImmutableArray<byte>>(ref _effectMapReference).AsSpan(), hash);
 
         for (var i = 0; i < ProblemHashLength; i++)
         {
-            destination[i] ^= temp[i];
+            destination[i] ^= hash[i];
         }
 
         // Add bash and mine styles.
@@ -602,13 +602,13 @@ internal sealed partial class GameState
 
         bufferOffset += ExtractPlane3(buffer[bufferOffset..], ExplodeMask.AsSpan());
         // The length assumes 8 bash masks of 16x10, 4 mine masks of 16x13 and one 16x22 explode
-        // mask, 414 bytes in all. Any other number of masks would leave part of the plane unhashed
+        // mask, 308 bytes in all. Any other number of masks would leave part of the plane unhashed
         // or include stale data.
-        SHA512.HashData(buffer[..((8 * 16 * 10 + 4 * 16 * 13 + 16 * 22) / 8)], temp);
+        SHA512.HashData(buffer[..((8 * 16 * 10 + 4 * 16 * 13 + 16 * 22) / 8)], hash);
 
         for (var i = 0; i < ProblemHashLength; i++)
         {
-            destination[i] ^= temp[i];
+            destination[i] ^= hash[i];
         }
     }
 
@@ -667,10 +667,10 @@ internal sealed partial class GameState
                 continue;
             }
 
-            var x2 = golem.X + golem.LeftOffset + 3;
-            var y2 = golem.YPlus16 - 16 + golem.TopOffset - 1;
+            var boxLeft = golem.X + golem.LeftOffset + 3;
+            var boxTop = golem.YPlus16 - 16 + golem.TopOffset - 1;
 
-            if (x < x2 || x >= x2 + 13 || y < y2 || y >= y2 + 13)
+            if (x < boxLeft || x >= boxLeft + 13 || y < boxTop || y >= boxTop + 13)
             {
                 continue;
             }
@@ -691,34 +691,32 @@ internal sealed partial class GameState
 
         // With idle set, or with no forward golem, the idle golem is preferred. It may itself be
         // 255.
-        var forwardGolemIndex2 = forwardGolemIndex != 255 && !idle ? (byte)forwardGolemIndex : (byte)idleGolemIndex;
-        var idleGolemIndex2 = (byte)idleGolemIndex;
+        var selectedGolemIndex = forwardGolemIndex != NoGolemIndex && !idle ? (byte)forwardGolemIndex : (byte)idleGolemIndex;
         var sound = Sound.None;
 
         var assignedGolemIndex = skill switch
         {
-            StepAction.AssignClimbSkill => GetAssignClimbSkillGolem(forwardGolemIndex2),
-            StepAction.AssignFloatSkill => GetAssignFloatSkillGolem(forwardGolemIndex2),
-            StepAction.AssignBombSkill => GetAssignBombSkillGolem(forwardGolemIndex2),
-            StepAction.AssignBlockSkill => GetAssignBlockSkillGolem(forwardGolemIndex2),
-            StepAction.AssignBuildSkill => GetAssignBuildSkillGolem(forwardGolemIndex2, idleGolemIndex2),
-            StepAction.AssignBashSkill => GetAssignBashSkillGolem(forwardGolemIndex2, idleGolemIndex2, out sound),
-            StepAction.AssignMineSkill => GetAssignMineSkillGolem(forwardGolemIndex2, idleGolemIndex2, out sound),
-            StepAction.AssignDigSkill => GetAssignDigSkillGolem(forwardGolemIndex2, idleGolemIndex2),
+            StepAction.AssignClimbSkill => GetAssignClimbSkillGolem(selectedGolemIndex),
+            StepAction.AssignFloatSkill => GetAssignFloatSkillGolem(selectedGolemIndex),
+            StepAction.AssignBombSkill => GetAssignBombSkillGolem(selectedGolemIndex),
+            StepAction.AssignBlockSkill => GetAssignBlockSkillGolem(selectedGolemIndex),
+            StepAction.AssignBuildSkill => GetAssignBuildSkillGolem(selectedGolemIndex, (byte)idleGolemIndex),
+            StepAction.AssignBashSkill => GetAssignBashSkillGolem(selectedGolemIndex, (byte)idleGolemIndex, out sound),
+            StepAction.AssignMineSkill => GetAssignMineSkillGolem(selectedGolemIndex, (byte)idleGolemIndex, out sound),
+            StepAction.AssignDigSkill => GetAssignDigSkillGolem(selectedGolemIndex, (byte)idleGolemIndex),
             _ => throw new ArgumentException("Invalid value.", nameof(skill)),
         };
 
         byte xyOffset;
 
-        // NOTE: Fix a reported bug with the game where the XY offset was always valid even if the golem couldn't be
-        //       assigned.
-        if (assignedGolemIndex != 255)
+        // NOTE: The XY offset is valid only when a golem is assigned.
+        if (assignedGolemIndex != NoGolemIndex)
         {
             ref var golem = ref _golems[assignedGolemIndex];
-            var x2 = golem.X + golem.LeftOffset + 3;
-            var y2 = golem.YPlus16 - 16 + golem.TopOffset - 1;
-            var dy = y - y2;
-            var dx = x - x2;
+            var boxLeft = golem.X + golem.LeftOffset + 3;
+            var boxTop = golem.YPlus16 - 16 + golem.TopOffset - 1;
+            var dy = y - boxTop;
+            var dx = x - boxLeft;
             // The click position is packed as row in the high nibble and column in the low nibble,
             // both 0 to 12, relative to the box. Example: dx=5, dy=3 gives 0x35. TryGetSelectionXY
             // unpacks the same layout.
@@ -726,10 +724,10 @@ internal sealed partial class GameState
         }
         else
         {
-            xyOffset = 255;
+            xyOffset = Results.InvalidXYOffset;
         }
 
-        results = new Results(forwardGolemIndex2, assignedGolemIndex, xyOffset, sound);
+        results = new Results(selectedGolemIndex, assignedGolemIndex, xyOffset, sound);
     }
 
     /// <summary>
@@ -757,11 +755,11 @@ internal sealed partial class GameState
             return false;
         }
 
-        var x2 = golem.X + golem.LeftOffset + 3;
-        var y2 = golem.YPlus16 - 16 + golem.TopOffset - 1;
+        var boxLeft = golem.X + golem.LeftOffset + 3;
+        var boxTop = golem.YPlus16 - 16 + golem.TopOffset - 1;
 
-        x = x2 + (xyOffset & 15);
-        y = y2 + (xyOffset >> 4);
+        x = boxLeft + (xyOffset & 15);
+        y = boxTop + (xyOffset >> 4);
 
         var forward = IsForward(in golem);
 
@@ -896,7 +894,7 @@ internal sealed partial class GameState
 
                 // A rejected assignment has already played any bump sound, but never plays the
                 // select sound.
-                if (results.AssignedGolemIndex == 255)
+                if (results.AssignedGolemIndex == NoGolemIndex)
                 {
                     return false;
                 }
@@ -925,19 +923,19 @@ internal sealed partial class GameState
     {
         if (ClimbSkillCount == 0)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
-        if (golemIndex == 255)
+        if (golemIndex == NoGolemIndex)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         ref readonly var golem = ref _golems[golemIndex];
 
         if (!GolemIsAssignableClimb(in golem))
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         return golemIndex;
@@ -962,19 +960,19 @@ internal sealed partial class GameState
     {
         if (FloatSkillCount == 0)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
-        if (golemIndex == 255)
+        if (golemIndex == NoGolemIndex)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         ref readonly var golem = ref _golems[golemIndex];
 
         if (!GolemIsAssignableFloat(in golem))
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         return golemIndex;
@@ -992,19 +990,19 @@ internal sealed partial class GameState
     {
         if (BombSkillCount == 0)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
-        if (golemIndex == 255)
+        if (golemIndex == NoGolemIndex)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         ref readonly var golem = ref _golems[golemIndex];
 
         if (!GolemIsAssignableBomb(in golem))
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         return golemIndex;
@@ -1026,19 +1024,19 @@ internal sealed partial class GameState
 
         if (BlockSkillCount == 0)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
-        if (golemIndex == 255)
+        if (golemIndex == NoGolemIndex)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         ref readonly var golem = ref _golems[golemIndex];
 
         if (!GolemIsAssignableBlock(in golem))
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         // A new blocker is refused if any cell of its 3x3 area already holds a turning or blocking
@@ -1050,63 +1048,63 @@ internal sealed partial class GameState
 
         if (IsBlockingEffect(effect.Effect))
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         effect = GetEffect(in golem, +0, -6);
 
         if (IsBlockingEffect(effect.Effect))
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         effect = GetEffect(in golem, +4, -6);
 
         if (IsBlockingEffect(effect.Effect))
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         effect = GetEffect(in golem, -4, -2);
 
         if (IsBlockingEffect(effect.Effect))
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         effect = GetEffect(in golem, +0, -2);
 
         if (IsBlockingEffect(effect.Effect))
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         effect = GetEffect(in golem, +4, -2);
 
         if (IsBlockingEffect(effect.Effect))
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         effect = GetEffect(in golem, -4, +2);
 
         if (IsBlockingEffect(effect.Effect))
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         effect = GetEffect(in golem, +0, +2);
 
         if (IsBlockingEffect(effect.Effect))
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         effect = GetEffect(in golem, +4, +2);
 
         if (IsBlockingEffect(effect.Effect))
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         return golemIndex;
@@ -1141,12 +1139,12 @@ internal sealed partial class GameState
     {
         if (BuildSkillCount == 0)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
-        if (golemIndex == 255)
+        if (golemIndex == NoGolemIndex)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         ref readonly var golem = ref _golems[golemIndex];
@@ -1155,7 +1153,7 @@ internal sealed partial class GameState
         // around.
         if (golem.YPlus16 + golem.TopOffset <= 10)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         // Prefer the forward golem.
@@ -1164,9 +1162,9 @@ internal sealed partial class GameState
             return golemIndex;
         }
 
-        if (idleGolemIndex == 255)
+        if (idleGolemIndex == NoGolemIndex)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         ref readonly var idleGolem = ref _golems[idleGolemIndex];
@@ -1176,7 +1174,7 @@ internal sealed partial class GameState
             return idleGolemIndex;
         }
 
-        return 255;
+        return NoGolemIndex;
     }
 
     private void AssignBuildSkill(byte golemIndex)
@@ -1199,12 +1197,12 @@ internal sealed partial class GameState
 
         if (BashSkillCount == 0)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
-        if (golemIndex == 255)
+        if (golemIndex == NoGolemIndex)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         // Prefer the forward golem.
@@ -1214,15 +1212,15 @@ internal sealed partial class GameState
         {
             if (!GolemCheckForwardEffectAssignable(in golem, ref sound))
             {
-                return 255;
+                return NoGolemIndex;
             }
 
             return golemIndex;
         }
 
-        if (idleGolemIndex == 255)
+        if (idleGolemIndex == NoGolemIndex)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         ref readonly var idleGolem = ref _golems[idleGolemIndex];
@@ -1231,13 +1229,13 @@ internal sealed partial class GameState
         {
             if (!GolemCheckForwardEffectAssignable(in idleGolem, ref sound))
             {
-                return 255;
+                return NoGolemIndex;
             }
 
             return idleGolemIndex;
         }
 
-        return 255;
+        return NoGolemIndex;
     }
 
     private void AssignBashSkill(byte golemIndex)
@@ -1257,12 +1255,12 @@ internal sealed partial class GameState
 
         if (MineSkillCount == 0)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
-        if (golemIndex == 255)
+        if (golemIndex == NoGolemIndex)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         // Prefer the forward golem.
@@ -1272,15 +1270,15 @@ internal sealed partial class GameState
         {
             if (!GolemIsAssignableMineEffect(in golem, ref sound))
             {
-                return 255;
+                return NoGolemIndex;
             }
 
             return golemIndex;
         }
 
-        if (idleGolemIndex == 255)
+        if (idleGolemIndex == NoGolemIndex)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         ref readonly var idleGolem = ref _golems[idleGolemIndex];
@@ -1289,13 +1287,13 @@ internal sealed partial class GameState
         {
             if (!GolemIsAssignableMineEffect(in idleGolem, ref sound))
             {
-                return 255;
+                return NoGolemIndex;
             }
 
             return idleGolemIndex;
         }
 
-        return 255;
+        return NoGolemIndex;
     }
 
     private void AssignMineSkill(byte golemIndex)
@@ -1315,12 +1313,12 @@ internal sealed partial class GameState
     {
         if (DigSkillCount == 0)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
-        if (golemIndex == 255)
+        if (golemIndex == NoGolemIndex)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         ref readonly var golem = ref _golems[golemIndex];
@@ -1329,7 +1327,7 @@ internal sealed partial class GameState
         // one assigned. Only the forward golem is tested against indestructible ground.
         if (golem.BelowEffect.Effect == Effect.Indestructible)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         // Prefer the forward golem.
@@ -1338,9 +1336,9 @@ internal sealed partial class GameState
             return golemIndex;
         }
 
-        if (idleGolemIndex == 255)
+        if (idleGolemIndex == NoGolemIndex)
         {
-            return 255;
+            return NoGolemIndex;
         }
 
         ref readonly var idleGolem = ref _golems[idleGolemIndex];
@@ -1350,7 +1348,7 @@ internal sealed partial class GameState
             return idleGolemIndex;
         }
 
-        return 255;
+        return NoGolemIndex;
     }
 
     private void AssignDigSkill(byte golemIndex)
@@ -1359,9 +1357,9 @@ internal sealed partial class GameState
 
         DigSkillCount--;
         golem.Activity = GolemActivity.Digging;
-        // Starting at StepsPerTimeSecond (17) makes StepDiggingGolem clear the first two rows at
-        // once. Later frames only count up to 15, so the 17 value is reached only here.
-        golem.FrameIndex = StepsPerTimeSecond;
+        // Starting at 17 makes StepDiggingGolem clear the first two rows at once. Later frames
+        // only count up to 15, so the 17 value is reached only here.
+        golem.FrameIndex = 17;
         golem.LeftOffset = -8;
         golem.TopOffset = -12;
     }
@@ -1495,12 +1493,11 @@ internal sealed partial class GameState
                 continue;
             }
 
-            // A nonzero bombing countdown takes over the step. The golem's normal activity runs
-            // only when no countdown is active or when the countdown has just reached zero and
-            // switched the activity.
-            var bombed = golem.BombingStepsRemaining == 0 || !StepBombingGolem(ref golem);
+            // The golem's normal activity runs unless a bombing countdown has just reached zero
+            // and switched the activity, which takes over the step.
+            var stepsActivity = golem.BombingStepsRemaining == 0 || !StepBombingGolem(ref golem);
 
-            if (bombed)
+            if (stepsActivity)
             {
                 switch (golem.Activity)
                 {
@@ -1780,16 +1777,16 @@ internal sealed partial class GameState
 
     private void StepFloatingGolem(ref Golem golem)
     {
-        ref var tuple = ref _floatingFrameSequence[golem.FloatingFrameIndex];
+        ref var sequenceEntry = ref _floatingFrameSequence[golem.FloatingFrameIndex];
 
-        golem.FrameIndex = tuple.FrameIndex;
+        golem.FrameIndex = sequenceEntry.FrameIndex;
         // Example of the index sequence: 7 goes to (0 | 8) = 8, and 15 goes to (8 | 0) = 8, so the
         // opening frames never play again.
         golem.FloatingFrameIndex = (byte)(
             (golem.FloatingFrameIndex & 8) |
             ((golem.FloatingFrameIndex + 1) & 15));
 
-        var dy = tuple.YOffset;
+        var dy = sequenceEntry.YOffset;
         bool hitGround;
 
         // Upward or zero offsets from the sequence are applied without any terrain test.
@@ -1887,7 +1884,7 @@ internal sealed partial class GameState
     {
         // At 17, reached only through AssignDigSkill, two rows are cleared before the normal
         // one-row dig. Otherwise the golem digs one row every 8 frames.
-        if (golem.FrameIndex == StepsPerTimeSecond)
+        if (golem.FrameIndex == 17)
         {
             var leftX = golem.X + golem.LeftOffset + 4;
             var topY = golem.YPlus16 - 16 - 2;
@@ -2193,9 +2190,9 @@ internal sealed partial class GameState
 
         if (bashFrameIndex < 6)
         {
-            var sequenceIndex = bashFrameIndex - 2;
-            var maskIndex = golem.Direction < 0 ? 4 : 0;
-            var bashMask = BashMasks[sequenceIndex + maskIndex];
+            var maskIndex = bashFrameIndex - 2;
+            var maskOffset = golem.Direction < 0 ? 4 : 0;
+            var bashMask = BashMasks[maskIndex + maskOffset];
 
             var srcWidth = 16;
             var srcHeight = 10;
@@ -2604,7 +2601,7 @@ internal sealed partial class GameState
     private bool IsSolidTerrainClipYAfterAdd(in Golem golem, int ry)
     {
         var x = golem.X;
-        // Clip in case of negative values (was unsigned).
+        // Clip negative values to 0.
         var y = golem.YPlus16 - 16 + ry;
 
         if (y < 0)
@@ -2621,7 +2618,7 @@ internal sealed partial class GameState
     private bool IsSolidTerrainClipYBeforeAdd(in Golem golem, int rx, int ry)
     {
         var x = golem.X + rx;
-        // Clip in case of negative values (was unsigned).
+        // Clip negative values to 0.
         var y = golem.YPlus16 - 16;
 
         if (y < 0)
@@ -2891,11 +2888,9 @@ internal sealed partial class GameState
     /// </summary>
     private void StepTime()
     {
-        var done = true;
-
         if (TimeMinutesRemaining == 0 && TimeSecondsRemaining == 0)
         {
-            Done |= done;
+            Done = true;
             return;
         }
 
@@ -2931,15 +2926,15 @@ internal sealed partial class GameState
         var buffer = Array.Empty<byte>();
         var index = 0;
 
-        var dx = 0;
+        var dataIndex = 0;
 
-        while (dx < data.Length)
+        while (dataIndex < data.Length)
         {
             ushort copyLength = 0;
 
-            for (; dx < data.Length && copyLength < ushort.MaxValue; copyLength++, dx++)
+            for (; dataIndex < data.Length && copyLength < ushort.MaxValue; copyLength++, dataIndex++)
             {
-                if (data[dx] != referenceData[dx])
+                if (data[dataIndex] != referenceData[dataIndex])
                 {
                     break;
                 }
@@ -2947,9 +2942,9 @@ internal sealed partial class GameState
 
             byte litLength = 0;
 
-            for (; dx < data.Length && litLength < byte.MaxValue; litLength++, dx++)
+            for (; dataIndex < data.Length && litLength < byte.MaxValue; litLength++, dataIndex++)
             {
-                if (data[dx] == referenceData[dx])
+                if (data[dataIndex] == referenceData[dataIndex])
                 {
                     break;
                 }
@@ -2969,7 +2964,7 @@ internal sealed partial class GameState
 
             index += sizeof(byte);
 
-            data.AsSpan(dx - litLength, litLength).CopyTo(buffer.AsSpan(index));
+            data.AsSpan(dataIndex - litLength, litLength).CopyTo(buffer.AsSpan(index));
 
             index += litLength;
         }
