@@ -10,18 +10,18 @@ namespace Golems.Data;
 internal sealed class DatFileWriter : IDisposable
 {
 	/// <summary>
-	/// One encoding step. M == 0 means a literal run of N bytes. Otherwise the N bytes equal the
-	/// bytes M positions further on.
+	/// One encoding step. Distance == 0 means a literal run of Length bytes. Otherwise the Length
+	/// bytes equal the bytes Distance positions further on.
 	/// </summary>
 	private readonly struct Step
 	{
-		public readonly ushort N;
-		public readonly ushort M;
+		public readonly ushort Length;
+		public readonly ushort Distance;
 
-		public Step(ushort n, ushort m)
+		public Step(ushort length, ushort distance)
 		{
-			N = n;
-			M = m;
+			Length = length;
+			Distance = distance;
 		}
 	}
 
@@ -136,13 +136,13 @@ internal sealed class DatFileWriter : IDisposable
 
 			var position = 0;
 			// Each step appends its fields and then a tag. A literal run puts its bytes first,
-			// then a 3-bit count (N − 1) with tag 00 for 1–8 bytes, or an 8-bit count (N − 9) with
-			// tag 111 for 9–264 bytes. Matches of length 2, 3 and 4 use 8-, 9- and 10-bit distance
-			// fields (M − 1) with tags 10, 001 and 101.
+			// then a 3-bit count (length − 1) with tag 00 for 1–8 bytes, or an 8-bit count
+			// (length − 9) with tag 111 for 9–264 bytes. Matches of length 2, 3 and 4 use 8-, 9-
+			// and 10-bit distance fields (distance − 1) with tags 10, 001 and 101.
 			while (position < source.Length) {
 				var step = steps[position];
-				if (step.M == 0) {
-					for (var i = 0; i < step.N; i++) {
+				if (step.Distance == 0) {
+					for (var i = 0; i < step.Length; i++) {
 						if (bitCount > 32 - 8) {
 							FlushBits();
 						}
@@ -150,45 +150,45 @@ internal sealed class DatFileWriter : IDisposable
 						bits <<= 8;
 						bits |= DatFileReader.Get8ReversedBits(source[position + i]);
 					}
-					if (step.N < 8 + 1) {
+					if (step.Length < 8 + 1) {
 						if (bitCount > 32 - (3 + 2)) {
 							FlushBits();
 						}
 						bitCount += 3 + 2;
 						bits <<= 3 + 2;
-						bits |= (DatFileReader.Get3ReversedBits(step.N - 1u) << 2) | 0b00;
+						bits |= (DatFileReader.Get3ReversedBits(step.Length - 1u) << 2) | 0b00;
 					} else {
 						if (bitCount > 32 - (8 + 3)) {
 							FlushBits();
 						}
 						bitCount += 8 + 3;
 						bits <<= 8 + 3;
-						bits |= (DatFileReader.Get8ReversedBits(step.N - (8u + 1)) << 3) | 0b111;
+						bits |= (DatFileReader.Get8ReversedBits(step.Length - (8u + 1)) << 3) | 0b111;
 					}
-				} else if (step.N == 2 && step.M <= 256) {
+				} else if (step.Length == 2 && step.Distance <= 256) {
 					if (bitCount > 32 - (8 + 2)) {
 						FlushBits();
 					}
 					bitCount += 8 + 2;
 					bits <<= 8 + 2;
-					bits |= (DatFileReader.Get8ReversedBits(step.M - 1u) << 2) | 0b10;
-				} else if (step.N == 3 && step.M <= 512) {
+					bits |= (DatFileReader.Get8ReversedBits(step.Distance - 1u) << 2) | 0b10;
+				} else if (step.Length == 3 && step.Distance <= 512) {
 					if (bitCount > 32 - (9 + 3)) {
 						FlushBits();
 					}
 					bitCount += 9 + 3;
 					bits <<= 9 + 3;
-					bits |= (DatFileReader.Get9ReversedBits(step.M - 1u) << 3) | 0b001;
-				} else if (step.N == 4 && step.M <= 1024) {
+					bits |= (DatFileReader.Get9ReversedBits(step.Distance - 1u) << 3) | 0b001;
+				} else if (step.Length == 4 && step.Distance <= 1024) {
 					if (bitCount > 32 - (10 + 3)) {
 						FlushBits();
 					}
 					bitCount += 10 + 3;
 					bits <<= 10 + 3;
-					bits |= (DatFileReader.Get10ReversedBits(step.M - 1u) << 3) | 0b101;
+					bits |= (DatFileReader.Get10ReversedBits(step.Distance - 1u) << 3) | 0b101;
 				} else {
-					// Any other match uses a 12-bit distance (M − 1, M up to 4096), an 8-bit
-					// length (N − 1, N up to 256) and tag 011. These widths must equal the costs
+					// Any other match uses a 12-bit distance (distance − 1, up to 4096), an 8-bit
+					// length (length − 1, up to 256) and tag 011. These widths must equal the costs
 					// Search charged, because byteLength, the rented size and the header seek all
 					// come from Search's total.
 					if (bitCount > 32 - (8 + 12 + 3)) {
@@ -196,10 +196,10 @@ internal sealed class DatFileWriter : IDisposable
 					}
 					bitCount += 8 + 12 + 3;
 					bits <<= 8 + 12 + 3;
-					bits |= (DatFileReader.Get12ReversedBits(step.M - 1u) << 3 + 8) | (DatFileReader.Get8ReversedBits(step.N - 1u) << 3) | 0b011;
+					bits |= (DatFileReader.Get12ReversedBits(step.Distance - 1u) << 3 + 8) | (DatFileReader.Get8ReversedBits(step.Length - 1u) << 3) | 0b011;
 				}
 
-				position += step.N;
+				position += step.Length;
 			}
 
 			// This leaves 1 to 8 bits pending. A full 8 is written by the masked store below.
@@ -250,18 +250,18 @@ internal sealed class DatFileWriter : IDisposable
 		for (var i = source.Length - 1; i >= 0; i--) {
 			var min = uint.MaxValue;
 			var minStep = default(Step);
-			for (uint m = 1; m <= _shortLiteralMaxLength; m++) {
-				var bitLengthCandidate = cumulativeLengths[i + m & (_shortLiteralMaxLength * 64 - 1)] + 8 * m + 2 + 3;
+			for (uint length = 1; length <= _shortLiteralMaxLength; length++) {
+				var bitLengthCandidate = cumulativeLengths[i + length & (_shortLiteralMaxLength * 64 - 1)] + 8 * length + 2 + 3;
 				if (min > bitLengthCandidate) {
 					min = bitLengthCandidate;
-					minStep = new Step((ushort)m, 0);
+					minStep = new Step((ushort)length, 0);
 				}
 			}
-			for (uint m = _shortLiteralMaxLength + 1; m <= _longLiteralMaxLength; m++) {
-				var bitLengthCandidate = cumulativeLengths[i + m & (_shortLiteralMaxLength * 64 - 1)] + 8 * m + 3 + 8;
+			for (uint length = _shortLiteralMaxLength + 1; length <= _longLiteralMaxLength; length++) {
+				var bitLengthCandidate = cumulativeLengths[i + length & (_shortLiteralMaxLength * 64 - 1)] + 8 * length + 3 + 8;
 				if (min > bitLengthCandidate) {
 					min = bitLengthCandidate;
-					minStep = new Step((ushort)m, 0);
+					minStep = new Step((ushort)length, 0);
 				}
 			}
 
@@ -291,11 +291,11 @@ internal sealed class DatFileWriter : IDisposable
 					}
 				}
 
-				for (uint n = (uint)matchLen; n > prevMatchLen; n--) {
-					var size = cumulativeLengths[i + n & (_shortLiteralMaxLength * 64 - 1)] + 3 + 8 + 12;
+				for (uint length = (uint)matchLen; length > prevMatchLen; length--) {
+					var size = cumulativeLengths[i + length & (_shortLiteralMaxLength * 64 - 1)] + 3 + 8 + 12;
 					if (min > size) {
 						min = size;
-						minStep = new Step((ushort)n, (ushort)distance);
+						minStep = new Step((ushort)length, (ushort)distance);
 					}
 				}
 
