@@ -106,7 +106,7 @@ internal sealed class DatFileWriter : IDisposable
 		}
 
 		try {
-			byte sourceChecksum = 0;
+			byte checksum = 0;
 			void WriteByte(byte b)
 			{
 				if (bufferOffset == buffer.Length) {
@@ -114,7 +114,7 @@ internal sealed class DatFileWriter : IDisposable
 					bufferOffset = 0;
 				}
 				// The checksum is the XOR of the compressed body bytes, not of the source.
-				sourceChecksum ^= b;
+				checksum ^= b;
 				buffer[bufferOffset++] = b;
 			}
 
@@ -126,10 +126,10 @@ internal sealed class DatFileWriter : IDisposable
 				// Left-aligns the pending bits and emits whole bytes, so fewer than 8 bits stay
 				// pending. Stale bits above bitCount are dropped by this shift. Callers flush
 				// before a field would push the count past 32.
-				var bw = bits << (32 - bitCount);
+				var alignedBits = bits << (32 - bitCount);
 				do {
-					WriteByte((byte)(bw >> 24));
-					bw <<= 8;
+					WriteByte((byte)(alignedBits >> 24));
+					alignedBits <<= 8;
 					bitCount -= 8;
 				} while (bitCount >= 8);
 			}
@@ -215,14 +215,14 @@ internal sealed class DatFileWriter : IDisposable
 			}
 
 			if (_buffer is null) {
-				WriteHeader((uint)restBitCount, sourceChecksum, (uint)source.Length, totalLength);
+				WriteHeader((uint)restBitCount, checksum, (uint)source.Length, totalLength);
 				_stream.Write(buffer.AsSpan(0, bufferOffset));
 			} else {
 				_stream.Write(_buffer.AsSpan(0, bufferOffset));
 				// Steps back over the body and the reserved header, writes the header, then
 				// returns to the end of the body.
 				_stream.Seek(-totalLength, SeekOrigin.Current);
-				WriteHeader((uint)restBitCount, sourceChecksum, (uint)source.Length, totalLength);
+				WriteHeader((uint)restBitCount, checksum, (uint)source.Length, totalLength);
 				_stream.Seek(byteLength, SeekOrigin.Current);
 			}
 		} finally {
@@ -269,9 +269,9 @@ internal sealed class DatFileWriter : IDisposable
 			cur = source[i];
 			// Hashes the byte at i with the byte at i + 1 into 12 bits. headers holds the lowest
 			// position seen so far for each pair.
-			var h = (cur << 4) ^ prev;
-			var next = headers[h];
-			headers[h] = (ushort)i;
+			var hash = (cur << 4) ^ prev;
+			var next = headers[hash];
+			headers[hash] = (ushort)i;
 
 			// Maps the gap into 1..4096. For example, i = 100 and next = 103 give 3. chains links
 			// each position to the next one with the same hash.
