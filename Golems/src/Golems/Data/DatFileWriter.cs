@@ -244,21 +244,21 @@ internal sealed class DatFileWriter : IDisposable
 		chains.AsSpan().Fill(4096);
 		// Costs live in a 512-entry ring indexed by position & 511. No step looks more than 264
 		// bytes ahead.
-		var cumulativeLengths = new uint[_shortLiteralMaxLength * 64];
+		var cumulativeLengths = new uint[512];
 
 		byte cur = 0;
 		for (var i = source.Length - 1; i >= 0; i--) {
 			var min = uint.MaxValue;
 			var minStep = default(Step);
 			for (uint length = 1; length <= _shortLiteralMaxLength; length++) {
-				var bitLengthCandidate = cumulativeLengths[i + length & (_shortLiteralMaxLength * 64 - 1)] + 8 * length + 2 + 3;
+				var bitLengthCandidate = cumulativeLengths[i + length & 511] + 8 * length + 2 + 3;
 				if (min > bitLengthCandidate) {
 					min = bitLengthCandidate;
 					minStep = new Step((ushort)length, 0);
 				}
 			}
 			for (uint length = _shortLiteralMaxLength + 1; length <= _longLiteralMaxLength; length++) {
-				var bitLengthCandidate = cumulativeLengths[i + length & (_shortLiteralMaxLength * 64 - 1)] + 8 * length + 3 + 8;
+				var bitLengthCandidate = cumulativeLengths[i + length & 511] + 8 * length + 3 + 8;
 				if (min > bitLengthCandidate) {
 					min = bitLengthCandidate;
 					minStep = new Step((ushort)length, 0);
@@ -292,7 +292,7 @@ internal sealed class DatFileWriter : IDisposable
 				}
 
 				for (uint length = (uint)matchLen; length > prevMatchLen; length--) {
-					var size = cumulativeLengths[i + length & (_shortLiteralMaxLength * 64 - 1)] + 3 + 8 + 12;
+					var size = cumulativeLengths[i + length & 511] + 3 + 8 + 12;
 					if (min > size) {
 						min = size;
 						minStep = new Step((ushort)length, (ushort)distance);
@@ -300,21 +300,21 @@ internal sealed class DatFileWriter : IDisposable
 				}
 
 				if (matchLen >= 4 && distance <= 1024) {
-					var size = cumulativeLengths[i + 4 & (_shortLiteralMaxLength * 64 - 1)] + 3 + 10;
+					var size = cumulativeLengths[i + 4 & 511] + 3 + 10;
 					if (min > size) {
 						min = size;
 						minStep = new Step(4, (ushort)distance);
 					}
 				}
 				if (matchLen >= 3 && distance <= 512) {
-					var size = cumulativeLengths[i + 3 & (_shortLiteralMaxLength * 64 - 1)] + 3 + 9;
+					var size = cumulativeLengths[i + 3 & 511] + 3 + 9;
 					if (min > size) {
 						min = size;
 						minStep = new Step(3, (ushort)distance);
 					}
 				}
 				if (matchLen >= 2 && distance <= 256) {
-					var size = cumulativeLengths[i + 2 & (_shortLiteralMaxLength * 64 - 1)] + 2 + 8;
+					var size = cumulativeLengths[i + 2 & 511] + 2 + 8;
 					if (min > size) {
 						min = size;
 						minStep = new Step(2, (ushort)distance);
@@ -329,7 +329,7 @@ internal sealed class DatFileWriter : IDisposable
 				distance += chains[j & 0xFFF];
 			}
 
-			cumulativeLengths[i & (_shortLiteralMaxLength * 64 - 1)] = min;
+			cumulativeLengths[i & 511] = min;
 			steps[i] = minStep;
 		}
 
