@@ -66,44 +66,44 @@ internal sealed class VgaSpecial
         var egaCustomColors = EgaColor.Read8ColorsFrom(uncompressedData.AsSpan()[32..(32 + 8)]);
 
         // headerless RLE compressed images
-        var planarImages = new byte[4][];
+        var images = new byte[4][];
         // This 14400-byte buffer is reused for every image and is not cleared. Each image
         // overwrites only as many bytes as its run data produces.
-        var data = new byte[ImageWidth * ImageHeight * 3 / 8];
+        var planes = new byte[ImageWidth * ImageHeight * 3 / 8];
         var index = 24 + 8 + 8;
-        for (var i = 0; i < planarImages.Length; i++)
+        for (var i = 0; i < images.Length; i++)
         {
             var count = 0;
             try
             {
                 while (true)
                 {
-                    var b = uncompressedData[index];
+                    var control = uncompressedData[index];
                     index++;
-                    // Control bytes 0-127 copy the next b + 1 literal bytes. For example, 3 copies
-                    // 4 bytes.
-                    if (b < (byte)0b1000_0000)
+                    // Control bytes 0-127 copy the next control + 1 literal bytes. For example, 3
+                    // copies 4 bytes.
+                    if (control < 0b1000_0000)
                     {
-                        var c = b + 1;
-                        for (var j = 0; j < c; j++)
-                            data[count + j] = uncompressedData[index + j];
-                        index += c;
-                        count += c;
+                        var literalLength = control + 1;
+                        for (var j = 0; j < literalLength; j++)
+                            planes[count + j] = uncompressedData[index + j];
+                        index += literalLength;
+                        count += literalLength;
                     }
-                    else if (b == (byte)0b1000_0000)
+                    else if (control == 0b1000_0000)
                     {
                         break;
                     }
                     else
                     {
-                        var c = uncompressedData[index];
+                        var value = uncompressedData[index];
                         index++;
-                        // Control bytes 129-255 repeat the next byte 257 - b times: 129 gives 128
-                        // copies and 255 gives 2.
-                        var d = 257 - b;
-                        for (var j = 0; j < d; j++)
-                            data[count + j] = c;
-                        count += d;
+                        // Control bytes 129-255 repeat the next byte 257 - control times: 129 gives
+                        // 128 copies and 255 gives 2.
+                        var repeatCount = 257 - control;
+                        for (var j = 0; j < repeatCount; j++)
+                            planes[count + j] = value;
+                        count += repeatCount;
                     }
                 }
             }
@@ -125,17 +125,17 @@ internal sealed class VgaSpecial
                     {
                         // Each plane is 4800 bytes, and bits are read most significant first, so
                         // pixel 0 comes from bit 7 of the plane's first byte.
-                        var p = offset + (k >> 3);
-                        var q = 7 - (k & 0b111);
-                        image[k] |= (byte)(((data[p] >> q) & 1) << j);
+                        var byteIndex = offset + (k >> 3);
+                        var shift = 7 - (k & 0b111);
+                        image[k] |= (byte)(((planes[byteIndex] >> shift) & 1) << j);
                     }
                 }
                 for (var j = 0; j < image.Length; j++)
                 {
-                    var s = image[j];
-                    // For s = 0, s - 1 is -1 and its complement has no bit 3, so 0 stays 0. Values
-                    // 1-7 gain bit 3 and become 9-15.
-                    image[j] = (byte)(s | (~(s - 1) & 0b1000));
+                    var pixel = image[j];
+                    // For pixel = 0, pixel - 1 is -1 and its complement has no bit 3, so 0 stays 0.
+                    // Values 1-7 gain bit 3 and become 9-15.
+                    image[j] = (byte)(pixel | (~(pixel - 1) & 0b1000));
                 }
             }
             catch (IndexOutOfRangeException)
@@ -143,13 +143,13 @@ internal sealed class VgaSpecial
                 throw new InvalidDataException();
             }
 
-            planarImages[i] = image;
+            images[i] = image;
         }
 
         return new(vgaCustomColors.UnsafeAsImmutable(),
             egaPreviewCustomColors.UnsafeAsImmutable(),
             egaCustomColors.UnsafeAsImmutable(),
-            planarImages.UnsafeAsImmutable());
+            images.UnsafeAsImmutable());
     }
 
     /// <summary>
@@ -254,7 +254,7 @@ internal sealed class VgaSpecial
                     run++;
                 if (run > 1)
                 {
-                    // 257 - b repeats: 255 gives 2 copies and 129 gives 128.
+                    // The control byte is 257 - run: 255 gives 2 copies and 129 gives 128.
                     data.Add((byte)(257 - run));
                     data.Add(b);
                     index += run;
