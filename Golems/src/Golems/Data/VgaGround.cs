@@ -107,7 +107,7 @@ internal sealed class VgaGround
         bytes = new byte[(int)length];
         reader.Decompress(bytes);
 
-        VgaGadgetInfo[] vgaObjectInfos = new VgaGadgetInfo[ground.GadgetInfos.Length];
+        VgaGadgetInfo[] gadgetInfos = new VgaGadgetInfo[ground.GadgetInfos.Length];
 
         for (int index = 0; index < ground.GadgetInfos.Length; index++)
         {
@@ -146,7 +146,7 @@ internal sealed class VgaGround
                 frames[i] = frame.UnsafeAsImmutable();
             }
 
-            vgaObjectInfos[index] = new VgaGadgetInfo(info, image.UnsafeAsImmutable(), frames.UnsafeAsImmutable());
+            gadgetInfos[index] = new VgaGadgetInfo(info, image.UnsafeAsImmutable(), frames.UnsafeAsImmutable());
         }
 
         return new VgaGround(
@@ -157,7 +157,7 @@ internal sealed class VgaGround
             ground.VgaPreviewCommonColors,
             ground.VgaPreviewCustomColors,
             pieceInfos.UnsafeAsImmutable(),
-            vgaObjectInfos.UnsafeAsImmutable()
+            gadgetInfos.UnsafeAsImmutable()
         );
     }
 
