@@ -75,10 +75,9 @@ internal sealed class VgaMain1
         byte[] explodeMask = Vga.DecodeMask(data, offset, 0x10, VgaMain1.ExplodeMaskHeight);
         offset += VgaMain1.ExplodeMaskHeight * 2;
 
-        // The count argument here is BashMaskHeight, which is 10. That gives 10 digit masks of 8
-        // by 8 pixels at 1 byte per row, 80 bytes in all.
-        byte[][] countDownDigitMasks = Vga.DecodeMasks(data, offset, 0x8, 8, VgaMain1.BashMaskHeight);
-        offset += VgaMain1.BashMaskHeight * 8;
+        // 10 digit masks of 8 by 8 pixels at 1 byte per row take 80 bytes in all.
+        byte[][] countDownDigitMasks = Vga.DecodeMasks(data, offset, 0x8, 8, 10);
+        offset += 10 * 8;
 
         return new VgaMain1(
             bashMasks.UnsafeAsImmutable(),

@@ -110,10 +110,9 @@ internal sealed class VgaMain2
         var controlPanelImage = Vga.DecodeImage(data, offset, ControlPanelImageWidth, ControlPanelImageHeight, 4);
         // 4 bits per pixel means two pixels per byte: 320 * 40 / 2 = 6400 bytes.
         offset += (ushort)(ControlPanelImageWidth * ControlPanelImageHeight / 2);
-        var controlDigitImages = Vga.DecodeMasks(data, offset, ControlDigitImageWidth, ControlDigitImageHeight, MinimapHeight);
-        // One bit per pixel: 8 * 8 / 8 = 8 bytes per mask. The count passed above is 20, so this
-        // advances by 160 bytes.
-        offset += (ushort)(ControlDigitImageWidth * ControlDigitImageHeight / 8 * MinimapHeight);
+        var controlDigitImages = Vga.DecodeMasks(data, offset, ControlDigitImageWidth, ControlDigitImageHeight, 20);
+        // One bit per pixel: 8 * 8 / 8 = 8 bytes per mask, so the 20 masks take 160 bytes.
+        offset += (ushort)(ControlDigitImageWidth * ControlDigitImageHeight / 8 * 20);
         var statusCharImages = Vga.DecodeImages(data, offset,
             StatusCharImageWidth, StatusCharImageHeight, 3, StatusCharCount);
         // Three planes of one bit each give 8 * 16 * 3 / 8 = 48 bytes per glyph, so 38 glyphs take
