@@ -202,65 +202,65 @@ internal sealed class VgaMain0
         // width/8 bytes per row, times height, times the number of planes.
         ushort offset = 0;
 
-        byte[][] walkingJumpingFrames = Vga.DecodeImages(data, offset, 0x10, 10, 2, 18);
+        byte[][] walkingJumpingFrames = Vga.DecodeImages(data, offset, WalkingJumpingFrameWidth, WalkingJumpingFrameHeight, 2, 18);
         // Each walking frame is 16 pixels, so 2 bytes per row. At 10 rows and 2 planes that is 40
         // bytes (0x28) per frame.
         offset += 18 * 0x28; // 0x2D0
 
         // Digging frames have 3 planes: 2 bytes times 14 rows times 3 planes is 84 bytes (0x54)
         // per frame.
-        byte[][] diggingFrames = Vga.DecodeImages(data, offset, 0x10, 14, 3, 16);
+        byte[][] diggingFrames = Vga.DecodeImages(data, offset, DiggingFrameWidth, DiggingFrameHeight, 3, 16);
         offset += 16 * 0x54; // 0x810
 
-        byte[][] climbingFrames = Vga.DecodeImages(data, offset, 0x10, 12, 2, 16);
+        byte[][] climbingFrames = Vga.DecodeImages(data, offset, ClimbingFrameWidth, ClimbingFrameHeight, 2, 16);
         offset += 16 * 0x30; // 0xB10
 
-        byte[][] drowningFrames = Vga.DecodeImages(data, offset, 0x10, 10, 2, 16);
+        byte[][] drowningFrames = Vga.DecodeImages(data, offset, DrowningFrameWidth, DrowningFrameHeight, 2, 16);
         offset += 16 * 0x28; // 0xD90
 
-        byte[][] vaultingFrames = Vga.DecodeImages(data, offset, 0x10, 12, 2, 16);
+        byte[][] vaultingFrames = Vga.DecodeImages(data, offset, VaultingFrameWidth, VaultingFrameHeight, 2, 16);
         offset += 16 * 0x30; // 0x1090
 
         // Building frames are 2 bytes times 13 rows times 3 planes, which is 78 bytes (0x4E) per
         // frame.
-        byte[][] buildingFrames = Vga.DecodeImages(data, offset, 0x10, 13, 3, 32);
+        byte[][] buildingFrames = Vga.DecodeImages(data, offset, BuildingFrameWidth, BuildingFrameHeight, 3, 32);
         offset += 32 * 0x4E; // 0x1A50
 
-        byte[][] bashingFrames = Vga.DecodeImages(data, offset, 0x10, 10, 3, 64);
+        byte[][] bashingFrames = Vga.DecodeImages(data, offset, BashingFrameWidth, BashingFrameHeight, 3, 64);
         offset += 64 * 0x3C; // 0x2950
 
-        byte[][] miningFrames = Vga.DecodeImages(data, offset, 0x10, 13, 3, 48);
+        byte[][] miningFrames = Vga.DecodeImages(data, offset, MiningFrameWidth, MiningFrameHeight, 3, 48);
         offset += 48 * 0x4E; // 0x37F0
 
-        byte[][] fallingFrames = Vga.DecodeImages(data, offset, 0x10, 10, 2, 8);
+        byte[][] fallingFrames = Vga.DecodeImages(data, offset, FallingFrameWidth, FallingFrameHeight, 2, 8);
         offset += 8 * 0x28; // 0x3930
 
-        byte[][] floatingFrames = Vga.DecodeImages(data, offset, 0x10, 16, 3, 16);
+        byte[][] floatingFrames = Vga.DecodeImages(data, offset, FloatingFrameWidth, FloatingFrameHeight, 3, 16);
         offset += 16 * 0x60; // 0x3F30
 
-        byte[][] splattingFrames = Vga.DecodeImages(data, offset, 0x10, 10, 2, 16);
+        byte[][] splattingFrames = Vga.DecodeImages(data, offset, SplattingFrameWidth, SplattingFrameHeight, 2, 16);
         offset += 16 * 0x28; // 0x41B0
 
-        byte[][] exitingFrames = Vga.DecodeImages(data, offset, 0x10, 13, 2, 8);
+        byte[][] exitingFrames = Vga.DecodeImages(data, offset, ExitingFrameWidth, ExitingFrameHeight, 2, 8);
         offset += 8 * 0x34; // 0x4350
 
         // Burning frames are the only ones with 4 planes: 2 bytes times 14 rows times 4 planes is
         // 112 bytes (0x70) per frame.
-        byte[][] burningFrames = Vga.DecodeImages(data, offset, 0x10, 14, 4, 14);
+        byte[][] burningFrames = Vga.DecodeImages(data, offset, BurningFrameWidth, BurningFrameHeight, 4, 14);
         offset += 14 * 0x70; // 0x4970
 
-        byte[][] blockingFrames = Vga.DecodeImages(data, offset, 0x10, 10, 2, 16);
+        byte[][] blockingFrames = Vga.DecodeImages(data, offset, BlockingFrameWidth, BlockingFrameHeight, 2, 16);
         offset += 16 * 0x28; // 0x4BF0
 
-        byte[][] shruggingFrames = Vga.DecodeImages(data, offset, 0x10, 10, 2, 16);
+        byte[][] shruggingFrames = Vga.DecodeImages(data, offset, ShruggingFrameWidth, ShruggingFrameHeight, 2, 16);
         offset += 16 * 0x28; // 0x4E70
 
-        byte[][] writhingFrames = Vga.DecodeImages(data, offset, 0x10, 10, 2, 16);
+        byte[][] writhingFrames = Vga.DecodeImages(data, offset, WrithingFrameWidth, WrithingFrameHeight, 2, 16);
         offset += 16 * 0x28; // 0x50F0
 
         // The single explosion image is 32 by 32 pixels. That is 4 bytes per row times 32 rows, or
         // 0x80 bytes per plane, and it has 3 planes.
-        byte[] explodingFrame = Vga.DecodeImage(data, offset, 0x20, 0x20, 3);
+        byte[] explodingFrame = Vga.DecodeImage(data, offset, ExplodingFrameWidth, ExplodingFrameHeight, 3);
         offset += 3 * 0x80; // 0x5270
 
         return new VgaMain0(

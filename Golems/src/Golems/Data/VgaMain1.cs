@@ -64,19 +64,19 @@ internal sealed class VgaMain1
 
         ushort offset = 0;
 
-        byte[][] bashMasks = Vga.DecodeMasks(data, offset, 0x10, VgaMain1.BashMaskHeight, 8);
+        byte[][] bashMasks = Vga.DecodeMasks(data, offset, VgaMain1.BashMaskWidth, VgaMain1.BashMaskHeight, 8);
         // A 16-pixel mask row is 2 bytes. 8 masks times 10 rows times 2 bytes gives 160 bytes.
         offset += 8 * VgaMain1.BashMaskHeight * 2;
 
-        byte[][] mineMasks = Vga.DecodeMasks(data, offset, 0x10, VgaMain1.MineMaskHeight, 4);
+        byte[][] mineMasks = Vga.DecodeMasks(data, offset, VgaMain1.MineMaskWidth, VgaMain1.MineMaskHeight, 4);
         offset += 4 * VgaMain1.MineMaskHeight * 2;
 
         // The explode mask is 16 pixels wide but only 22 rows tall, which comes to 44 bytes.
-        byte[] explodeMask = Vga.DecodeMask(data, offset, 0x10, VgaMain1.ExplodeMaskHeight);
+        byte[] explodeMask = Vga.DecodeMask(data, offset, VgaMain1.ExplodeMaskWidth, VgaMain1.ExplodeMaskHeight);
         offset += VgaMain1.ExplodeMaskHeight * 2;
 
         // 10 digit masks of 8 by 8 pixels at 1 byte per row take 80 bytes in all.
-        byte[][] countDownDigitMasks = Vga.DecodeMasks(data, offset, 0x8, 8, 10);
+        byte[][] countDownDigitMasks = Vga.DecodeMasks(data, offset, VgaMain1.CountDownDigitMaskWidth, VgaMain1.CountDownDigitMaskHeight, 10);
         offset += 10 * 8;
 
         return new VgaMain1(
