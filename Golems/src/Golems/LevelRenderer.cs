@@ -12,8 +12,8 @@ internal static class LevelRenderer
 		x += 320;
 		for (int i = 0; i < vgaSpecial.Images.Length; ++i)
 		{
-			Vga.Blit(vgaSpecial.Images[i].AsSpan(), 960, 40, image, imageWidth, imageHeight, x, y);
-			y += 40;
+			Vga.Blit(vgaSpecial.Images[i].AsSpan(), VgaSpecial.ImageWidth, VgaSpecial.ImageHeight, image, imageWidth, imageHeight, x, y);
+			y += VgaSpecial.ImageHeight;
 		}
 	}
 
