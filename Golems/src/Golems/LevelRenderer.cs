@@ -170,7 +170,7 @@ internal static class LevelRenderer
 		if (gadgetIndex > 15)
 			throw new ArgumentException();
 
-		// Effect coordinates are in quarter-pixel units, hence the shift by 2. X is cast to ushort
+		// Effect coordinates are in 4-pixel units, hence the shift by 2. X is cast to ushort
 		// first so it shifts as unsigned, while Y keeps an arithmetic shift.
 		x += ((ushort)levelGadget.X >> 2) + gadgetInfo.EffectX;
 		y += (levelGadget.Y >> 2) + gadgetInfo.EffectY;
