@@ -75,9 +75,9 @@ internal static class LevelRenderer
 		y += levelPiece.Y;
 
 		var blitMode = levelPiece.BlitMode;
-		// Keeps bit 15, moves bits 13-14 down to bits 6-7, and forces the 0x0F00 and 0x0002 bits
-		// on. Example: 0x6000 becomes 0x0FC2.
-		blitMode = (BlitMode)(((ushort)blitMode & 0x8000) | (((ushort)blitMode >> 7) & 0b1100_0000) | 0b0000_1111_0000_0000 | 0b0000_0000_0000_0010);
+		// Keeps Behind (bit 15), moves bits 13-14 down to bits 6-7, and forces the PlanesMask and
+		// Masked bits on. Example: 0x6000 becomes 0x0FC2.
+		blitMode = (BlitMode)(((ushort)blitMode & (ushort)BlitMode.Behind) | (((ushort)blitMode >> 7) & 0b1100_0000) | (ushort)BlitMode.PlanesMask | (ushort)BlitMode.Masked);
 		Vga.Blit(vgaPieceInfo.Image.AsSpan(), vgaPieceInfo.Info.Width, vgaPieceInfo.Info.Height, image, imageWidth, imageHeight, x, y, blitMode);
 	}
 
