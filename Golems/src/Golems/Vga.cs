@@ -668,14 +668,14 @@ namespace Golems
 
                         // Keep the low bit of the source value and set bit 2,
                         // only where the destination pixel has bit 3 set.
-                        int spn = (spixel.Value & 0x01) | 0b100;
+                        int value = (spixel.Value & 0x01) | 0b100;
                         // dpixel << 4 moves bit 3 into bit 7. The sbyte cast and >> 7 turn that
                         // into -1 when bit 3 is set and 0 when it is clear. So the source mask
                         // applies only where the destination has bit 3 set.
                         int mask = spixel.Mask & ((sbyte)(dpixel << 4) >> 7);
                         // x ^ ((x ^ s) & m) takes bits from s where m is 1 and keeps the bits of x
                         // elsewhere.
-                        dpixel = (byte)(dpixel ^ ((dpixel ^ spn) & mask));
+                        dpixel = (byte)(dpixel ^ ((dpixel ^ value) & mask));
 
                         di++;
                         si++;
@@ -695,10 +695,10 @@ namespace Golems
                         ref byte dpixel = ref dstImage[di];
 
                         // Only draw where the destination pixel has bit 3 clear.
-                        int spn = spixel.Mask & ~((sbyte)(dpixel << 4) >> 7);
+                        int mask = spixel.Mask & ~((sbyte)(dpixel << 4) >> 7);
                         // The inverted bit-3 test limits drawing to destination pixels with bit 3
                         // clear. Here the source bits are ORed in, never cleared.
-                        dpixel = (byte)(dpixel | (spixel.Value & (spn)));
+                        dpixel = (byte)(dpixel | (spixel.Value & mask));
 
                         di++;
                         si++;
@@ -711,8 +711,8 @@ namespace Golems
             else if (mode.HasFlag(BlitMode.WithSet))
             {
                 // Bits 8-11 of mode become a 4-bit value that is ORed into every source value. For
-                // example, 0x0300 gives n = 3.
-                int n = ((ushort)mode & 0x0F00) >> 8;
+                // example, 0x0300 gives planeBits = 3.
+                int planeBits = ((ushort)mode & (ushort)BlitMode.PlanesMask) >> 8;
 
                 for (; srcHeight > 0; srcHeight--)
                 {
@@ -721,8 +721,8 @@ namespace Golems
                         var spixel = srcImage[si];
                         ref byte dpixel = ref dstImage[di];
 
-                        int mask = spixel.Value | n;
-                        dpixel = (byte)(dpixel ^ ((dpixel ^ mask) & spixel.Mask));
+                        int value = spixel.Value | planeBits;
+                        dpixel = (byte)(dpixel ^ ((dpixel ^ value) & spixel.Mask));
 
                         di++;
                         si++;
@@ -737,7 +737,7 @@ namespace Golems
                 // Inverting before the shift gives a byte with the high nibble set and the low
                 // nibble holding the complement of bits 8-11. For example, 0x0300 gives 0xFC, so
                 // the AND clears those bits in each source value.
-                int n = (ushort)~((ushort)mode & 0x0F00) >> 8;
+                int keptBits = (ushort)~((ushort)mode & (ushort)BlitMode.PlanesMask) >> 8;
 
                 for (; srcHeight > 0; srcHeight--)
                 {
@@ -746,8 +746,8 @@ namespace Golems
                         var spixel = srcImage[si];
                         ref byte dpixel = ref dstImage[di];
 
-                        int mask = spixel.Value & n;
-                        dpixel = (byte)(dpixel ^ ((dpixel ^ mask) & spixel.Mask));
+                        int value = spixel.Value & keptBits;
+                        dpixel = (byte)(dpixel ^ ((dpixel ^ value) & spixel.Mask));
 
                         di++;
                         si++;
