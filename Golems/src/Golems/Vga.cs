@@ -852,10 +852,9 @@ namespace Golems
                 for (int j = 0; j < srcWidth; j++)
                 {
                     byte vs = srcImage[si];
-                    // For vs in 1..255, -vs | vs has every bit from 7 upward set. So num >> 7 is
+                    // For vs in 1..255, -vs | vs has every bit from 7 upward set. So the mask is
                     // -1 (copy the source), while vs = 0 gives 0 (keep the destination).
-                    int num = -vs | vs;
-                    int mask = num >> 7;
+                    int mask = (-vs | vs) >> 7;
 
                     ref byte dpixel = ref dstImage[di];
 
