@@ -7,7 +7,7 @@ namespace Golems
     {
         /// <summary>
         /// Draws a pixel on a byte array representing
-        /// a 1bpp image of `dstWith` x `dstHeight` size
+        /// a 1bpp image of `dstWidth` x `dstHeight` size
         /// It is possible to specify coordinates within such an image
         /// and it will be written to. It is also possible to provide
         /// coordinates outside the bounds of the image, and this overload
@@ -162,7 +162,7 @@ namespace Golems
         /// <summary>
         /// Draws a thin 1bpp "dashed" horizontal line on the image.
         /// There are 2 possible colors provided.
-        /// The line is sized at 1 pixel in its height, width is dynamic andcan be
+        /// The line is sized at 1 pixel in its height, width is dynamic and can be
         /// provided as input parameters.
         /// Bounds are obeyed, meaning that only the part of the line inside the bounds of
         /// the image will be drawn, everything else will be skipped.
@@ -269,7 +269,7 @@ namespace Golems
         /// <summary>
         /// Draws a thin 1bpp "dashed" vertical line on the image.
         /// There are 2 possible colors provided.
-        /// The line is sized at 1 pixel in its height, width is dynamic andcan be
+        /// The line is sized at 1 pixel in its width, height is dynamic and can be
         /// provided as input parameters.
         /// Bounds are obeyed, meaning that only the part of the line inside the bounds of
         /// the image will be drawn, everything else will be skipped.
