@@ -12,8 +12,8 @@ internal static class LevelRenderer
 		x += 320;
 		for (int i = 0; i < vgaSpecial.Images.Length; ++i)
 		{
-			Vga.Blit(vgaSpecial.Images[i].AsSpan(), 960, 40, image, imageWidth, imageHeight, x, y);
-			y += 40;
+			Vga.Blit(vgaSpecial.Images[i].AsSpan(), VgaSpecial.ImageWidth, VgaSpecial.ImageHeight, image, imageWidth, imageHeight, x, y);
+			y += VgaSpecial.ImageHeight;
 		}
 	}
 
@@ -75,9 +75,9 @@ internal static class LevelRenderer
 		y += levelPiece.Y;
 
 		var blitMode = levelPiece.BlitMode;
-		// Keeps bit 15, moves bits 13-14 down to bits 6-7, and forces the 0x0F00 and 0x0002 bits
-		// on. Example: 0x6000 becomes 0x0FC2.
-		blitMode = (BlitMode)(((ushort)blitMode & 0x8000) | (((ushort)blitMode >> 7) & 0b1100_0000) | 0b0000_1111_0000_0000 | 0b0000_0000_0000_0010);
+		// Keeps Behind (bit 15), moves bits 13-14 down to bits 6-7, and forces the PlanesMask and
+		// Masked bits on. Example: 0x6000 becomes 0x0FC2.
+		blitMode = (BlitMode)(((ushort)blitMode & (ushort)BlitMode.Behind) | (((ushort)blitMode >> 7) & 0b1100_0000) | (ushort)BlitMode.PlanesMask | (ushort)BlitMode.Masked);
 		Vga.Blit(vgaPieceInfo.Image.AsSpan(), vgaPieceInfo.Info.Width, vgaPieceInfo.Info.Height, image, imageWidth, imageHeight, x, y, blitMode);
 	}
 
@@ -170,7 +170,7 @@ internal static class LevelRenderer
 		if (gadgetIndex > 15)
 			throw new ArgumentException();
 
-		// Effect coordinates are in quarter-pixel units, hence the shift by 2. X is cast to ushort
+		// Effect coordinates are in 4-pixel units, hence the shift by 2. X is cast to ushort
 		// first so it shifts as unsigned, while Y keeps an arithmetic shift.
 		x += ((ushort)levelGadget.X >> 2) + gadgetInfo.EffectX;
 		y += (levelGadget.Y >> 2) + gadgetInfo.EffectY;
