@@ -760,7 +760,7 @@ partial class LevelEditorForm : Form
 
                 // A single level file must be exactly 2048 bytes. ReadExactly throws on a shorter
                 // file, and the length check rejects a longer one.
-                Span<byte> buffer = stackalloc byte[2048];
+                Span<byte> buffer = stackalloc byte[Level.Size];
 
                 stream.ReadExactly(buffer);
                 if (stream.Length != buffer.Length)
@@ -843,7 +843,7 @@ partial class LevelEditorForm : Form
                 // existing file is left as it was.
                 using (var file = new ReplacementFile(levelFilePath))
                 {
-                    Span<byte> buffer = stackalloc byte[2048];
+                    Span<byte> buffer = stackalloc byte[Level.Size];
                     _levelEditor.Level.WriteTo(buffer);
                     file.Stream.Write(buffer);
 
@@ -1517,7 +1517,7 @@ partial class LevelEditorForm : Form
                     // stream first; it leaves the stream open for Commit.
                     using (DatFileWriter writer = new(file.Stream, leaveOpen: true))
                     {
-                        Span<byte> buffer = stackalloc byte[2048];
+                        Span<byte> buffer = stackalloc byte[Level.Size];
 
                         // Every level is serialized into the same 2048-byte buffer and compressed
                         // in the order of the set.
