@@ -334,7 +334,7 @@ partial class LevelEditorForm
         this._selectPreviousMenuItem.ShortcutKeyDisplayString = "Ctrl+,";
         this._selectPreviousMenuItem.Size = new System.Drawing.Size(221, 22);
         this._selectPreviousMenuItem.Text = "Select P&revious";
-        this._selectPreviousMenuItem.Click += new System.EventHandler(this.HandleSelectPreviousMenuItemClick);
+        this._selectPreviousMenuItem.Click += new System.EventHandler(this.HandleSelectPreviousMenuItemClicked);
         //
         // _selectNextMenuItem
         //
@@ -578,7 +578,7 @@ partial class LevelEditorForm
         this._levelEditor.ContextMenuStrip = this._levelEditorContextMenu;
         this._levelEditor.LevelChanging += new System.EventHandler(this.HandleLevelEditorLevelChanging);
         this._levelEditor.LevelChanged += new System.EventHandler<LevelEditorControl.LevelChangedEventArgs>(this.HandleLevelEditorLevelChanged);
-        this._levelEditor.PointerMoved += new System.EventHandler<PointerMovedEventArgs>(this.HanelLevelEditorPointerMoved);
+        this._levelEditor.PointerMoved += new System.EventHandler<PointerMovedEventArgs>(this.HandleLevelEditorPointerMoved);
         this._levelEditor.SelectionChanged += new System.EventHandler<LevelEditorControl.SelectionChangedEventArgs>(this.HandleLevelEditorSelectionChanged);
         this._levelEditor.SelectedItemsChanged += new System.EventHandler(this.HandleLevelEditorSelectedItemsChanged);
         this._levelEditor.ZoomChanged += new System.EventHandler(this.HandleLevelEditorZoomChanged);

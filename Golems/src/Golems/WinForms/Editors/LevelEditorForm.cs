@@ -557,7 +557,7 @@ partial class LevelEditorForm : Form
         _levelEditor.SelectedItems.Clear();
     }
 
-    private void HandleSelectPreviousMenuItemClick(object sender, EventArgs e)
+    private void HandleSelectPreviousMenuItemClicked(object sender, EventArgs e)
     {
         // Stepping wraps at both ends; with nothing selected, Previous starts from the last item
         // and Next from the first.
@@ -1195,7 +1195,7 @@ partial class LevelEditorForm : Form
         _propertyGrid.SelectedObjects = _propertyGrid.SelectedObjects;
     }
 
-    private void HanelLevelEditorPointerMoved(object sender, PointerMovedEventArgs e)
+    private void HandleLevelEditorPointerMoved(object sender, PointerMovedEventArgs e)
     {
         _pointerStatusLabel.Text = $"{e.X}, {e.Y}";
     }
