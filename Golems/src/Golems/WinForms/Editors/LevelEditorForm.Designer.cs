@@ -63,7 +63,7 @@ partial class LevelEditorForm
     private ToolStripMenuItem _toolsMenu = null!;
     private ToolStripMenuItem _playMenuItem = null!;
 
-    private ToolStripMenuItem _gameMenuItem = null!;
+    private ToolStripMenuItem _gameMenu = null!;
     private ToolStripMenuItem _officialMenuItem = null!;
     private ToolStripMenuItem _customizedMenuItem = null!;
     private ToolStripMenuItem _golemsMenuItem = null!;
@@ -126,7 +126,7 @@ partial class LevelEditorForm
         this._levelsMenuSeparator2 = new System.Windows.Forms.ToolStripSeparator();
         this._toolsMenu = new System.Windows.Forms.ToolStripMenuItem();
         this._playMenuItem = new System.Windows.Forms.ToolStripMenuItem();
-        this._gameMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+        this._gameMenu = new System.Windows.Forms.ToolStripMenuItem();
         this._officialMenuItem = new System.Windows.Forms.ToolStripMenuItem();
         this._customizedMenuItem = new System.Windows.Forms.ToolStripMenuItem();
         this._golemsMenuItem = new System.Windows.Forms.ToolStripMenuItem();
@@ -163,7 +163,7 @@ partial class LevelEditorForm
             this._viewMenu,
             this._levelsMenu,
             this._toolsMenu,
-            this._gameMenuItem});
+            this._gameMenu});
         this._fileMenu.DropDownItems.AddRange(new ToolStripItem[] {
             this._newMenuItem,
             this._loadMenuItem,
@@ -515,15 +515,15 @@ partial class LevelEditorForm
         //
         // Game menu
         //
-        this._gameMenuItem.DropDownItems.AddRange(new ToolStripItem[] {
+        this._gameMenu.DropDownItems.AddRange(new ToolStripItem[] {
             this._officialMenuItem,
             this._customizedMenuItem,
             this._golemsMenuItem,
             this._gameMenuSeparator1,
             this._locateMenuItem});
-        this._gameMenuItem.Name = "_gameMenuItem";
-        this._gameMenuItem.Size = new System.Drawing.Size(50, 22);
-        this._gameMenuItem.Text = "&Game";
+        this._gameMenu.Name = "_gameMenu";
+        this._gameMenu.Size = new System.Drawing.Size(50, 22);
+        this._gameMenu.Text = "&Game";
         //
         // _officialMenuItem
         //
