@@ -807,17 +807,17 @@ partial class LevelEditorForm : Form
     {
         // Characters not allowed in file names become '_'. A name that is empty after trimming
         // gives no suggested name.
-        char[] invalidFileNameChars = _levelEditor.Level.GetAsciiLevelName();
+        char[] nameChars = _levelEditor.Level.GetAsciiLevelName();
 
-        for (int i = 0; i < invalidFileNameChars.Length; i++)
+        for (int i = 0; i < nameChars.Length; i++)
         {
-            if (_invalidFileNameChars.Contains(invalidFileNameChars[i]))
+            if (_invalidFileNameChars.Contains(nameChars[i]))
             {
-                invalidFileNameChars[i] = '_';
+                nameChars[i] = '_';
             }
         }
 
-        string? fileName = new string(invalidFileNameChars).Trim();
+        string? fileName = new string(nameChars).Trim();
         fileName = fileName.Length > 0 ? fileName + ".LVL" : null;
 
         string levelFilePath;
