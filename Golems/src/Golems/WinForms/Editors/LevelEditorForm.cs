@@ -116,9 +116,9 @@ partial class LevelEditorForm : Form
             _levelEditor.SelectedItems.Clear();
         }
 
-        if (controls.PropertyGridSelectedGridItem != null)
+        if (controls.PropertyGridSelectedGridItemPath != null)
         {
-            _propertyGrid.SelectGridItemByPath(controls.PropertyGridSelectedGridItem);
+            _propertyGrid.SelectGridItemByPath(controls.PropertyGridSelectedGridItemPath);
         }
 
         controls.Control?.Focus();
@@ -184,14 +184,14 @@ partial class LevelEditorForm : Form
         public readonly LevelItem[]? UndoSelectedItems;
         public readonly int RedoLevelIndex;
         public readonly LevelItem[]? RedoSelectedItems;
-        public readonly string[]? PropertyGridSelectedGridItem;
+        public readonly string[]? PropertyGridSelectedGridItemPath;
         public readonly Control? Control;
 
         public Undo(
             Level[] levels,
             int undoLevelIndex, LevelItem[]? undoSelectedItems,
             int redoLevelIndex, LevelItem[]? redoSelectedItems,
-            string[]? propertyGridSelectedGridItem,
+            string[]? propertyGridSelectedGridItemPath,
             Control? control)
         {
             Levels = levels;
@@ -199,7 +199,7 @@ partial class LevelEditorForm : Form
             UndoSelectedItems = undoSelectedItems;
             RedoLevelIndex = redoLevelIndex;
             RedoSelectedItems = redoSelectedItems;
-            PropertyGridSelectedGridItem = propertyGridSelectedGridItem;
+            PropertyGridSelectedGridItemPath = propertyGridSelectedGridItemPath;
             Control = control;
         }
     }
