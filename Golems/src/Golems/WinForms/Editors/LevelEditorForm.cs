@@ -389,7 +389,6 @@ partial class LevelEditorForm : Form
         _levelEditor.VgaGround = null;
         _levelEditor.VgaSpecial = null;
 
-        // _levelIndex is reset to -1 first so LoadLevel treats index 0 as a new level.
         _levels = [Level.Empty];
         _levelIndex = -1;
         LoadLevel(0);
