@@ -971,9 +971,9 @@ partial class LevelEditorForm : Form
         GameForm? gameForm = null;
         foreach (Form form in Application.OpenForms)
         {
-            if (form is GameForm x)
+            if (form is GameForm openGameForm)
             {
-                gameForm = x;
+                gameForm = openGameForm;
                 break;
             }
         }
