@@ -116,9 +116,9 @@ partial class LevelEditorForm : Form
             _levelEditor.SelectedItems.Clear();
         }
 
-        if (controls.PropertyGridSelectedGridItem != null)
+        if (controls.PropertyGridSelectedGridItemPath != null)
         {
-            _propertyGrid.SelectGridItemByPath(controls.PropertyGridSelectedGridItem);
+            _propertyGrid.SelectGridItemByPath(controls.PropertyGridSelectedGridItemPath);
         }
 
         controls.Control?.Focus();
@@ -184,14 +184,14 @@ partial class LevelEditorForm : Form
         public readonly LevelItem[]? UndoSelectedItems;
         public readonly int RedoLevelIndex;
         public readonly LevelItem[]? RedoSelectedItems;
-        public readonly string[]? PropertyGridSelectedGridItem;
+        public readonly string[]? PropertyGridSelectedGridItemPath;
         public readonly Control? Control;
 
         public Undo(
             Level[] levels,
             int undoLevelIndex, LevelItem[]? undoSelectedItems,
             int redoLevelIndex, LevelItem[]? redoSelectedItems,
-            string[]? propertyGridSelectedGridItem,
+            string[]? propertyGridSelectedGridItemPath,
             Control? control)
         {
             Levels = levels;
@@ -199,7 +199,7 @@ partial class LevelEditorForm : Form
             UndoSelectedItems = undoSelectedItems;
             RedoLevelIndex = redoLevelIndex;
             RedoSelectedItems = redoSelectedItems;
-            PropertyGridSelectedGridItem = propertyGridSelectedGridItem;
+            PropertyGridSelectedGridItemPath = propertyGridSelectedGridItemPath;
             Control = control;
         }
     }
@@ -389,7 +389,6 @@ partial class LevelEditorForm : Form
         _levelEditor.VgaGround = null;
         _levelEditor.VgaSpecial = null;
 
-        // _levelIndex is reset to -1 first so LoadLevel treats index 0 as a new level.
         _levels = [Level.Empty];
         _levelIndex = -1;
         LoadLevel(0);
@@ -557,7 +556,7 @@ partial class LevelEditorForm : Form
         _levelEditor.SelectedItems.Clear();
     }
 
-    private void HandleSelectPreviousMenuItemClick(object sender, EventArgs e)
+    private void HandleSelectPreviousMenuItemClicked(object sender, EventArgs e)
     {
         // Stepping wraps at both ends; with nothing selected, Previous starts from the last item
         // and Next from the first.
@@ -760,7 +759,7 @@ partial class LevelEditorForm : Form
 
                 // A single level file must be exactly 2048 bytes. ReadExactly throws on a shorter
                 // file, and the length check rejects a longer one.
-                Span<byte> buffer = stackalloc byte[2048];
+                Span<byte> buffer = stackalloc byte[Level.Size];
 
                 stream.ReadExactly(buffer);
                 if (stream.Length != buffer.Length)
@@ -807,17 +806,17 @@ partial class LevelEditorForm : Form
     {
         // Characters not allowed in file names become '_'. A name that is empty after trimming
         // gives no suggested name.
-        char[] invalidFileNameChars = _levelEditor.Level.GetAsciiLevelName();
+        char[] nameChars = _levelEditor.Level.GetAsciiLevelName();
 
-        for (int i = 0; i < invalidFileNameChars.Length; i++)
+        for (int i = 0; i < nameChars.Length; i++)
         {
-            if (_invalidFileNameChars.Contains(invalidFileNameChars[i]))
+            if (_invalidFileNameChars.Contains(nameChars[i]))
             {
-                invalidFileNameChars[i] = '_';
+                nameChars[i] = '_';
             }
         }
 
-        string? fileName = new string(invalidFileNameChars).Trim();
+        string? fileName = new string(nameChars).Trim();
         fileName = fileName.Length > 0 ? fileName + ".LVL" : null;
 
         string levelFilePath;
@@ -843,7 +842,7 @@ partial class LevelEditorForm : Form
                 // existing file is left as it was.
                 using (var file = new ReplacementFile(levelFilePath))
                 {
-                    Span<byte> buffer = stackalloc byte[2048];
+                    Span<byte> buffer = stackalloc byte[Level.Size];
                     _levelEditor.Level.WriteTo(buffer);
                     file.Stream.Write(buffer);
 
@@ -972,9 +971,9 @@ partial class LevelEditorForm : Form
         GameForm? gameForm = null;
         foreach (Form form in Application.OpenForms)
         {
-            if (form is GameForm x)
+            if (form is GameForm openGameForm)
             {
-                gameForm = x;
+                gameForm = openGameForm;
                 break;
             }
         }
@@ -1195,7 +1194,7 @@ partial class LevelEditorForm : Form
         _propertyGrid.SelectedObjects = _propertyGrid.SelectedObjects;
     }
 
-    private void HanelLevelEditorPointerMoved(object sender, PointerMovedEventArgs e)
+    private void HandleLevelEditorPointerMoved(object sender, PointerMovedEventArgs e)
     {
         _pointerStatusLabel.Text = $"{e.X}, {e.Y}";
     }
@@ -1517,7 +1516,7 @@ partial class LevelEditorForm : Form
                     // stream first; it leaves the stream open for Commit.
                     using (DatFileWriter writer = new(file.Stream, leaveOpen: true))
                     {
-                        Span<byte> buffer = stackalloc byte[2048];
+                        Span<byte> buffer = stackalloc byte[Level.Size];
 
                         // Every level is serialized into the same 2048-byte buffer and compressed
                         // in the order of the set.
