@@ -101,24 +101,24 @@ internal sealed partial class SoundImagesAudioDriver : IAudioDriver
             // of throwing.
             if (decompressedData.Length >= versionInfo.TunesOffset)
             {
-                ushort temp = versionInfo.IdentifierOffset;
-                ReadOnlySpan<byte> identifier = decompressedData.AsSpan(temp, _expectedIdentifier.Length);
+                ushort identifierOffset = versionInfo.IdentifierOffset;
+                ReadOnlySpan<byte> identifier = decompressedData.AsSpan(identifierOffset, _expectedIdentifier.Length);
                 if (identifier.SequenceEqual(_expectedIdentifier))
                 {
-                    temp = versionInfo.TunesOffsetOffset;
-                    ushort tunesOffset = BinaryPrimitives.ReadUInt16LittleEndian(decompressedData.AsSpan(temp));
+                    ushort tunesOffsetOffset = versionInfo.TunesOffsetOffset;
+                    ushort tunesOffset = BinaryPrimitives.ReadUInt16LittleEndian(decompressedData.AsSpan(tunesOffsetOffset));
                     if (tunesOffset == versionInfo.TunesOffset)
                     {
                         _version = versionInfo.Version;
                         _tunesOffset = versionInfo.TunesOffset;
-                        temp = versionInfo.TuneCountOffset;
-                        _tuneCount = decompressedData[temp];
-                        temp = versionInfo.SoundEffectInstrumentsOffsetOffset;
-                        _soundEffectInstrumentsOffset = BinaryPrimitives.ReadUInt16LittleEndian(decompressedData.AsSpan(temp));
-                        temp = versionInfo.SoundEffectsOffsetOffset;
-                        _soundEffectsOffset = BinaryPrimitives.ReadUInt16LittleEndian(decompressedData.AsSpan(temp));
-                        temp = versionInfo.SoundEffectCountOffset;
-                        _soundEffectCount = decompressedData[temp];
+                        ushort tuneCountOffset = versionInfo.TuneCountOffset;
+                        _tuneCount = decompressedData[tuneCountOffset];
+                        ushort soundEffectInstrumentsOffsetOffset = versionInfo.SoundEffectInstrumentsOffsetOffset;
+                        _soundEffectInstrumentsOffset = BinaryPrimitives.ReadUInt16LittleEndian(decompressedData.AsSpan(soundEffectInstrumentsOffsetOffset));
+                        ushort soundEffectsOffsetOffset = versionInfo.SoundEffectsOffsetOffset;
+                        _soundEffectsOffset = BinaryPrimitives.ReadUInt16LittleEndian(decompressedData.AsSpan(soundEffectsOffsetOffset));
+                        ushort soundEffectCountOffset = versionInfo.SoundEffectCountOffset;
+                        _soundEffectCount = decompressedData[soundEffectCountOffset];
                         for (int index = 0; index < _channels.Length; index++)
                         {
                             // Each channel record is 20 bytes; nine records are read back to back
@@ -130,10 +130,10 @@ internal sealed partial class SoundImagesAudioDriver : IAudioDriver
                             _outputLevels[index] = decompressedData[versionInfo.OutputLevelsOffset + index];
                         }
                         // The f-number table follows the 128 output level bytes directly.
-                        temp = (ushort)(versionInfo.OutputLevelsOffset + _outputLevels.Length);
+                        ushort fNumbersOffset = (ushort)(versionInfo.OutputLevelsOffset + _outputLevels.Length);
                         for (int index = 0; index < _fNumbers.Length; index++)
                         {
-                            _fNumbers[index] = BinaryPrimitives.ReadInt16LittleEndian(decompressedData.AsSpan(temp + (index * 16) * 2));
+                            _fNumbers[index] = BinaryPrimitives.ReadInt16LittleEndian(decompressedData.AsSpan(fNumbersOffset + (index * 16) * 2));
                         }
                         // Only the part from the tunes offset onward is kept, so every pointer
                         // into _data is file offset minus _tunesOffset; ReadU8 and ReadU16 return
