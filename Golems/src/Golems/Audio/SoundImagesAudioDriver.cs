@@ -292,17 +292,17 @@ internal sealed partial class SoundImagesAudioDriver : IAudioDriver
         _musicInstrumentsPtr = ReadU16(musicRunPtr + 2u);
         _musicRunInterval = ReadU8(musicRunPtr + 4u);
         _musicChannelCount = ReadU8(musicRunPtr + 5u);
-        uint temp = musicRunPtr + 6u;
+        uint channelTablePtr = musicRunPtr + 6u;
         for (uint index = 0; index < _musicChannelCount; index++)
         {
             ref Channel channel = ref _channels[index];
-            uint channelPtr = ReadU16(temp + (index * 2));
+            uint sequencePtr = ReadU16(channelTablePtr + (index * 2));
             // Each channel entry points at a sequence whose first word is the first pattern; the
             // sequence pointer is left on the next word.
-            uint tune1Ptr = ReadU16(channelPtr);
-            channelPtr += 2;
-            channel.SequencePtr = (ushort)channelPtr;
-            channel.PatternPtr = (ushort)tune1Ptr;
+            ushort firstPatternPtr = ReadU16(sequencePtr);
+            sequencePtr += 2;
+            channel.SequencePtr = (ushort)sequencePtr;
+            channel.PatternPtr = firstPatternPtr;
             // A delay of 1 makes the first Update run this channel immediately, and the music
             // counter of 1 reaches zero on that same tick.
             channel.RunDelay = 1;
@@ -394,23 +394,23 @@ internal sealed partial class SoundImagesAudioDriver : IAudioDriver
     private ushort AdvanceSequence(ref Channel channel)
     {
         ushort patternPtr;
-        uint temp = channel.SequencePtr;
-        ushort tune1Ptr = ReadU16(temp);
-        temp += 2;
+        uint sequencePtr = channel.SequencePtr;
+        ushort nextPatternPtr = ReadU16(sequencePtr);
+        sequencePtr += 2;
         // A zero word marks the end of the sequence; the word after it is the loop target, whose
         // first word is the pattern to restart with.
-        if (tune1Ptr == 0)
+        if (nextPatternPtr == 0)
         {
-            temp = ReadU16(temp);
-            patternPtr = ReadU16(temp);
-            temp += 2;
-            channel.SequencePtr = (ushort)temp;
+            sequencePtr = ReadU16(sequencePtr);
+            patternPtr = ReadU16(sequencePtr);
+            sequencePtr += 2;
+            channel.SequencePtr = (ushort)sequencePtr;
             channel.PatternPtr = patternPtr;
         }
         else
         {
-            patternPtr = tune1Ptr;
-            channel.SequencePtr = (ushort)temp;
+            patternPtr = nextPatternPtr;
+            channel.SequencePtr = (ushort)sequencePtr;
             channel.PatternPtr = patternPtr;
         }
         return patternPtr;
