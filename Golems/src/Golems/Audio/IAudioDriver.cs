@@ -44,8 +44,8 @@ interface IAudioDriver
     void PlaySoundEffect(byte index);
 
     /// <summary>
-    /// Updates the player if a tune is being played.
+    /// Advances the tune and the sound effects by one tick.
     /// </summary>
-    /// <returns>Whether a tune has finished.</returns>
+    /// <returns>Whether a tune is playing.</returns>
     bool Update();
 }

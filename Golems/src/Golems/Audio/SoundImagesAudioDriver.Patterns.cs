@@ -14,8 +14,7 @@
 //            for music and in updates for effects
 //   134 s    NoteSlide = s (signed): the note moves by s on every tick until it is released
 //
-// Any other byte is skipped. What told the three driver versions' commands apart is in none of
-// the files here, and nothing in the driver sets them apart, so all three read this one format.
+// Any other byte is skipped. All three driver versions read this one format.
 
 namespace Golems.Audio;
 

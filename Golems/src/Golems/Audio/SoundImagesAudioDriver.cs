@@ -422,7 +422,7 @@ internal sealed partial class SoundImagesAudioDriver : IAudioDriver
         ref Instrument instrument = ref channel.Instrument;
         byte loOpIndex = channel.LoOpIndex;
         byte hiOpIndex = channel.HiOpIndex;
-        // The low operator's level comes from bits 6-7 of the scaling byte moved to bits 6-7 of
+        // The low operator's level comes from bits 4-5 of the scaling byte moved to bits 6-7 of
         // register 0x40; the high operator uses bits 0-1 shifted up.
         byte loOpVolumeOutput = _outputLevels[volume & 127];
         _opl.WriteRegister((byte)(0x40 + loOpIndex), (byte)((instrument.KeyScalingOfLevels << 2 & 0xC0) | loOpVolumeOutput));
