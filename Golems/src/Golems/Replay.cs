@@ -88,7 +88,7 @@ internal sealed class Replay : IEquatable<Replay?>
 		// release-rate delta, the action, the golem index and the XY offset.
 		Span<byte> stepBuffer = headerBuffer.Slice(0, 2 + 1 + 1 + 1 + 1);
 		uint previousStepCount = 0;
-		byte spawnCount = 0;
+		byte previousReleaseRate = 0;
 		foreach (var step in ReplaySteps)
 		{
 			uint stepCountAdd = step.StepCount - previousStepCount;
@@ -96,11 +96,11 @@ internal sealed class Replay : IEquatable<Replay?>
 
 			// The release rate is stored as a byte difference that wraps. Example: going from 200
 			// to 10 stores 66, and the reader's wrapping add restores 10.
-			byte spawnCountAdd = (byte)(step.ReleaseRate - spawnCount);
-			spawnCount = step.ReleaseRate;
+			byte releaseRateAdd = (byte)(step.ReleaseRate - previousReleaseRate);
+			previousReleaseRate = step.ReleaseRate;
 
 			BinaryPrimitives.WriteUInt16LittleEndian(stepBuffer, (ushort)stepCountAdd);
-			stepBuffer[2] = spawnCountAdd;
+			stepBuffer[2] = releaseRateAdd;
 			stepBuffer[3] = (byte)step.Action;
 			stepBuffer[4] = step.GolemIndex;
 			stepBuffer[5] = step.XYOffset;
@@ -149,7 +149,7 @@ internal sealed class Replay : IEquatable<Replay?>
 
 		Span<byte> stepBuffer = headerBuffer.Slice(0, 2 + 1 + 1 + 1 + 1);
 		uint replayStepCount = 0;
-		byte spawnCount = 0;
+		byte releaseRate = 0;
 		while (true)
 		{
 			int count = stream.ReadAtLeast(stepBuffer, stepBuffer.Length, throwOnEndOfStream: false);
@@ -164,13 +164,13 @@ internal sealed class Replay : IEquatable<Replay?>
 			}
 
 			ushort stepCountAdd = BinaryPrimitives.ReadUInt16LittleEndian(stepBuffer);
-			byte spawnCountAdd = stepBuffer[2];
+			byte releaseRateAdd = stepBuffer[2];
 			var action = (StepAction)stepBuffer[3];
 			byte golemIndex = stepBuffer[4];
 			byte xyOffset = stepBuffer[5];
 
 			replayStepCount += stepCountAdd;
-			spawnCount += spawnCountAdd;
+			releaseRate += releaseRateAdd;
 			// A zero delta is allowed only for a first step at count 0. A repeated count would
 			// break the ordering the constructor requires.
 			if (stepCountAdd == 0 && (replayStepCount != 0 || replaySteps.Count != 0))
@@ -188,7 +188,7 @@ internal sealed class Replay : IEquatable<Replay?>
 			if (xyOffset == 0xFF != (byte)action < 0b10)
 				throw new InvalidDataException();
 
-			replaySteps.Add(new ReplayStep(replayStepCount, spawnCount, action, golemIndex, xyOffset));
+			replaySteps.Add(new ReplayStep(replayStepCount, releaseRate, action, golemIndex, xyOffset));
 		}
 		return new Replay(gameMode, done, savedCount, stepCount, ImmutableArray.ToImmutableArray(CollectionsMarshal.AsSpan(replaySteps)));
 	}
