@@ -56,7 +56,7 @@ internal sealed class Replay : IEquatable<Replay?>
 		// plain replay body.
 		if (levelName.Length != 32)
 			throw new ArgumentException("Invalid length.", nameof(levelName));
-		if (problemHash.Length != 32)
+		if (problemHash.Length != GameState.ProblemHashLength)
 			throw new ArgumentException("Invalid length.", nameof(problemHash));
 
 		stream.Write(levelName);
@@ -116,7 +116,7 @@ internal sealed class Replay : IEquatable<Replay?>
 
 		if (levelName.Length != 32)
 			throw new ArgumentException("Invalid length.", nameof(levelName));
-		if (problemHash.Length != 32)
+		if (problemHash.Length != GameState.ProblemHashLength)
 			throw new ArgumentException("Invalid length.", nameof(problemHash));
 
 		stream.ReadExactly(levelName);
@@ -179,13 +179,13 @@ internal sealed class Replay : IEquatable<Replay?>
 			if (replayStepCount >= stepCount)
 				throw new InvalidDataException();
 
-			if ((byte)action > 0b1001)
+			if (action > StepAction.AssignDigSkill)
 				throw new InvalidDataException();
 			// Actions below 2 must have both golem index and offset equal to 0xFF, and all other
 			// actions must have neither equal to 0xFF.
-			if (golemIndex == 0xFF != (byte)action < 0b10)
+			if (golemIndex == GameState.NoGolemIndex != action < StepAction.AssignClimbSkill)
 				throw new InvalidDataException();
-			if (xyOffset == 0xFF != (byte)action < 0b10)
+			if (xyOffset == GameState.Results.InvalidXYOffset != action < StepAction.AssignClimbSkill)
 				throw new InvalidDataException();
 
 			replaySteps.Add(new ReplayStep(replayStepCount, releaseRate, action, golemIndex, xyOffset));

@@ -21,14 +21,14 @@ internal readonly struct ReplayStep : IEquatable<ReplayStep>
 
         // 255 means no golem and no offset, and it is required exactly when the action is not a
         // skill.
-        if ((golemIndex == 255) != (action < StepAction.AssignClimbSkill))
+        if ((golemIndex == GameState.NoGolemIndex) != (action < StepAction.AssignClimbSkill))
         {
             throw new ArgumentException(
                 "Invalid value for action.",
                 nameof(golemIndex));
         }
 
-        if ((xyOffset == 255) != (action < StepAction.AssignClimbSkill))
+        if ((xyOffset == GameState.Results.InvalidXYOffset) != (action < StepAction.AssignClimbSkill))
         {
             throw new ArgumentException(
                 "Invalid value for action.",

@@ -692,7 +692,7 @@ internal sealed class ReplayableGameState
 
         public static ReplayStep CreateStep(uint stepCount)
         {
-            return new ReplayStep(stepCount, 0, StepAction.NoAction, 255, 255);
+            return new ReplayStep(stepCount, 0, StepAction.NoAction, GameState.NoGolemIndex, GameState.Results.InvalidXYOffset);
         }
 
         public int Compare(ReplayStep x, ReplayStep y)
