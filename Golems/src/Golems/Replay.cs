@@ -77,10 +77,10 @@ internal sealed class Replay : IEquatable<Replay?>
 		using var writer = new BinaryWriter(stream, System.Text.Encoding.ASCII, true);
 
 		Span<byte> headerBuffer = stackalloc byte[2 + 2 + 2];
-		headerBuffer[0] = (byte)((byte)0x0 | (byte)GameMode);
+		headerBuffer[0] = (byte)(0x0 | (byte)GameMode);
 		// The high bit is set when the run is not done, so a zero bit means done, matching the
 		// reader.
-		headerBuffer[1] = (byte)((Done ? 0 : (byte)0x80) | SavedCount);
+		headerBuffer[1] = (byte)((Done ? 0 : 0x80) | SavedCount);
 		BinaryPrimitives.WriteUInt16LittleEndian(headerBuffer.Slice(2), (ushort)StepCount);
 		writer.Write(headerBuffer.Slice(0, 1 + 1 + 2));
 
