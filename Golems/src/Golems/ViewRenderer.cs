@@ -89,8 +89,8 @@ internal sealed partial class ViewRenderer
 	internal static (ImmutableArray<byte>, int, int) GetGolemImage(VgaMain0 vgaMain0, in GameState.ReadOnlyGolem golem)
 	{
 		ImmutableArray<byte> image;
-		int imagePivotX;
-		int imagePivotY;
+		int imageWidth;
+		int imageHeight;
 
 		switch (golem.Activity)
 		{
@@ -100,41 +100,41 @@ internal sealed partial class ViewRenderer
 				// count per direction. For example, walking left at FrameIndex 3 reads frame 12.
 				var imageIndex = golem.Direction == FlipDirection.Left ? 8 : 0;
 				image = vgaMain0.ShruggingFrames[golem.FrameIndex + imageIndex];
-				imagePivotX = TerrainImageViewXOffset;
-				imagePivotY = 10;
+				imageWidth = VgaMain0.ShruggingFrameWidth;
+				imageHeight = VgaMain0.ShruggingFrameHeight;
 				break;
 			}
 
 		case GolemActivity.Exploding:
 			// Only the first explosion frame is visible. Later frames return an empty image with a
-			// zero pivot.
+			// zero size.
 			if (golem.FrameIndex == 0)
 			{
 				image = vgaMain0.ExplodingFrame;
-				imagePivotX = 32;
-				imagePivotY = 32;
+				imageWidth = VgaMain0.ExplodingFrameWidth;
+				imageHeight = VgaMain0.ExplodingFrameHeight;
 			}
 			else
 			{
 				image = []; // invisible
-				imagePivotX = 0;
-				imagePivotY = 0;
+				imageWidth = 0;
+				imageHeight = 0;
 			}
 
 			break;
 
 		case GolemActivity.Writhing:
 			image = vgaMain0.WrithingFrames[golem.FrameIndex];
-			imagePivotX = TerrainImageViewXOffset;
-			imagePivotY = 10;
+			imageWidth = VgaMain0.WrithingFrameWidth;
+			imageHeight = VgaMain0.WrithingFrameHeight;
 			break;
 
 		case GolemActivity.Falling:
 			{
 				var imageIndex = golem.Direction == FlipDirection.Left ? 4 : 0;
 				image = vgaMain0.FallingFrames[golem.FrameIndex + imageIndex];
-				imagePivotX = TerrainImageViewXOffset;
-				imagePivotY = 10;
+				imageWidth = VgaMain0.FallingFrameWidth;
+				imageHeight = VgaMain0.FallingFrameHeight;
 				break;
 			}
 
@@ -142,15 +142,15 @@ internal sealed partial class ViewRenderer
 			{
 				var imageIndex = golem.Direction == FlipDirection.Left ? 8 : 0;
 				image = vgaMain0.FloatingFrames[golem.FrameIndex + imageIndex];
-				imagePivotX = TerrainImageViewXOffset;
-				imagePivotY = TerrainImageViewXOffset;
+				imageWidth = VgaMain0.FloatingFrameWidth;
+				imageHeight = VgaMain0.FloatingFrameHeight;
 				break;
 			}
 
 		case GolemActivity.Splatting:
 			image = vgaMain0.SplattingFrames[golem.FrameIndex];
-			imagePivotX = TerrainImageViewXOffset;
-			imagePivotY = 10;
+			imageWidth = VgaMain0.SplattingFrameWidth;
+			imageHeight = VgaMain0.SplattingFrameHeight;
 			break;
 
 		case GolemActivity.Jumping:
@@ -158,23 +158,23 @@ internal sealed partial class ViewRenderer
 				var imageIndex = golem.Direction == FlipDirection.Left ? 9 : 0;
 				// Jumping shares the walking frame set.
 				image = vgaMain0.WalkingJumpingFrames[golem.FrameIndex + imageIndex];
-				imagePivotX = TerrainImageViewXOffset;
-				imagePivotY = 10;
+				imageWidth = VgaMain0.WalkingJumpingFrameWidth;
+				imageHeight = VgaMain0.WalkingJumpingFrameHeight;
 				break;
 			}
 
 		case GolemActivity.Digging:
 			image = vgaMain0.DiggingFrames[golem.FrameIndex];
-			imagePivotX = TerrainImageViewXOffset;
-			imagePivotY = 14;
+			imageWidth = VgaMain0.DiggingFrameWidth;
+			imageHeight = VgaMain0.DiggingFrameHeight;
 			break;
 
 		case GolemActivity.Climbing:
 			{
 				var imageIndex = golem.Direction == FlipDirection.Left ? 8 : 0;
 				image = vgaMain0.ClimbingFrames[golem.FrameIndex + imageIndex];
-				imagePivotX = TerrainImageViewXOffset;
-				imagePivotY = 12;
+				imageWidth = VgaMain0.ClimbingFrameWidth;
+				imageHeight = VgaMain0.ClimbingFrameHeight;
 				break;
 			}
 
@@ -182,8 +182,8 @@ internal sealed partial class ViewRenderer
 			{
 				var imageIndex = golem.Direction == FlipDirection.Left ? 8 : 0;
 				image = vgaMain0.VaultingFrames[golem.FrameIndex + imageIndex];
-				imagePivotX = TerrainImageViewXOffset;
-				imagePivotY = 12;
+				imageWidth = VgaMain0.VaultingFrameWidth;
+				imageHeight = VgaMain0.VaultingFrameHeight;
 				break;
 			}
 
@@ -191,23 +191,23 @@ internal sealed partial class ViewRenderer
 			{
 				var imageIndex = golem.Direction == FlipDirection.Left ? 16 : 0;
 				image = vgaMain0.BuildingFrames[golem.FrameIndex + imageIndex];
-				imagePivotX = TerrainImageViewXOffset;
-				imagePivotY = 13;
+				imageWidth = VgaMain0.BuildingFrameWidth;
+				imageHeight = VgaMain0.BuildingFrameHeight;
 				break;
 			}
 
 		case GolemActivity.Blocking:
 			image = vgaMain0.BlockingFrames[golem.FrameIndex];
-			imagePivotX = TerrainImageViewXOffset;
-			imagePivotY = 10;
+			imageWidth = VgaMain0.BlockingFrameWidth;
+			imageHeight = VgaMain0.BlockingFrameHeight;
 			break;
 
 		case GolemActivity.Bashing:
 			{
 				var imageIndex = golem.Direction == FlipDirection.Left ? 32 : 0;
 				image = vgaMain0.BashingFrames[golem.FrameIndex + imageIndex];
-				imagePivotX = TerrainImageViewXOffset;
-				imagePivotY = 10;
+				imageWidth = VgaMain0.BashingFrameWidth;
+				imageHeight = VgaMain0.BashingFrameHeight;
 				break;
 			}
 
@@ -215,35 +215,35 @@ internal sealed partial class ViewRenderer
 			{
 				var imageIndex = golem.Direction == FlipDirection.Left ? 24 : 0;
 				image = vgaMain0.MiningFrames[golem.FrameIndex + imageIndex];
-				imagePivotX = TerrainImageViewXOffset;
-				imagePivotY = 13;
+				imageWidth = VgaMain0.MiningFrameWidth;
+				imageHeight = VgaMain0.MiningFrameHeight;
 				break;
 			}
 
 		case GolemActivity.Drowning:
 			image = vgaMain0.DrowningFrames[golem.FrameIndex];
-			imagePivotX = TerrainImageViewXOffset;
-			imagePivotY = 10;
+			imageWidth = VgaMain0.DrowningFrameWidth;
+			imageHeight = VgaMain0.DrowningFrameHeight;
 			break;
 
 		case GolemActivity.Exiting:
 			image = vgaMain0.ExitingFrames[golem.FrameIndex];
-			imagePivotX = TerrainImageViewXOffset;
-			imagePivotY = 13;
+			imageWidth = VgaMain0.ExitingFrameWidth;
+			imageHeight = VgaMain0.ExitingFrameHeight;
 			break;
 
 		case GolemActivity.Burning:
 			image = vgaMain0.BurningFrames[golem.FrameIndex];
-			imagePivotX = TerrainImageViewXOffset;
-			imagePivotY = 14;
+			imageWidth = VgaMain0.BurningFrameWidth;
+			imageHeight = VgaMain0.BurningFrameHeight;
 			break;
 
 		case GolemActivity.Walking:
 			{
 				var imageIndex = golem.Direction == FlipDirection.Left ? 9 : 0;
 				image = vgaMain0.WalkingJumpingFrames[golem.FrameIndex + imageIndex];
-				imagePivotX = TerrainImageViewXOffset;
-				imagePivotY = 10;
+				imageWidth = VgaMain0.WalkingJumpingFrameWidth;
+				imageHeight = VgaMain0.WalkingJumpingFrameHeight;
 				break;
 			}
 
@@ -252,7 +252,7 @@ internal sealed partial class ViewRenderer
 			throw new UnreachableException();
 		}
 
-		return (image, imagePivotX, imagePivotY);
+		return (image, imageWidth, imageHeight);
 	}
 
 	private void RenderBackground(byte[] image, int imageWidth, int imageHeight, int viewX)
