@@ -98,7 +98,7 @@ internal sealed partial class ViewRenderer
 			{
 				// Left-facing frames follow the right-facing ones, so the offset equals the frame
 				// count per direction. For example, walking left at FrameIndex 3 reads frame 12.
-				var imageIndex = golem.Direction == FlipDirection.Left ? 8 : 0;
+				var imageIndex = golem.Direction == FlipDirection.Left ? VgaMain0.ShruggingDirectionFrameOffset : 0;
 				image = vgaMain0.ShruggingFrames[golem.FrameIndex + imageIndex];
 				imageWidth = VgaMain0.ShruggingFrameWidth;
 				imageHeight = VgaMain0.ShruggingFrameHeight;
@@ -131,7 +131,7 @@ internal sealed partial class ViewRenderer
 
 		case GolemActivity.Falling:
 			{
-				var imageIndex = golem.Direction == FlipDirection.Left ? 4 : 0;
+				var imageIndex = golem.Direction == FlipDirection.Left ? VgaMain0.FallingDirectionFrameOffset : 0;
 				image = vgaMain0.FallingFrames[golem.FrameIndex + imageIndex];
 				imageWidth = VgaMain0.FallingFrameWidth;
 				imageHeight = VgaMain0.FallingFrameHeight;
@@ -140,7 +140,7 @@ internal sealed partial class ViewRenderer
 
 		case GolemActivity.Floating:
 			{
-				var imageIndex = golem.Direction == FlipDirection.Left ? 8 : 0;
+				var imageIndex = golem.Direction == FlipDirection.Left ? VgaMain0.FloatingDirectionFrameOffset : 0;
 				image = vgaMain0.FloatingFrames[golem.FrameIndex + imageIndex];
 				imageWidth = VgaMain0.FloatingFrameWidth;
 				imageHeight = VgaMain0.FloatingFrameHeight;
@@ -155,7 +155,7 @@ internal sealed partial class ViewRenderer
 
 		case GolemActivity.Jumping:
 			{
-				var imageIndex = golem.Direction == FlipDirection.Left ? 9 : 0;
+				var imageIndex = golem.Direction == FlipDirection.Left ? VgaMain0.JumpingDirectionFrameOffset : 0;
 				// Jumping shares the walking frame set.
 				image = vgaMain0.WalkingJumpingFrames[golem.FrameIndex + imageIndex];
 				imageWidth = VgaMain0.WalkingJumpingFrameWidth;
@@ -171,7 +171,7 @@ internal sealed partial class ViewRenderer
 
 		case GolemActivity.Climbing:
 			{
-				var imageIndex = golem.Direction == FlipDirection.Left ? 8 : 0;
+				var imageIndex = golem.Direction == FlipDirection.Left ? VgaMain0.ClimbingDirectionFrameOffset : 0;
 				image = vgaMain0.ClimbingFrames[golem.FrameIndex + imageIndex];
 				imageWidth = VgaMain0.ClimbingFrameWidth;
 				imageHeight = VgaMain0.ClimbingFrameHeight;
@@ -180,7 +180,7 @@ internal sealed partial class ViewRenderer
 
 		case GolemActivity.Vaulting:
 			{
-				var imageIndex = golem.Direction == FlipDirection.Left ? 8 : 0;
+				var imageIndex = golem.Direction == FlipDirection.Left ? VgaMain0.VaultDirectionFrameOffset : 0;
 				image = vgaMain0.VaultingFrames[golem.FrameIndex + imageIndex];
 				imageWidth = VgaMain0.VaultingFrameWidth;
 				imageHeight = VgaMain0.VaultingFrameHeight;
@@ -189,7 +189,7 @@ internal sealed partial class ViewRenderer
 
 		case GolemActivity.Building:
 			{
-				var imageIndex = golem.Direction == FlipDirection.Left ? 16 : 0;
+				var imageIndex = golem.Direction == FlipDirection.Left ? VgaMain0.BuildingDirectionFrameOffset : 0;
 				image = vgaMain0.BuildingFrames[golem.FrameIndex + imageIndex];
 				imageWidth = VgaMain0.BuildingFrameWidth;
 				imageHeight = VgaMain0.BuildingFrameHeight;
@@ -204,7 +204,7 @@ internal sealed partial class ViewRenderer
 
 		case GolemActivity.Bashing:
 			{
-				var imageIndex = golem.Direction == FlipDirection.Left ? 32 : 0;
+				var imageIndex = golem.Direction == FlipDirection.Left ? VgaMain0.BashingDirectionFrameOffset : 0;
 				image = vgaMain0.BashingFrames[golem.FrameIndex + imageIndex];
 				imageWidth = VgaMain0.BashingFrameWidth;
 				imageHeight = VgaMain0.BashingFrameHeight;
@@ -213,7 +213,7 @@ internal sealed partial class ViewRenderer
 
 		case GolemActivity.Mining:
 			{
-				var imageIndex = golem.Direction == FlipDirection.Left ? 24 : 0;
+				var imageIndex = golem.Direction == FlipDirection.Left ? VgaMain0.MiningDirectionFrameOffset : 0;
 				image = vgaMain0.MiningFrames[golem.FrameIndex + imageIndex];
 				imageWidth = VgaMain0.MiningFrameWidth;
 				imageHeight = VgaMain0.MiningFrameHeight;
@@ -240,7 +240,7 @@ internal sealed partial class ViewRenderer
 
 		case GolemActivity.Walking:
 			{
-				var imageIndex = golem.Direction == FlipDirection.Left ? 9 : 0;
+				var imageIndex = golem.Direction == FlipDirection.Left ? VgaMain0.WalkingDirectionFrameOffset : 0;
 				image = vgaMain0.WalkingJumpingFrames[golem.FrameIndex + imageIndex];
 				imageWidth = VgaMain0.WalkingJumpingFrameWidth;
 				imageHeight = VgaMain0.WalkingJumpingFrameHeight;
