@@ -16,8 +16,7 @@ internal sealed partial class ViewRenderer
 	internal const int TerrainImageViewXOffset = 16;
 
 	/// <summary>
-	/// Each xray layer owns one bit of the pixel index. The blits use the literals 1 &lt;&lt; 2, 1
-	/// &lt;&lt; 1 and 0b11111011 for these same bits, so those must change together.
+	/// Each xray layer owns one bit of the pixel index.
 	/// </summary>
 	private const byte _xrayTerrain = 1 << 3;
 	private const byte _xrayGadget = 1 << 2;
@@ -536,7 +535,7 @@ internal sealed partial class ViewRenderer
 			{
 				for (var i = 0; i < srcWidth; i++)
 				{
-					dstImage[dstIndex] |= 1 << 2;
+					dstImage[dstIndex] |= _xrayGadget;
 					dstIndex++;
 					srcIndex++;
 				}
@@ -560,7 +559,7 @@ internal sealed partial class ViewRenderer
 					// WhenOver marks the gadget bit only where the source mask is set and terrain
 					// lies underneath.
 					var alphaMask = greyscale.Mask & xorMask >> 7;
-					dstImage[dstIndex] |= (byte)(1 << 2 & alphaMask);
+					dstImage[dstIndex] |= (byte)(_xrayGadget & alphaMask);
 
 					dstIndex++;
 					srcIndex++;
@@ -583,7 +582,7 @@ internal sealed partial class ViewRenderer
 					// Behind is the inverse of WhenOver: it marks only where the source mask is
 					// set and no terrain lies underneath.
 					var alphaMask = greyscale.Mask & ~(xorMask >> 7);
-					dstImage[dstIndex] |= (byte)(1 << 2 & alphaMask);
+					dstImage[dstIndex] |= (byte)(_xrayGadget & alphaMask);
 
 					dstIndex++;
 					srcIndex++;
@@ -603,7 +602,7 @@ internal sealed partial class ViewRenderer
 					var greyscale = srcImage[srcIndex];
 
 					var alphaMask = greyscale.Mask;
-					dstImage[dstIndex] |= (byte)(1 << 2 & alphaMask);
+					dstImage[dstIndex] |= (byte)(_xrayGadget & alphaMask);
 
 					dstIndex++;
 					srcIndex++;
@@ -677,7 +676,7 @@ internal sealed partial class ViewRenderer
 				// Keeps the terrain bit, clears the gadget bit and sets the golem bit. Golem
 				// pixels therefore never carry the gadget bit, and drawing golems last lets them
 				// cover gadgets.
-				var newPixelBits = (byte)((pixelBits & 0b11111011) | (1 << 1));
+				var newPixelBits = (byte)((pixelBits & ~_xrayGadget) | _xrayGolem);
 
 				dstImage[dstIndex] ^= (byte)((pixelBits ^ newPixelBits) & alphaMask);
 
