@@ -269,9 +269,9 @@ internal sealed partial class ViewRenderer
 				srcIndex++;
 			}
 
-			// Terrain rows are 13 * 128 = 1664 bytes apart. With viewX 0 and width 320, the first
+			// Terrain rows are 1664 bytes apart. With viewX 0 and width 320, the first
 			// row reads 16 to 335 and the next starts at 1680.
-			srcIndex += 13 * 128 - imageWidth; // advance to next line clipped to view width
+			srcIndex += GameState.TerrainImageWidth - imageWidth; // advance to next line clipped to view width
 		}
 	}
 
@@ -292,7 +292,7 @@ internal sealed partial class ViewRenderer
 				srcIndex++;
 			}
 
-			srcIndex += 13 * 128 - imageWidth; // advance to next line clipped to view width
+			srcIndex += GameState.TerrainImageWidth - imageWidth; // advance to next line clipped to view width
 		}
 	}
 
