@@ -319,7 +319,7 @@ internal abstract class Game
 		}
 		if (_releaseRateIncreaseKeyDown) {
 			if (_fasterKeyDown) {
-				_gameState.SetReleaseRate(99);
+				_gameState.SetReleaseRate(GameState.MaxReleaseRate);
 			} else {
 				_gameState.TryIncreaseReleaseRate();
 			}
@@ -406,7 +406,7 @@ internal abstract class Game
 				// The minimap is 104 pixels wide and maps onto a level width of 1664. For example,
 				// at scale 1 an offset of 52 gives 832, which is centered as the view center.
 				int minimapX = _mousePoint.X - _controlPanelRectangle.X - 208 * _scale;
-				minimapX = minimapX * 1664 / 104;
+				minimapX = minimapX * GameState.TerrainImageWidth / 104;
 				ViewCenterX = minimapX / _scale;
 			}
 		}
@@ -426,7 +426,7 @@ internal abstract class Game
 			++_marchingAntsTickCount;
 			// While paused, the marching ants are redrawn on every other tick.
 			_updateMarchingAnts = (_marchingAntsTickCount & 1) == 0;
-		} else if (((byte)_fastBackwardKeyState & 1) != ((byte)_fastForwardKeyState & 1)) {
+		} else if ((_fastBackwardKeyState & KeyState.Down) != (_fastForwardKeyState & KeyState.Down)) {
 			// Each tick runs 4 steps, or 16 while the faster key is held.
 			stepCount = _fasterKeyDown ? 16 : 4;
 			stepBackwardAlternate = (_fastBackwardKeyState & KeyState.Down) != 0;
@@ -530,10 +530,10 @@ internal abstract class Game
 		int viewportY = (height - (viewportHeight + (ControlPanelImageHeight * _scale))) / 2;
 		_viewportRectangle = new(viewportX, viewportY, viewportWidth, viewportHeight);
 		_updateControlPanel = true;
-		int controlPanelWidth = 320 * _scale;
+		int controlPanelWidth = ControlPanelImageWidth * _scale;
 		int controlPanelHeight = ControlPanelImageHeight * _scale;
 		// The 320-pixel control panel is centered under a view that may be wider.
-		int controlPanelX = viewportX + ((_viewWidth - 320) / 2) * _scale;
+		int controlPanelX = viewportX + ((_viewWidth - ControlPanelImageWidth) / 2) * _scale;
 		int controlPanelY = viewportY + viewportHeight;
 		_controlPanelRectangle = new(controlPanelX, controlPanelY, controlPanelWidth, controlPanelHeight);
 		_gameRectangle = new(viewportX, viewportY, viewportWidth, viewportHeight + controlPanelHeight);
@@ -734,7 +734,7 @@ internal abstract class Game
 				} else if ((controlPanelX >= 208) && (controlPanelX < 208 + 104) && (controlPanelY >= 18) && (controlPanelY < 18 + 20)) {
 					_minimapLeftMouseButtonDown = true;
 					int minimapX = x - _controlPanelRectangle.X - 208 * _scale;
-					minimapX = minimapX * 1664 / 104;
+					minimapX = minimapX * GameState.TerrainImageWidth / 104;
 					// The result is rounded to the nearest unscaled pixel, unlike the drag path in
 					// Tick, which truncates.
 					ViewCenterX = (minimapX + (_scale / 2)) / _scale;
@@ -754,7 +754,7 @@ internal abstract class Game
 						_gameState.SetReleaseRate(_gameState.MinReleaseRate);
 						_updateControlPanel = true;
 					} else if (xMultiple == 1) {
-						_gameState.SetReleaseRate(99);
+						_gameState.SetReleaseRate(GameState.MaxReleaseRate);
 						_updateControlPanel = true;
 					}
 				}
