@@ -328,7 +328,7 @@ internal abstract class Game
 		for (int keyIndex = 0; keyIndex < _skillKeyStates.Length; keyIndex++) {
 			ref KeyState keyState = ref _skillKeyStates[keyIndex];
 			if ((keyState & KeyState.Pressed) != 0) {
-				_selectedSkill = (StepAction)(byte)((int)StepAction.AssignClimbSkill + keyIndex);
+				_selectedSkill = (StepAction)((int)StepAction.AssignClimbSkill + keyIndex);
 				OnSoundPlayed(Sound.SelectSkill);
 				_updateControlPanel = true;
 				keyState &= ~KeyState.Pressed;
@@ -704,7 +704,7 @@ internal abstract class Game
 					} else if (xMultiple < 10) {
 						// Cells 2 to 9 map in order onto the eight skill actions that start at
 						// AssignClimbSkill.
-						_selectedSkill = (StepAction)(byte)((int)StepAction.AssignClimbSkill + xMultiple - 2);
+						_selectedSkill = (StepAction)((int)StepAction.AssignClimbSkill + xMultiple - 2);
 						OnSoundPlayed(Sound.SelectSkill);
 						_updateControlPanel = true;
 					} else if (xMultiple == 10) {
