@@ -49,15 +49,15 @@ internal sealed class ControlPanelRenderer
 			Vga.DrawRectangle(image, 320, 40, 176, 16, 16, 24, 3);
 		}
 		RenderMinimap(image);
-		int x = viewX + 16, x2 = viewX + viewWidth + 16;
-		// Scales x by 104/1664, i.e. 1/16, rounded to nearest: x = 40 gives (4160 + 832) / 1664 =
-		// 3.
-		int x3 = ((x << 6) + (x << 5) + (x << 3) + 832) / 1664;
-		int x4 = ((x2 << 6) + (x2 << 5) + (x2 << 3) + 832) / 1664;
+		int viewLeftX = viewX + 16, viewRightX = viewX + viewWidth + 16;
+		// Scales each edge by 104/1664, i.e. 1/16, rounded to nearest: an edge at 40 gives
+		// (4160 + 832) / 1664 = 3.
+		int minimapViewLeftX = ((viewLeftX << 6) + (viewLeftX << 5) + (viewLeftX << 3) + 832) / 1664;
+		int minimapViewRightX = ((viewRightX << 6) + (viewRightX << 5) + (viewRightX << 3) + 832) / 1664;
 		// The frame starts one pixel left of the scaled view and is two pixels wider, so it
 		// encloses the visible span.
-		int left = 208 + x3 - 1, top = 17;
-		int width = x4 - x3 + 2, height = 22;
+		int left = 208 + minimapViewLeftX - 1, top = 17;
+		int width = minimapViewRightX - minimapViewLeftX + 2, height = 22;
 		Vga.DrawRectangle(image, 320, 40, left, top, width, height, 3);
 	}
 
@@ -77,31 +77,31 @@ internal sealed class ControlPanelRenderer
 		for (int i = 0; i < text.Length; i++)
 		{
 			char c = text[i];
-			int j;
+			int glyphIndex;
 			// Glyph order is '%', digits, ':', then A to Z; any other character blanks its 8x16
 			// cell.
 			if (c == '%')
 			{
-				j = 0;
+				glyphIndex = 0;
 			}
 			else if ((uint)(c - '0') <= '9' - '0')
 			{
-				j = (c - '0') + 1;
+				glyphIndex = (c - '0') + 1;
 			}
 			else if (c == ':')
 			{
-				j = 11;
+				glyphIndex = 11;
 			}
 			else if ((uint)(c - 'A') <= 'Z' - 'A')
 			{
-				j = (c - 'A') + 12;
+				glyphIndex = (c - 'A') + 12;
 			}
 			else
 			{
 				Vga.Clear(image, 320, 40, (i << 3) + 0, 0, 8, 16);
 				continue;
 			}
-			Vga.Blit(_statusCharImages[j].AsSpan(), 8, 16, image, 320, 40, (i << 3) + 0, 0);
+			Vga.Blit(_statusCharImages[glyphIndex].AsSpan(), 8, 16, image, 320, 40, (i << 3) + 0, 0);
 		}
 	}
 
@@ -139,10 +139,10 @@ internal sealed class ControlPanelRenderer
 		{
 			// Each glyph holds left and right halves; even indices give the tens digit, odd ones
 			// the units. Values of 100 or more show only the last two digits.
-			int i = (((value / 10) % 10) << 1) + 0;
-			int j = (((value % 10) << 1) + 1);
-			ImmutableArray<byte> left = _controlDigitImages[i];
-			ImmutableArray<byte> right = _controlDigitImages[j];
+			int tensGlyphIndex = (((value / 10) % 10) << 1) + 0;
+			int unitsGlyphIndex = (((value % 10) << 1) + 1);
+			ImmutableArray<byte> left = _controlDigitImages[tensGlyphIndex];
+			ImmutableArray<byte> right = _controlDigitImages[unitsGlyphIndex];
 			for (int k = 0; k < _controlDigitsImage.Length; k += 8)
 			{
 				for (int l = 0; l < 4; l++)
@@ -167,36 +167,36 @@ internal sealed class ControlPanelRenderer
 
 	private void RenderMinimap(byte[] image)
 	{
-		ReadOnlySpan<byte> halfImage = _gameState.TerrainImage;
-		byte[] fullImage = _minimapImage;
-		int fullImageIndex = 0;
-		int halfImageIndex = 0;
+		ReadOnlySpan<byte> terrainImage = _gameState.TerrainImage;
+		byte[] minimapImage = _minimapImage;
+		int minimapImageIndex = 0;
+		int terrainImageIndex = 0;
 		for (int h = 20; h > 0; h--)
 		{
 			for (int w = 104; w > 0; w--)
 			{
-				int b = 0;
-				// Each minimap pixel sums bit 3 over a 16x8 block of terrain, so b counts solid
+				int solidCount = 0;
+				// Each minimap pixel sums bit 3 over a 16x8 block of terrain, so solidCount counts solid
 				// pixels out of 128.
 				for (int y = 8; y > 0; y--)
 				{
 					for (int x = 16; x > 0; x--)
 					{
-						b += (int)(halfImage[halfImageIndex] & 8);
-						halfImageIndex++;
+						solidCount += (int)(terrainImage[terrainImageIndex] & 8);
+						terrainImageIndex++;
 					}
-					halfImageIndex += 16 * 104 - 16;
+					terrainImageIndex += 16 * 104 - 16;
 				}
-				b >>= 3;
+				solidCount >>= 3;
 				// Half or more solid gives colour 6, a quarter or more gives colour 10, otherwise
 				// 0.
-				fullImage[fullImageIndex] = b >= 64 ? (byte)6 : b >= 32 ? (byte)10 : (byte)0;
+				minimapImage[minimapImageIndex] = solidCount >= 64 ? (byte)6 : solidCount >= 32 ? (byte)10 : (byte)0;
 				// Rewinds the eight rows and advances 16 pixels to the next block in the same
 				// band.
-				halfImageIndex -= 8 * 16 * 104 - 16;
-				fullImageIndex++;
+				terrainImageIndex -= 8 * 16 * 104 - 16;
+				minimapImageIndex++;
 			}
-			halfImageIndex += 8 * 16 * 104 - 16 * 104;
+			terrainImageIndex += 8 * 16 * 104 - 16 * 104;
 		}
 		ReadOnlySpan<GameState.ReadOnlyGolem> golems = _gameState.Golems;
 		for (int i = 0; i < golems.Length; i++)
@@ -206,13 +206,13 @@ internal sealed class ControlPanelRenderer
 			{
 				// Creatures outside the 104x20 grid, including those above y = 8, are skipped by
 				// the unsigned range checks.
-				int v = (golem.Y - 8) / 8;
-				if ((uint)v < 20)
+				int minimapY = (golem.Y - 8) / 8;
+				if ((uint)minimapY < 20)
 				{
-					int u = golem.X / 16;
-					if ((uint)u < 104)
+					int minimapX = golem.X / 16;
+					if ((uint)minimapX < 104)
 					{
-						fullImage[v * 104 + u] = 2;
+						minimapImage[minimapY * 104 + minimapX] = 2;
 					}
 				}
 			}
