@@ -162,13 +162,12 @@ internal sealed class ControlPanelRenderer
 				_controlDigitsImage[i] = 3;
 			}
 		}
-		Vga.Blit((ReadOnlySpan<byte>)_controlDigitsImage, 8, 8, image, 320, 40, 4 + (index << 4), 17);
+		Vga.Blit(_controlDigitsImage, 8, 8, image, 320, 40, 4 + (index << 4), 17);
 	}
 
 	private void RenderMinimap(byte[] image)
 	{
 		ReadOnlySpan<byte> terrainImage = _gameState.TerrainImage;
-		byte[] minimapImage = _minimapImage;
 		int minimapImageIndex = 0;
 		int terrainImageIndex = 0;
 		for (int h = 20; h > 0; h--)
@@ -182,7 +181,7 @@ internal sealed class ControlPanelRenderer
 				{
 					for (int x = 16; x > 0; x--)
 					{
-						solidCount += (int)(terrainImage[terrainImageIndex] & 8);
+						solidCount += terrainImage[terrainImageIndex] & 8;
 						terrainImageIndex++;
 					}
 					terrainImageIndex += 16 * 104 - 16;
@@ -190,7 +189,7 @@ internal sealed class ControlPanelRenderer
 				solidCount >>= 3;
 				// Half or more solid gives colour 6, a quarter or more gives colour 10, otherwise
 				// 0.
-				minimapImage[minimapImageIndex] = solidCount >= 64 ? (byte)6 : solidCount >= 32 ? (byte)10 : (byte)0;
+				_minimapImage[minimapImageIndex] = solidCount >= 64 ? (byte)6 : solidCount >= 32 ? (byte)10 : (byte)0;
 				// Rewinds the eight rows and advances 16 pixels to the next block in the same
 				// band.
 				terrainImageIndex -= 8 * 16 * 104 - 16;
@@ -212,12 +211,12 @@ internal sealed class ControlPanelRenderer
 					int minimapX = golem.X / 16;
 					if ((uint)minimapX < 104)
 					{
-						minimapImage[minimapY * 104 + minimapX] = 2;
+						_minimapImage[minimapY * 104 + minimapX] = 2;
 					}
 				}
 			}
 		}
-		Vga.Blit((ReadOnlySpan<byte>)_minimapImage, 104, 20, image, 320, 40, 208, 18);
+		Vga.Blit(_minimapImage, 104, 20, image, 320, 40, 208, 18);
 	}
 
 	internal static void Format(Span<char> statusText, int value)
