@@ -25,7 +25,7 @@ internal readonly struct GameVersionInfo
 	/// Same no-write rule as the default table; this one backs the OhNo edition and, through it,
 	/// OhNoCD.
 	/// </summary>
-	private static readonly byte[] _oddGolemLevelIds =
+	private static readonly byte[] _ohNoGolemLevelIds =
 		 [
 		81, 82, 83, 84, 85, 86, 87, 88, 89, 90, 91, 92, 93, 94, 95, 96, 97,
 98, 99, 100, 2, 9, 13, 17, 18, 25, 26, 30, 42, 45, 48, 56, 5, 14,
@@ -60,7 +60,7 @@ internal readonly struct GameVersionInfo
 	/// below them or they would read default arrays.
 	/// </summary>
 	public static GameVersionInfo Original = new GameVersionInfo(GameMode.Original, false, ImmutableCollectionsMarshal.AsImmutableArray(_defaultGolemLevelIds), true, ImmutableCollectionsMarshal.AsImmutableArray(_defaultTuneIndexes), ImmutableCollectionsMarshal.AsImmutableArray(_defaultSpecialTuneIndexes));
-	public static GameVersionInfo OhNo = new GameVersionInfo(GameMode.OhNo, false, ImmutableCollectionsMarshal.AsImmutableArray(_oddGolemLevelIds), false, default, default);
+	public static GameVersionInfo OhNo = new GameVersionInfo(GameMode.OhNo, false, ImmutableCollectionsMarshal.AsImmutableArray(_ohNoGolemLevelIds), false, default, default);
 	/// <summary>
 	/// Default arrays here mean the edition has no table of that kind; callers must check IsDefault
 	/// before indexing.
