@@ -221,7 +221,6 @@ internal sealed class ControlPanelRenderer
 
 	internal static void Format(Span<char> statusText, int value)
 	{
-		// <<http://www.cplusplus.com/reference/cstdio/sprintf>>
 		int index = 0, charsWritten = 0;
 		if (value >= 100)
 		{
