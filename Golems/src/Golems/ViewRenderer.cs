@@ -436,18 +436,18 @@ internal sealed partial class ViewRenderer
 		{
 			for (var i = 0; i < srcWidth; i++)
 			{
-				var greyscale = srcImage[srcIndex];
+				var srcPixel = srcImage[srcIndex];
 
 				// All ones for any nonzero source byte and zero for 0, so 0 is transparent without
 				// a branch.
-				var alphaMask = (-greyscale | greyscale) >> 7;
+				var alphaMask = (-srcPixel | srcPixel) >> 7;
 				// Flips bit 2 of the source pixel only when its bits 3, 1 and 0 read 0, 0, 1, so
 				// low nibbles 0001 and 0101 trade places (1 becomes 5 and 5 becomes 1) while every
 				// other value passes through.
-				greyscale ^= (byte)(~greyscale >> 1 & 1 << 2 & ~greyscale << 1 & greyscale << 2);
+				srcPixel ^= (byte)(~srcPixel >> 1 & 1 << 2 & ~srcPixel << 1 & srcPixel << 2);
 				// Branch-free select: the destination becomes the source pixel where the mask is
 				// set and keeps its value elsewhere.
-				dstImage[dstIndex] ^= (byte)((dstImage[dstIndex] ^ greyscale) & alphaMask);
+				dstImage[dstIndex] ^= (byte)((dstImage[dstIndex] ^ srcPixel) & alphaMask);
 
 				dstIndex++;
 				srcIndex++;
@@ -551,14 +551,14 @@ internal sealed partial class ViewRenderer
 			{
 				for (var i = 0; i < srcWidth; i++)
 				{
-					var greyscale = srcImage[srcIndex];
+					var srcPixel = srcImage[srcIndex];
 
 					// Shifting left by 4 moves the terrain bit (bit 3) into the sign bit, so the
 					// arithmetic shift by 7 yields all ones exactly where terrain is present.
-					var xorMask = (sbyte)(dstImage[dstIndex] << 4);
+					var terrainSign = (sbyte)(dstImage[dstIndex] << 4);
 					// WhenOver marks the gadget bit only where the source mask is set and terrain
 					// lies underneath.
-					var alphaMask = greyscale.Mask & xorMask >> 7;
+					var alphaMask = srcPixel.Mask & terrainSign >> 7;
 					dstImage[dstIndex] |= (byte)(_xrayGadget & alphaMask);
 
 					dstIndex++;
@@ -576,12 +576,12 @@ internal sealed partial class ViewRenderer
 			{
 				for (var i = 0; i < srcWidth; i++)
 				{
-					var greyscale = srcImage[srcIndex];
+					var srcPixel = srcImage[srcIndex];
 
-					var xorMask = (sbyte)(dstImage[dstIndex] << 4);
+					var terrainSign = (sbyte)(dstImage[dstIndex] << 4);
 					// Behind is the inverse of WhenOver: it marks only where the source mask is
 					// set and no terrain lies underneath.
-					var alphaMask = greyscale.Mask & ~(xorMask >> 7);
+					var alphaMask = srcPixel.Mask & ~(terrainSign >> 7);
 					dstImage[dstIndex] |= (byte)(_xrayGadget & alphaMask);
 
 					dstIndex++;
@@ -599,9 +599,9 @@ internal sealed partial class ViewRenderer
 			{
 				for (var i = 0; i < srcWidth; i++)
 				{
-					var greyscale = srcImage[srcIndex];
+					var srcPixel = srcImage[srcIndex];
 
-					var alphaMask = greyscale.Mask;
+					var alphaMask = srcPixel.Mask;
 					dstImage[dstIndex] |= (byte)(_xrayGadget & alphaMask);
 
 					dstIndex++;
@@ -669,9 +669,9 @@ internal sealed partial class ViewRenderer
 		{
 			for (var i = 0; i < srcWidth; i++)
 			{
-				var greyscale = srcImage[srcIndex];
+				var srcPixel = srcImage[srcIndex];
 
-				var alphaMask = (-greyscale | greyscale) >> 7;
+				var alphaMask = (-srcPixel | srcPixel) >> 7;
 				var pixelBits = dstImage[dstIndex];
 				// Keeps the terrain bit, clears the gadget bit and sets the golem bit. Golem
 				// pixels therefore never carry the gadget bit, and drawing golems last lets them
