@@ -16,8 +16,7 @@ internal sealed partial class ViewRenderer
 	internal const int TerrainImageViewXOffset = 16;
 
 	/// <summary>
-	/// Each xray layer owns one bit of the pixel index. The blits use the literals 1 &lt;&lt; 2, 1
-	/// &lt;&lt; 1 and 0b11111011 for these same bits, so those must change together.
+	/// Each xray layer owns one bit of the pixel index.
 	/// </summary>
 	private const byte _xrayTerrain = 1 << 3;
 	private const byte _xrayGadget = 1 << 2;
@@ -89,8 +88,8 @@ internal sealed partial class ViewRenderer
 	internal static (ImmutableArray<byte>, int, int) GetGolemImage(VgaMain0 vgaMain0, in GameState.ReadOnlyGolem golem)
 	{
 		ImmutableArray<byte> image;
-		int imagePivotX;
-		int imagePivotY;
+		int imageWidth;
+		int imageHeight;
 
 		switch (golem.Activity)
 		{
@@ -98,152 +97,152 @@ internal sealed partial class ViewRenderer
 			{
 				// Left-facing frames follow the right-facing ones, so the offset equals the frame
 				// count per direction. For example, walking left at FrameIndex 3 reads frame 12.
-				var imageIndex = golem.Direction == FlipDirection.Left ? 8 : 0;
+				var imageIndex = golem.Direction == FlipDirection.Left ? VgaMain0.ShruggingDirectionFrameOffset : 0;
 				image = vgaMain0.ShruggingFrames[golem.FrameIndex + imageIndex];
-				imagePivotX = TerrainImageViewXOffset;
-				imagePivotY = 10;
+				imageWidth = VgaMain0.ShruggingFrameWidth;
+				imageHeight = VgaMain0.ShruggingFrameHeight;
 				break;
 			}
 
 		case GolemActivity.Exploding:
 			// Only the first explosion frame is visible. Later frames return an empty image with a
-			// zero pivot.
+			// zero size.
 			if (golem.FrameIndex == 0)
 			{
 				image = vgaMain0.ExplodingFrame;
-				imagePivotX = 32;
-				imagePivotY = 32;
+				imageWidth = VgaMain0.ExplodingFrameWidth;
+				imageHeight = VgaMain0.ExplodingFrameHeight;
 			}
 			else
 			{
 				image = []; // invisible
-				imagePivotX = 0;
-				imagePivotY = 0;
+				imageWidth = 0;
+				imageHeight = 0;
 			}
 
 			break;
 
 		case GolemActivity.Writhing:
 			image = vgaMain0.WrithingFrames[golem.FrameIndex];
-			imagePivotX = TerrainImageViewXOffset;
-			imagePivotY = 10;
+			imageWidth = VgaMain0.WrithingFrameWidth;
+			imageHeight = VgaMain0.WrithingFrameHeight;
 			break;
 
 		case GolemActivity.Falling:
 			{
-				var imageIndex = golem.Direction == FlipDirection.Left ? 4 : 0;
+				var imageIndex = golem.Direction == FlipDirection.Left ? VgaMain0.FallingDirectionFrameOffset : 0;
 				image = vgaMain0.FallingFrames[golem.FrameIndex + imageIndex];
-				imagePivotX = TerrainImageViewXOffset;
-				imagePivotY = 10;
+				imageWidth = VgaMain0.FallingFrameWidth;
+				imageHeight = VgaMain0.FallingFrameHeight;
 				break;
 			}
 
 		case GolemActivity.Floating:
 			{
-				var imageIndex = golem.Direction == FlipDirection.Left ? 8 : 0;
+				var imageIndex = golem.Direction == FlipDirection.Left ? VgaMain0.FloatingDirectionFrameOffset : 0;
 				image = vgaMain0.FloatingFrames[golem.FrameIndex + imageIndex];
-				imagePivotX = TerrainImageViewXOffset;
-				imagePivotY = TerrainImageViewXOffset;
+				imageWidth = VgaMain0.FloatingFrameWidth;
+				imageHeight = VgaMain0.FloatingFrameHeight;
 				break;
 			}
 
 		case GolemActivity.Splatting:
 			image = vgaMain0.SplattingFrames[golem.FrameIndex];
-			imagePivotX = TerrainImageViewXOffset;
-			imagePivotY = 10;
+			imageWidth = VgaMain0.SplattingFrameWidth;
+			imageHeight = VgaMain0.SplattingFrameHeight;
 			break;
 
 		case GolemActivity.Jumping:
 			{
-				var imageIndex = golem.Direction == FlipDirection.Left ? 9 : 0;
+				var imageIndex = golem.Direction == FlipDirection.Left ? VgaMain0.JumpingDirectionFrameOffset : 0;
 				// Jumping shares the walking frame set.
 				image = vgaMain0.WalkingJumpingFrames[golem.FrameIndex + imageIndex];
-				imagePivotX = TerrainImageViewXOffset;
-				imagePivotY = 10;
+				imageWidth = VgaMain0.WalkingJumpingFrameWidth;
+				imageHeight = VgaMain0.WalkingJumpingFrameHeight;
 				break;
 			}
 
 		case GolemActivity.Digging:
 			image = vgaMain0.DiggingFrames[golem.FrameIndex];
-			imagePivotX = TerrainImageViewXOffset;
-			imagePivotY = 14;
+			imageWidth = VgaMain0.DiggingFrameWidth;
+			imageHeight = VgaMain0.DiggingFrameHeight;
 			break;
 
 		case GolemActivity.Climbing:
 			{
-				var imageIndex = golem.Direction == FlipDirection.Left ? 8 : 0;
+				var imageIndex = golem.Direction == FlipDirection.Left ? VgaMain0.ClimbingDirectionFrameOffset : 0;
 				image = vgaMain0.ClimbingFrames[golem.FrameIndex + imageIndex];
-				imagePivotX = TerrainImageViewXOffset;
-				imagePivotY = 12;
+				imageWidth = VgaMain0.ClimbingFrameWidth;
+				imageHeight = VgaMain0.ClimbingFrameHeight;
 				break;
 			}
 
 		case GolemActivity.Vaulting:
 			{
-				var imageIndex = golem.Direction == FlipDirection.Left ? 8 : 0;
+				var imageIndex = golem.Direction == FlipDirection.Left ? VgaMain0.VaultDirectionFrameOffset : 0;
 				image = vgaMain0.VaultingFrames[golem.FrameIndex + imageIndex];
-				imagePivotX = TerrainImageViewXOffset;
-				imagePivotY = 12;
+				imageWidth = VgaMain0.VaultingFrameWidth;
+				imageHeight = VgaMain0.VaultingFrameHeight;
 				break;
 			}
 
 		case GolemActivity.Building:
 			{
-				var imageIndex = golem.Direction == FlipDirection.Left ? 16 : 0;
+				var imageIndex = golem.Direction == FlipDirection.Left ? VgaMain0.BuildingDirectionFrameOffset : 0;
 				image = vgaMain0.BuildingFrames[golem.FrameIndex + imageIndex];
-				imagePivotX = TerrainImageViewXOffset;
-				imagePivotY = 13;
+				imageWidth = VgaMain0.BuildingFrameWidth;
+				imageHeight = VgaMain0.BuildingFrameHeight;
 				break;
 			}
 
 		case GolemActivity.Blocking:
 			image = vgaMain0.BlockingFrames[golem.FrameIndex];
-			imagePivotX = TerrainImageViewXOffset;
-			imagePivotY = 10;
+			imageWidth = VgaMain0.BlockingFrameWidth;
+			imageHeight = VgaMain0.BlockingFrameHeight;
 			break;
 
 		case GolemActivity.Bashing:
 			{
-				var imageIndex = golem.Direction == FlipDirection.Left ? 32 : 0;
+				var imageIndex = golem.Direction == FlipDirection.Left ? VgaMain0.BashingDirectionFrameOffset : 0;
 				image = vgaMain0.BashingFrames[golem.FrameIndex + imageIndex];
-				imagePivotX = TerrainImageViewXOffset;
-				imagePivotY = 10;
+				imageWidth = VgaMain0.BashingFrameWidth;
+				imageHeight = VgaMain0.BashingFrameHeight;
 				break;
 			}
 
 		case GolemActivity.Mining:
 			{
-				var imageIndex = golem.Direction == FlipDirection.Left ? 24 : 0;
+				var imageIndex = golem.Direction == FlipDirection.Left ? VgaMain0.MiningDirectionFrameOffset : 0;
 				image = vgaMain0.MiningFrames[golem.FrameIndex + imageIndex];
-				imagePivotX = TerrainImageViewXOffset;
-				imagePivotY = 13;
+				imageWidth = VgaMain0.MiningFrameWidth;
+				imageHeight = VgaMain0.MiningFrameHeight;
 				break;
 			}
 
 		case GolemActivity.Drowning:
 			image = vgaMain0.DrowningFrames[golem.FrameIndex];
-			imagePivotX = TerrainImageViewXOffset;
-			imagePivotY = 10;
+			imageWidth = VgaMain0.DrowningFrameWidth;
+			imageHeight = VgaMain0.DrowningFrameHeight;
 			break;
 
 		case GolemActivity.Exiting:
 			image = vgaMain0.ExitingFrames[golem.FrameIndex];
-			imagePivotX = TerrainImageViewXOffset;
-			imagePivotY = 13;
+			imageWidth = VgaMain0.ExitingFrameWidth;
+			imageHeight = VgaMain0.ExitingFrameHeight;
 			break;
 
 		case GolemActivity.Burning:
 			image = vgaMain0.BurningFrames[golem.FrameIndex];
-			imagePivotX = TerrainImageViewXOffset;
-			imagePivotY = 14;
+			imageWidth = VgaMain0.BurningFrameWidth;
+			imageHeight = VgaMain0.BurningFrameHeight;
 			break;
 
 		case GolemActivity.Walking:
 			{
-				var imageIndex = golem.Direction == FlipDirection.Left ? 9 : 0;
+				var imageIndex = golem.Direction == FlipDirection.Left ? VgaMain0.WalkingDirectionFrameOffset : 0;
 				image = vgaMain0.WalkingJumpingFrames[golem.FrameIndex + imageIndex];
-				imagePivotX = TerrainImageViewXOffset;
-				imagePivotY = 10;
+				imageWidth = VgaMain0.WalkingJumpingFrameWidth;
+				imageHeight = VgaMain0.WalkingJumpingFrameHeight;
 				break;
 			}
 
@@ -252,7 +251,7 @@ internal sealed partial class ViewRenderer
 			throw new UnreachableException();
 		}
 
-		return (image, imagePivotX, imagePivotY);
+		return (image, imageWidth, imageHeight);
 	}
 
 	private void RenderBackground(byte[] image, int imageWidth, int imageHeight, int viewX)
@@ -270,9 +269,9 @@ internal sealed partial class ViewRenderer
 				srcIndex++;
 			}
 
-			// Terrain rows are 13 * 128 = 1664 bytes apart. With viewX 0 and width 320, the first
+			// Terrain rows are 1664 bytes apart. With viewX 0 and width 320, the first
 			// row reads 16 to 335 and the next starts at 1680.
-			srcIndex += 13 * 128 - imageWidth; // advance to next line clipped to view width
+			srcIndex += GameState.TerrainImageWidth - imageWidth; // advance to next line clipped to view width
 		}
 	}
 
@@ -293,7 +292,7 @@ internal sealed partial class ViewRenderer
 				srcIndex++;
 			}
 
-			srcIndex += 13 * 128 - imageWidth; // advance to next line clipped to view width
+			srcIndex += GameState.TerrainImageWidth - imageWidth; // advance to next line clipped to view width
 		}
 	}
 
@@ -437,18 +436,18 @@ internal sealed partial class ViewRenderer
 		{
 			for (var i = 0; i < srcWidth; i++)
 			{
-				var greyscale = srcImage[srcIndex];
+				var srcPixel = srcImage[srcIndex];
 
 				// All ones for any nonzero source byte and zero for 0, so 0 is transparent without
 				// a branch.
-				var alphaMask = (-greyscale | greyscale) >> 7;
+				var alphaMask = (-srcPixel | srcPixel) >> 7;
 				// Flips bit 2 of the source pixel only when its bits 3, 1 and 0 read 0, 0, 1, so
 				// low nibbles 0001 and 0101 trade places (1 becomes 5 and 5 becomes 1) while every
 				// other value passes through.
-				greyscale ^= (byte)(~greyscale >> 1 & 1 << 2 & ~greyscale << 1 & greyscale << 2);
+				srcPixel ^= (byte)(~srcPixel >> 1 & 1 << 2 & ~srcPixel << 1 & srcPixel << 2);
 				// Branch-free select: the destination becomes the source pixel where the mask is
 				// set and keeps its value elsewhere.
-				dstImage[dstIndex] ^= (byte)((dstImage[dstIndex] ^ greyscale) & alphaMask);
+				dstImage[dstIndex] ^= (byte)((dstImage[dstIndex] ^ srcPixel) & alphaMask);
 
 				dstIndex++;
 				srcIndex++;
@@ -536,7 +535,7 @@ internal sealed partial class ViewRenderer
 			{
 				for (var i = 0; i < srcWidth; i++)
 				{
-					dstImage[dstIndex] |= 1 << 2;
+					dstImage[dstIndex] |= _xrayGadget;
 					dstIndex++;
 					srcIndex++;
 				}
@@ -552,15 +551,15 @@ internal sealed partial class ViewRenderer
 			{
 				for (var i = 0; i < srcWidth; i++)
 				{
-					var greyscale = srcImage[srcIndex];
+					var srcPixel = srcImage[srcIndex];
 
 					// Shifting left by 4 moves the terrain bit (bit 3) into the sign bit, so the
 					// arithmetic shift by 7 yields all ones exactly where terrain is present.
-					var xorMask = (sbyte)(dstImage[dstIndex] << 4);
+					var terrainSign = (sbyte)(dstImage[dstIndex] << 4);
 					// WhenOver marks the gadget bit only where the source mask is set and terrain
 					// lies underneath.
-					var alphaMask = greyscale.Mask & xorMask >> 7;
-					dstImage[dstIndex] |= (byte)(1 << 2 & alphaMask);
+					var alphaMask = srcPixel.Mask & terrainSign >> 7;
+					dstImage[dstIndex] |= (byte)(_xrayGadget & alphaMask);
 
 					dstIndex++;
 					srcIndex++;
@@ -577,13 +576,13 @@ internal sealed partial class ViewRenderer
 			{
 				for (var i = 0; i < srcWidth; i++)
 				{
-					var greyscale = srcImage[srcIndex];
+					var srcPixel = srcImage[srcIndex];
 
-					var xorMask = (sbyte)(dstImage[dstIndex] << 4);
+					var terrainSign = (sbyte)(dstImage[dstIndex] << 4);
 					// Behind is the inverse of WhenOver: it marks only where the source mask is
 					// set and no terrain lies underneath.
-					var alphaMask = greyscale.Mask & ~(xorMask >> 7);
-					dstImage[dstIndex] |= (byte)(1 << 2 & alphaMask);
+					var alphaMask = srcPixel.Mask & ~(terrainSign >> 7);
+					dstImage[dstIndex] |= (byte)(_xrayGadget & alphaMask);
 
 					dstIndex++;
 					srcIndex++;
@@ -600,10 +599,10 @@ internal sealed partial class ViewRenderer
 			{
 				for (var i = 0; i < srcWidth; i++)
 				{
-					var greyscale = srcImage[srcIndex];
+					var srcPixel = srcImage[srcIndex];
 
-					var alphaMask = greyscale.Mask;
-					dstImage[dstIndex] |= (byte)(1 << 2 & alphaMask);
+					var alphaMask = srcPixel.Mask;
+					dstImage[dstIndex] |= (byte)(_xrayGadget & alphaMask);
 
 					dstIndex++;
 					srcIndex++;
@@ -670,14 +669,14 @@ internal sealed partial class ViewRenderer
 		{
 			for (var i = 0; i < srcWidth; i++)
 			{
-				var greyscale = srcImage[srcIndex];
+				var srcPixel = srcImage[srcIndex];
 
-				var alphaMask = (-greyscale | greyscale) >> 7;
+				var alphaMask = (-srcPixel | srcPixel) >> 7;
 				var pixelBits = dstImage[dstIndex];
 				// Keeps the terrain bit, clears the gadget bit and sets the golem bit. Golem
 				// pixels therefore never carry the gadget bit, and drawing golems last lets them
 				// cover gadgets.
-				var newPixelBits = (byte)((pixelBits & 0b11111011) | (1 << 1));
+				var newPixelBits = (byte)((pixelBits & ~_xrayGadget) | _xrayGolem);
 
 				dstImage[dstIndex] ^= (byte)((pixelBits ^ newPixelBits) & alphaMask);
 

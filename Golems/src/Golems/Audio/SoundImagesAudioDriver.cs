@@ -101,24 +101,24 @@ internal sealed partial class SoundImagesAudioDriver : IAudioDriver
             // of throwing.
             if (decompressedData.Length >= versionInfo.TunesOffset)
             {
-                ushort temp = versionInfo.IdentifierOffset;
-                ReadOnlySpan<byte> identifier = decompressedData.AsSpan(temp, _expectedIdentifier.Length);
+                ushort identifierOffset = versionInfo.IdentifierOffset;
+                ReadOnlySpan<byte> identifier = decompressedData.AsSpan(identifierOffset, _expectedIdentifier.Length);
                 if (identifier.SequenceEqual(_expectedIdentifier))
                 {
-                    temp = versionInfo.TunesOffsetOffset;
-                    ushort tunesOffset = BinaryPrimitives.ReadUInt16LittleEndian(decompressedData.AsSpan(temp));
+                    ushort tunesOffsetOffset = versionInfo.TunesOffsetOffset;
+                    ushort tunesOffset = BinaryPrimitives.ReadUInt16LittleEndian(decompressedData.AsSpan(tunesOffsetOffset));
                     if (tunesOffset == versionInfo.TunesOffset)
                     {
                         _version = versionInfo.Version;
                         _tunesOffset = versionInfo.TunesOffset;
-                        temp = versionInfo.TuneCountOffset;
-                        _tuneCount = decompressedData[temp];
-                        temp = versionInfo.SoundEffectInstrumentsOffsetOffset;
-                        _soundEffectInstrumentsOffset = BinaryPrimitives.ReadUInt16LittleEndian(decompressedData.AsSpan(temp));
-                        temp = versionInfo.SoundEffectsOffsetOffset;
-                        _soundEffectsOffset = BinaryPrimitives.ReadUInt16LittleEndian(decompressedData.AsSpan(temp));
-                        temp = versionInfo.SoundEffectCountOffset;
-                        _soundEffectCount = decompressedData[temp];
+                        ushort tuneCountOffset = versionInfo.TuneCountOffset;
+                        _tuneCount = decompressedData[tuneCountOffset];
+                        ushort soundEffectInstrumentsOffsetOffset = versionInfo.SoundEffectInstrumentsOffsetOffset;
+                        _soundEffectInstrumentsOffset = BinaryPrimitives.ReadUInt16LittleEndian(decompressedData.AsSpan(soundEffectInstrumentsOffsetOffset));
+                        ushort soundEffectsOffsetOffset = versionInfo.SoundEffectsOffsetOffset;
+                        _soundEffectsOffset = BinaryPrimitives.ReadUInt16LittleEndian(decompressedData.AsSpan(soundEffectsOffsetOffset));
+                        ushort soundEffectCountOffset = versionInfo.SoundEffectCountOffset;
+                        _soundEffectCount = decompressedData[soundEffectCountOffset];
                         for (int index = 0; index < _channels.Length; index++)
                         {
                             // Each channel record is 20 bytes; nine records are read back to back
@@ -130,10 +130,10 @@ internal sealed partial class SoundImagesAudioDriver : IAudioDriver
                             _outputLevels[index] = decompressedData[versionInfo.OutputLevelsOffset + index];
                         }
                         // The f-number table follows the 128 output level bytes directly.
-                        temp = (ushort)(versionInfo.OutputLevelsOffset + _outputLevels.Length);
+                        ushort fNumbersOffset = (ushort)(versionInfo.OutputLevelsOffset + _outputLevels.Length);
                         for (int index = 0; index < _fNumbers.Length; index++)
                         {
-                            _fNumbers[index] = BinaryPrimitives.ReadInt16LittleEndian(decompressedData.AsSpan(temp + (index * 16) * 2));
+                            _fNumbers[index] = BinaryPrimitives.ReadInt16LittleEndian(decompressedData.AsSpan(fNumbersOffset + (index * 16) * 2));
                         }
                         // Only the part from the tunes offset onward is kept, so every pointer
                         // into _data is file offset minus _tunesOffset; ReadU8 and ReadU16 return
@@ -292,17 +292,17 @@ internal sealed partial class SoundImagesAudioDriver : IAudioDriver
         _musicInstrumentsPtr = ReadU16(musicRunPtr + 2u);
         _musicRunInterval = ReadU8(musicRunPtr + 4u);
         _musicChannelCount = ReadU8(musicRunPtr + 5u);
-        uint temp = musicRunPtr + 6u;
+        uint channelTablePtr = musicRunPtr + 6u;
         for (uint index = 0; index < _musicChannelCount; index++)
         {
             ref Channel channel = ref _channels[index];
-            uint channelPtr = ReadU16(temp + (index * 2));
+            uint sequencePtr = ReadU16(channelTablePtr + (index * 2));
             // Each channel entry points at a sequence whose first word is the first pattern; the
             // sequence pointer is left on the next word.
-            uint tune1Ptr = ReadU16(channelPtr);
-            channelPtr += 2;
-            channel.SequencePtr = (ushort)channelPtr;
-            channel.PatternPtr = (ushort)tune1Ptr;
+            ushort firstPatternPtr = ReadU16(sequencePtr);
+            sequencePtr += 2;
+            channel.SequencePtr = (ushort)sequencePtr;
+            channel.PatternPtr = firstPatternPtr;
             // A delay of 1 makes the first Update run this channel immediately, and the music
             // counter of 1 reaches zero on that same tick.
             channel.RunDelay = 1;
@@ -394,23 +394,23 @@ internal sealed partial class SoundImagesAudioDriver : IAudioDriver
     private ushort AdvanceSequence(ref Channel channel)
     {
         ushort patternPtr;
-        uint temp = channel.SequencePtr;
-        ushort tune1Ptr = ReadU16(temp);
-        temp += 2;
+        uint sequencePtr = channel.SequencePtr;
+        ushort nextPatternPtr = ReadU16(sequencePtr);
+        sequencePtr += 2;
         // A zero word marks the end of the sequence; the word after it is the loop target, whose
         // first word is the pattern to restart with.
-        if (tune1Ptr == 0)
+        if (nextPatternPtr == 0)
         {
-            temp = ReadU16(temp);
-            patternPtr = ReadU16(temp);
-            temp += 2;
-            channel.SequencePtr = (ushort)temp;
+            sequencePtr = ReadU16(sequencePtr);
+            patternPtr = ReadU16(sequencePtr);
+            sequencePtr += 2;
+            channel.SequencePtr = (ushort)sequencePtr;
             channel.PatternPtr = patternPtr;
         }
         else
         {
-            patternPtr = tune1Ptr;
-            channel.SequencePtr = (ushort)temp;
+            patternPtr = nextPatternPtr;
+            channel.SequencePtr = (ushort)sequencePtr;
             channel.PatternPtr = patternPtr;
         }
         return patternPtr;
@@ -422,7 +422,7 @@ internal sealed partial class SoundImagesAudioDriver : IAudioDriver
         ref Instrument instrument = ref channel.Instrument;
         byte loOpIndex = channel.LoOpIndex;
         byte hiOpIndex = channel.HiOpIndex;
-        // The low operator's level comes from bits 6-7 of the scaling byte moved to bits 6-7 of
+        // The low operator's level comes from bits 4-5 of the scaling byte moved to bits 6-7 of
         // register 0x40; the high operator uses bits 0-1 shifted up.
         byte loOpVolumeOutput = _outputLevels[volume & 127];
         _opl.WriteRegister((byte)(0x40 + loOpIndex), (byte)((instrument.KeyScalingOfLevels << 2 & 0xC0) | loOpVolumeOutput));
