@@ -403,10 +403,10 @@ internal sealed partial class GameForm : Form
 
                     using (var replayFileStream = new FileStream(replayFilePath, FileMode.Open, FileAccess.Read))
                     {
-                        // Scratch buffers of 32 bytes each for Replay.LoadReplayFileFrom. Being
+                        // Scratch buffers, of the sizes Replay.LoadReplayFileFrom checks. Being
                         // stackalloc, they live only inside this lambda.
                         Span<byte> levelName = stackalloc byte[32];
-                        Span<byte> problemHash = stackalloc byte[32];
+                        Span<byte> problemHash = stackalloc byte[GameState.ProblemHashLength];
 
                         replay = Replay.LoadReplayFileFrom(replayFileStream, levelName, problemHash);
                     }
